@@ -1,0 +1,7 @@
+using CalvaVo.Core.Scanning;
+using CalvaVo.Core.Startup;
+
+namespace CalvaVo.Core.Knowledge;
+
+/// <summary>How risky an action is, from safe to considered.</summary>
+public enum RiskLevel { Safe, Mild, Considered }

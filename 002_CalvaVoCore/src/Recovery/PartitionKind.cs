@@ -1,0 +1,9 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CalvaVo.Core.Recovery;
+
+/// <summary>
+/// Other is zero, the default kind of an unset partition.
+/// </summary>
+public enum PartitionKind { Other, Efi, Msr, Data, Recovery }
