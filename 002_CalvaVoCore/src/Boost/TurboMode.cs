@@ -134,7 +134,7 @@ public sealed class TurboMode
                 $"Turbo Mode off: {back} of {paused.Count} background services started again",
                 back == paused.Count,
                 Reversibility.No,
-                result: paused);
+                notes: paused);
         }
 
         return back;

@@ -112,7 +112,7 @@ public sealed class CleanExecutor
         items.AddRange(result.Commands.Select(c => "command: " + c));
         items.AddRange(result.Errors.Select(e => "error: " + e));
 
-        // No errors gives Completed, errors with at least one removal give Partial, otherwise
+        // No errors gives Ok, errors with at least one removal give Partial, otherwise
         // Failed. Skips never change the outcome.
         var entry = new HistoryEntry
         {
@@ -123,7 +123,7 @@ public sealed class CleanExecutor
             // Deletion is forever: Windows and applications recreate what they need, one by one, as they notice it is gone.
             Reversible = Reversibility.No,
             RevertHint = "Deleted files are not kept. Windows and programs recreate what they need.",
-            Outcome = result.Errors.Count == 0 ? HistoryOutcome.Completed : result.RemovedCount > 0 ? HistoryOutcome.Partial : HistoryOutcome.Failed,
+            Outcome = result.Errors.Count == 0 ? HistoryOutcome.Ok : result.RemovedCount > 0 ? HistoryOutcome.Partial : HistoryOutcome.Failed,
             Details = items,
             DetailsOmitted = Math.Max(0, removed.Count - HistoryPathLimit),
             Evidence = { new HistoryEvidence("freed", RainEngine.FormatSize(result.FreedBytes), EvidenceLevel.Direct, EvidenceSourceKind.CalvaVoMeasurement) },

@@ -1,7 +1,6 @@
 namespace CalvaVo.Core.PerfLab;
 
 public enum Component { Memory, Graphics, Processor, Storage }
-public enum Confidence { Verified, Unverifiable }
 /// <summary>
 /// Unknown is last, not zero; an unset state reads as NoErrors.
 /// </summary>

@@ -122,8 +122,8 @@ public static class GhostTasks
             ActionHistory.Note(HistoryKind.Uninstall,
                 $"Ghost tasks: {saved.Count} scheduled tasks of removed programs deleted",
                 true, Reversibility.Yes, "History → Undo registers every task again.",
-                targets: saved.Select(s => s.Path),
-                metadata: new Dictionary<string, string> { ["action"] = "ghosttasks.restore", ["id"] = id });
+                notes: saved.Select(s => s.Path),
+                undoParameters: new Dictionary<string, string> { ["action"] = "ghosttasks.restore", ["id"] = id });
         return (id, saved.Count);
     }
 

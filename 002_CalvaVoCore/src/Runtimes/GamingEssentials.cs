@@ -134,7 +134,7 @@ public sealed class GamingEssentials
             // every package has been tried.
             OperationProgress.Report(OperationProgress.Text("progress.message.runtime-installations"), ++runtimeIndex, all.Count, OperationProgress.Text("progress.message.0-installed-1-failed", result.Installed.Count, result.Failed.Count));
             // INV-008: the history records each runtime installed and how to remove it again.
-            ActionHistory.Note(HistoryKind.SoftwareInstall, "Runtime installed through winget: " + runtime.Name, success: ok, reversibility: Reversibility.Yes, how: "Programs screen → uninstall it like any other program.", technical: new[] { $"package: {runtime.Package}" });
+            ActionHistory.Note(HistoryKind.SoftwareInstall, "Runtime installed through winget: " + runtime.Name, result: ok, reversibility: Reversibility.Yes, how: "Programs screen → uninstall it like any other program.", notes: new[] { $"package: {runtime.Package}" });
         }
         return result;
     }
