@@ -73,8 +73,8 @@ public partial class MainWindow
     {
         if (!RequirePro()) return;
         var fix = (SlowFix)((FrameworkElement)sender).Tag!;
-        // A disk fix goes to the "fix" feature; every other fix goes to "faster".
-        var target = fix == SlowFix.Disk ? "fix" : "faster";
+        // A clean fix goes to the "fix" feature; every other fix goes to "faster".
+        var target = fix == SlowFix.Clean ? "fix" : "faster";
         var row = _proRows?.FirstOrDefault(r => r.Id == target);
         if (row is not null) ProFeatureClicked(new FrameworkElement { Tag = target }, e);
     }
