@@ -133,13 +133,13 @@ public sealed class ScheduleWorker : BackgroundService
             return;
         }
         ScanReport scan = engine.Scan(cancellation);
-        // Only recycle-bin deletes with no blocker qualify; mild-risk items are added only when
+        // Only file deletes with no blocker qualify; mild-risk items are added only when
         // the schedule opts in.
         List<ScanFinding> safe = scan.Findings
-            .Where(f => f.Action == ActionKind.DeleteToRecycleBin
+            .Where(f => f.Action == ActionKind.DeleteFiles
                         && f.Blocker == null
                         && (f.Risk == RiskLevel.Safe
-                            || (schedule.IncludeMildRisk && f.Risk == RiskLevel.MildRisk)))
+                            || (schedule.IncludeMildRisk && f.Risk == RiskLevel.Mild)))
             .ToList();
         string summary = "nothing to clean";
         if (safe.Count == 0)
