@@ -229,7 +229,7 @@ public sealed class CanaryLattice
                 // 5, so output above 7.2 is close to random. A rise of 2.5, for example from 4.6
                 // to 7.1, also counts as encryption even though it stays under 7.2.
                 var verdict = entropy >= 7.2 || entropy - c.Entropy >= 2.5
-                    ? CanaryVerdict.Encrypting
+                    ? CanaryVerdict.Encrypted
                     : CanaryVerdict.Changed;
                 checks.Add(new CanaryCheck
                 {

@@ -163,7 +163,7 @@ public sealed class ShieldJournal
         {
             var e = entries[i];
             if (e.Text == "shield.log.snapshot") snapshot = true;
-            if (e.Kind != "alarm" || !Enum.TryParse<Severity>(e.Level, out var sev) || sev < Severity.Informational)
+            if (e.Kind != "alarm" || !Enum.TryParse<Severity>(e.Level, out var sev) || sev < Severity.Note)
                 continue;
             // Strictly greater, so among equal severities the earliest alarm is kept.
             if (best is null || sev > best.Level)
