@@ -35,7 +35,7 @@ g0jlbFjhxEoD74kWXpBt9AXI1ejgkqMcikIIedHQramOMZvMvk9qVBVfej/ycDUb
     /// <paramref name="userPath"/> is a secondary, per-user location; <see cref="Load"/> returns whichever
     /// valid copy has the later server clock.
     /// </summary>
-    private readonly string _userPath;
+    private readonly string? _userPath;
 
     /// <summary>Where a buyer restores a purchased licence.</summary>
     public const string RestoreUrl = "https://licence-server.example/pro/restore";
