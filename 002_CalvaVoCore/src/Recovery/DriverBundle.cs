@@ -28,12 +28,7 @@ public static class DriverBundle
             {
                 var cls = Convert.ToString(d["DeviceClass"]) ?? "";
                 var inf = Convert.ToString(d["InfName"]) ?? "";
-                // Only third-party oem*.inf drivers are collected, limited to network and storage
-                // classes.
-                if (!inf.StartsWith("oem", StringComparison.OrdinalIgnoreCase)) continue;
-                if (!cls.Equals("NET", StringComparison.OrdinalIgnoreCase)
-                 && !cls.Equals("SCSIADAPTER", StringComparison.OrdinalIgnoreCase)
-                 && !cls.Equals("HDC", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!Critical(cls, inf)) continue;
                 if (infs.Add(inf)) log.Add($"{inf}: {Convert.ToString(d["DeviceName"])} ({cls})");
             }
         }
@@ -56,6 +51,14 @@ public static class DriverBundle
         }
         return new ExportResult(Pack(workDir), infs.ToList(), log);
     }
+
+    /// <summary>Only third-party oem*.inf drivers are collected, limited to network and storage
+    /// classes.</summary>
+    internal static bool Critical(string cls, string inf)
+        => inf.StartsWith("oem", StringComparison.OrdinalIgnoreCase)
+           && (cls.Equals("NET", StringComparison.OrdinalIgnoreCase)
+               || cls.Equals("SCSIADAPTER", StringComparison.OrdinalIgnoreCase)
+               || cls.Equals("HDC", StringComparison.OrdinalIgnoreCase));
 
     public static byte[] Pack(string folder)
     {
