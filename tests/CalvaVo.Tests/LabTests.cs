@@ -43,4 +43,29 @@ public sealed class LabTests
         Assert.Equal(FileSystemState.Unknown, DiskMaintenance.Scan("C"));
         Assert.Throws<ArgumentException>(() => DiskMaintenance.Scan("; rm"));
     }
+
+    [Fact]
+    public void Game_library_reads_a_made_Steam_library_and_Epic_manifest()
+    {
+        using var dir = new TempDir();
+        var lib = Path.Combine(dir.Path, "Games");
+        var vdf = dir.File("steamapps/libraryfolders.vdf",
+            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{lib.Replace("\\", "\\\\")}\"\n\t}}\n}}");
+        dir.File("Games/steamapps/appmanifest_570.acf",
+            "\"AppState\"\n{\n\t\"appid\"\t\t\"570\"\n\t\"name\"\t\t\"Dota 2\"\n\t\"installdir\"\t\t\"dota 2 beta\"\n\t\"SizeOnDisk\"\t\t\"40000000000\"\n}");
+        dir.File("Games/steamapps/appmanifest_228980.acf",
+            "\"AppState\"\n{\n\t\"appid\"\t\t\"228980\"\n\t\"name\"\t\t\"Steamworks Common Redistributables\"\n\t\"installdir\"\t\t\"Steamworks Shared\"\n}");
+
+        var steamapps = Path.Combine(Assert.Single(GameLibrary.SteamLibraries(File.ReadAllText(vdf))), "steamapps");
+        var games = Directory.GetFiles(steamapps, "appmanifest_*.acf")
+            .Select(f => GameLibrary.SteamManifest(File.ReadAllText(f), steamapps)).OfType<InstalledGame>().ToList();
+
+        var dota = Assert.Single(games);
+        Assert.Equal(("Dota 2", "Steam", Path.Combine(lib, "steamapps", "common", "dota 2 beta"), 40000000000L),
+            (dota.Name, dota.Launcher, dota.Location, dota.SizeBytes));
+
+        var epic = GameLibrary.EpicManifest("""{"DisplayName":"Fortnite","InstallLocation":"D:\\Epic\\Fortnite","InstallSize":30,"AppCategories":["public","games"]}""");
+        Assert.Equal(("Epic Games", "D", 30L), (epic!.Launcher, epic.Drive, epic.SizeBytes));
+        Assert.Null(GameLibrary.EpicManifest("""{"DisplayName":"Unreal Engine","InstallLocation":"C:\\UE","AppCategories":["engines"]}"""));
+    }
 }
