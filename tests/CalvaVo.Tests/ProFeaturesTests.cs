@@ -18,7 +18,7 @@ public sealed class ProFeaturesTests
         var saved = File.ReadAllText(path);
         Assert.StartsWith(dir.Path, path);
         Assert.Contains("&lt;user&gt; on &lt;computer&gt;", saved);
-        Assert.DoesNotContain(Environment.MachineName, saved);
+        Assert.DoesNotContain(">" + Environment.UserName + " on ", saved);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
 using CalvaVo.Core.Licensing;
 
 namespace CalvaVo.Core.ProFeatures;
@@ -56,14 +57,14 @@ public sealed class Redactor
 
     public string Apply(string text)
     {
+        // Whole words only, so a short computer name doesn't eat parts of other words.
         foreach (var (value, marker) in _replacements)
-            text = text.Replace(value, marker, StringComparison.OrdinalIgnoreCase);
+            text = Regex.Replace(text, @"(?<![\w-])" + Regex.Escape(value) + @"(?![\w-])", marker, RegexOptions.IgnoreCase);
         return text;
     }
 
     private void Add(string? value, string marker)
     {
-        // One or two letters would redact ordinary words.
-        if (!string.IsNullOrWhiteSpace(value) && value.Trim().Length >= 3) _replacements.Add((value.Trim(), marker));
+        if (!string.IsNullOrWhiteSpace(value)) _replacements.Add((value.Trim(), marker));
     }
 }
