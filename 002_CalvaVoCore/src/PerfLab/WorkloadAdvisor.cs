@@ -35,9 +35,10 @@ public static class WorkloadAdvisor
         [Workload.Office] = (8, 4, 0, 20),
     };
 
-    public static WorkloadAdvice Advise(SystemProfile p, Workload workload)
+    /// <remarks>No workload chosen yet reads as Gaming, the enum's default.</remarks>
+    public static WorkloadAdvice Advise(SystemProfile p, Workload? workload)
     {
-        var need = Needs[workload];
+        var need = Needs[workload ?? Workload.Gaming];
         var reasons = new List<AdviceReason>();
         var notReported = new List<Component>();
 
