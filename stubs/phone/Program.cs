@@ -58,7 +58,7 @@ namespace CalvaVo.Stubs
             v1.MapPost("/hello", (LinkWire.Hello h) =>
             {
                 if (h.V != LinkCrypto.Version)
-                    return Results.Json(new LinkWire.HelloReply(LinkCrypto.Version, "", ""));
+                    return Results.BadRequest();
                 byte[] pub = Convert.FromBase64String(h.PcPub), pcNonce = Convert.FromBase64String(h.PcNonce);
                 byte[] nonce = RandomNumberGenerator.GetBytes(16);
                 var keys = LinkCrypto.Derive(me, pub, pcNonce, nonce);
