@@ -48,11 +48,11 @@ public sealed class HistoryRow : INotifyPropertyChanged
         KindBrush = (Brush)System.Windows.Application.Current.Resources["Accent"];
         Summary = entry.Summary;
         OutcomeLabel = strings[$"history.outcome.{entry.Outcome}"];
-        // Any outcome other than Success or PartialSuccess is drawn in red.
+        // Any outcome other than Ok or Partial is drawn in red.
         OutcomeBrush = entry.Outcome switch
         {
-            HistoryOutcome.Success => Brushes2.Good,
-            HistoryOutcome.PartialSuccess => Brushes2.Warn,
+            HistoryOutcome.Ok => Brushes2.Good,
+            HistoryOutcome.Partial => Brushes2.Warn,
             _ => Brushes2.Frozen(180, 35, 54),
         };
         ReversibleLabel = strings[$"history.reversible.{entry.Reversible}"];

@@ -84,7 +84,7 @@ public partial class MainWindow
                 Title = _strings["feat." + c.Id + ".t"],
                 Description = _strings["feat." + c.Id + ".d"],
                 Short = _strings["feat." + c.Id + ".s"],
-                Icon = c.Icon,
+                Icon = c.Path,
                 Orb = (Brush)resources[c.Orb],
             })
             .ToList();

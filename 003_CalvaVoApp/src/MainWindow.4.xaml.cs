@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using CalvaVo.Core;
-using CalvaVo.App.Resources;
 using CalvaVo.Core.ProFeatures;
 using CalvaVo.Core.Scheduling;
 
@@ -261,7 +260,7 @@ public partial class MainWindow : Window
         // visit only.
         if (NavDrivers.IsChecked == true && InstalledDrivers.ItemsSource == null) LoadDriverInventory();
         // Game detection is skipped while a boost is active.
-        if (NavBoost.IsChecked == true && BoostGames.ItemsSource == null && !_booster.IsBoosting) DetectGames(silent: false);
+        if (NavBoost.IsChecked == true && BoostGames.ItemsSource == null && !_booster.IsBoosting) DetectGames(quiet: false);
         if (NavStartup.IsChecked == true && StartupItems.ItemsSource == null) LoadStartup();
         if (NavRuntimes.IsChecked == true && RuntimeItems.ItemsSource == null) Load(LoadRuntimes, t => RtStatus.Text = t);
         if (NavRescue.IsChecked   == true && RescueDevices.ItemsSource == null) Load(LoadRescue, t => RescueStatus.Text = t);

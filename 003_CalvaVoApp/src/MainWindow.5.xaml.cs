@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using CalvaVo.App.Views;
 using CalvaVo.Core;
 using CalvaVo.Core.Execution;
 using CalvaVo.Core.Localization;
@@ -126,7 +125,7 @@ namespace CalvaVo.App
             var selected = _rows.Where(r => r.IsSelected).ToList();
             // Risky findings are listed again with their cost, below the full list. The user then
             // sees what each one gives up before confirming.
-            var risky = selected.Where(r => r.Finding.Risk == Core.Knowledge.RiskLevel.Risky).ToList();
+            var risky = selected.Where(r => r.Finding.Risk == Core.Knowledge.RiskLevel.Considered).ToList();
             var question = _strings["action.clean"] + "?\n\n"
                           + string.Join("\n", selected.Select(r => $"  • {r.Title} — {r.Size}"));
             if (risky.Count > 0)

@@ -167,13 +167,13 @@ public partial class MainWindow
             string stateText = !scanned ? _strings["lab.fs.notscanned"]
                 : state switch
                 {
-                    FileSystemState.Clean => _strings["lab.fs.ok"],
+                    FileSystemState.NoErrors => _strings["lab.fs.ok"],
                     FileSystemState.Unknown => _strings["lab.fs.unknown"],
                     _ => _strings["lab.fs.errors"],
                 };
-            // Only a scanned volume in a state other than Clean or Unknown is flagged; only
+            // Only a scanned volume in a state other than NoErrors or Unknown is flagged; only
             // flagged volumes get the repair button and the risk colour.
-            bool flagged = scanned && state != FileSystemState.Clean
+            bool flagged = scanned && state != FileSystemState.NoErrors
                 && state != FileSystemState.Unknown;
             LabRow(letter + ":" + (isSystem ? "  (Windows)" : ""),
                 string.Format(_strings["lab.ov.free"],
@@ -229,7 +229,7 @@ public partial class MainWindow
         finally { _labBusy = false; }
         // The volume is marked clean only after a completed repair that needs no restart;
         // otherwise the last scan state stays and the volume keeps its flag.
-        if (r.Ok && !r.NeedsRestart) _labScans[letter] = FileSystemState.Clean;
+        if (r.Ok && !r.NeedsRestart) _labScans[letter] = FileSystemState.NoErrors;
         LabStatus.Text = r.NeedsRestart ? _strings["lab.fs.restart"]
             : r.Ok ? _strings["lab.fs.fixed"] : r.Message;
         RenderLab();
@@ -404,7 +404,7 @@ public partial class MainWindow
     /// Left column holds name, optional detail and note; the right Auto column shows the reading
     /// only when it has text.
     /// </summary>
-    private void LabRow(string name, string? detail, string? reading,
+    private void LabRow(string name, string? detail, string? reading = null,
         Brush? readingBrush = null, string? note = null, Brush? noteBrush = null)
     {
         var row = new Grid { Margin = new Thickness(0, 5, 0, 5) };

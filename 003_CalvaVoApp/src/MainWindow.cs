@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using CalvaVo.Core.Cleaning;
-using CalvaVo.Core.FileInsights;
 using CalvaVo.Core.History;
 using CalvaVo.Core.Localization;
 using CalvaVo.Core.ProFeatures;
@@ -98,7 +97,7 @@ public partial class MainWindow
     private async void UndoClicked(object sender, RoutedEventArgs e)
     {
         if (!RequirePro()) return; var id = (Guid)((FrameworkElement)sender).Tag!;
-        var entry = ActionHistory.Default.Read().FirstOrDefault(r => r.Id == id)?.Entry;
+        var entry = ActionHistory.Default.Read().FirstOrDefault(r => r.Entry?.Id == id)?.Entry;
         if (entry is null) return;
         var (ok, message) = await RunTracked<(bool, string)>(() => UndoAnything.Undo(entry), "UndoClicked", "() => UndoAnything.Undo(entry)");
         // A cadence came back that was off: show it, don't leave the picker lying.
@@ -247,7 +246,7 @@ public partial class MainWindow
 
     /// The same offer in PayPal.
     private void ProBannerPayPalClicked(object sender, RoutedEventArgs e)
-        => Buy((string)((FrameworkElement)sender).Tag!, "app_trialend_pp", paypal: true);
+        => Buy((string)((FrameworkElement)sender).Tag!, "app_trialend_pp", payPal: true);
 
     private void MaybeAskRemind()
     {
@@ -389,7 +388,7 @@ public partial class MainWindow
 
     private void ShowProfile()
     {
-        foreach (var (button, profile) in new[] { (ProfileQuick, CleanProfile.Quick), (ProfileDeep, CleanProfile.Deep), (ProfileSale, CleanProfile.Sale) })
+        foreach (var (button, profile) in new[] { (ProfileQuick, CleanProfile.Quick), (ProfileDeep, CleanProfile.Deep), (ProfileSale, CleanProfile.BeforeSale) })
         {
             var on = _profile == profile;
             button.Background = on ? (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#E8F0FE")! : System.Windows.Media.Brushes.Transparent;
@@ -400,7 +399,7 @@ public partial class MainWindow
         {
             CleanProfile.Quick => _strings["profile.quick.note"],
             CleanProfile.Deep => _strings["profile.deep.note"],
-            CleanProfile.Sale => _strings["profile.sale.note"],
+            CleanProfile.BeforeSale => _strings["profile.sale.note"],
             _ => "",
         };
     }

@@ -199,7 +199,7 @@ public sealed class FindingRow : INotifyPropertyChanged
         Finding = finding;
         Entry = entry;
         // Findings with unknown evidence show a dash because their byte count cannot be relied on.
-        Size = finding.Evidence.Level == EvidenceLevel.Unknown ? "—" : RainEngine.FormatSize(finding.Bytes);
+        Size = finding.Evidence.Level == EvidenceLevel.NoData ? "—" : RainEngine.FormatSize(finding.Bytes);
 
         RiskLabel = strings["risk." + finding.Risk.ToString().ToLowerInvariant()];
         WhatLabel = strings["detail.what"];
@@ -246,9 +246,9 @@ public sealed class FindingRow : INotifyPropertyChanged
     public bool HasNotice => NoticeText is not null;
 
     /// <summary>
-    /// Only Clean findings with no blocker may be ticked.
+    /// Only DeleteFiles findings with no blocker may be ticked.
     /// </summary>
-    public bool CanBeSelected => Finding.Action == ActionKind.Clean && Finding.Blocker is null;
+    public bool CanBeSelected => Finding.Action == ActionKind.DeleteFiles && Finding.Blocker is null;
 
     /// <summary>
     /// The resource is read on each access. Any risk other than Safe or Mild uses RiskConsidered.
