@@ -121,6 +121,7 @@ public partial class MainWindow : Window
         ProSoonTitle.Text     = _strings["pro.soon"];
         ProSoonNote.Text      = _strings["pro.soon.note"];
         ApplyShieldLanguage();
+        ApplyNetLanguage();
         ApplyRecoveryLanguage();
         ApplyLabLanguage();
         AutoHead.Text       = _strings["autopilot.head"];

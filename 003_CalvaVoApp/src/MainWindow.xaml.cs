@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
@@ -12,12 +13,14 @@ using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using CalvaVo.Core;
+using CalvaVo.Core.Boost;
 using CalvaVo.Core.Drivers;
 using CalvaVo.Core.Hardware;
 using CalvaVo.Core.Localization;
 using CalvaVo.Core.Network;
 using CalvaVo.Core.Runtimes;
 using CalvaVo.Core.Scanning;
+using CalvaVo.Core.Scheduling;
 using CalvaVo.Core.Settings;
 using CalvaVo.Core.Shield;
 using CalvaVo.Core.Startup;
@@ -25,6 +28,7 @@ using CalvaVo.Core.Updates;
 using CalvaVo.Core.Licensing;
 using CalvaVo.Core.MatrixCore;
 using CalvaVo.Core.PerfLab;
+using CalvaVo.Guard;
 using Microsoft.Win32;
 
 namespace CalvaVo.App;
@@ -75,7 +79,7 @@ public partial class MainWindow : Window
 
     private readonly Core.Localization.Strings _strings;
     private Core.Updates.UpdateInfo? _pendingUpdate;
-    private Core.Licensing.LicenseState? _license;
+    private Core.Licensing.LicenseState _license;
     private long _lastScanBytes;
     private bool _hasScanned;
     private bool _cleanBusy;
@@ -83,6 +87,60 @@ public partial class MainWindow : Window
     private bool _dashLoaded;
     private Task? _detection;
     private Core.Updates.UpdateInfo? _noticed;
+
+    private AppSettings _settings;
+    private readonly LicenseService _licenses = new();
+    private readonly RainEngine _engine = new();
+    private readonly GameBooster _booster = new();
+    private readonly TurboMode _turbo = new();
+    private ScheduleConfig _schedule;
+    private readonly NetworkTuner _internet = new();
+    private readonly FileScanner _fileScanner = new();
+    private ObservableCollection<ActivityRow> Activities { get; } = new();
+    private readonly List<FindingRow> _rows = new();
+    private readonly List<AvailableDriverRow> _availableDrivers = new();
+    private readonly List<RuntimeRow> _runtimes = new();
+    private readonly List<GameRow> _games = new();
+    private readonly Dictionary<string, FileSystemState> _labScans = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _labEcoOpen = new();
+    /// <summary>True while code fills the settings controls, so their change handlers save nothing.</summary>
+    private bool _loadingSettings;
+    private DateTimeOffset _pricesAskedUtc = DateTimeOffset.MinValue;
+
+    /// <summary>Screenshot mode (started with --design-preview): no update search, a throwaway eco history, every page captured.</summary>
+    private static bool DesignPreview { get; } = Environment.GetCommandLineArgs().Contains("--design-preview");
+
+    /// <summary>A free week is on offer until this PC has had one.</summary>
+    private bool TrialAvailable => !ProGate.Active(_license) && _license.Billing != "trial";
+
+    public MainWindow()
+    {
+        _settings = AppSettings.Load();
+        _strings = Core.Localization.Strings.Load(string.IsNullOrEmpty(_settings.Language) ? null : _settings.Language);
+        _license = _licenses.Load();
+        _schedule = ScheduleConfig.Load();
+        InitializeComponent();
+        ActivityList.ItemsSource = Activities;
+
+        _loadingSettings = true;
+        LanguagePicker.ItemsSource = _strings.AvailableLanguages.Select(LanguageOption.For).ToList();
+        LanguagePicker.SelectedItem = LanguageOption.For(_strings.Language);
+        BuildSchedulePickers();
+        NotifyUpdates.IsChecked = _settings.NotifyUpdates;
+        _loadingSettings = false;
+        // Hooked after the picker shows the saved language, so showing it is not taken as a choice.
+        LanguagePicker.SelectionChanged += LanguageChanged;
+        ApplyLanguage();
+        ShowReportFolder();
+
+        RestoreWindowPlacement();
+        StartOnDashboard();
+        Load(RunScan, t => StatusLine.Text = t);
+        Load(RefreshLicenseQuietly, _ => { });
+        Load(NoticeNewVersionQuietly, _ => { });
+        MaybeAskRemind();
+        if (DesignPreview) Load(RunDesignSmoke, _ => { });
+    }
 
     /// <summary>
     /// Runs the work on the thread pool and lists it as an activity named

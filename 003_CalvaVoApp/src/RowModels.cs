@@ -5,9 +5,14 @@ using System.Linq;
 using System.Windows.Media;
 using CalvaVo.Core;
 using CalvaVo.Core.Boost;
+using CalvaVo.Core.Execution;
+using CalvaVo.Core.Hardware;
 using CalvaVo.Core.Knowledge;
 using CalvaVo.Core.Localization;
+using CalvaVo.Core.Rescue;
+using CalvaVo.Core.Runtimes;
 using CalvaVo.Core.Scanning;
+using CalvaVo.Core.Shield;
 
 namespace CalvaVo.App;
 
@@ -322,3 +327,124 @@ public sealed record LanguageOption(string Code, string Name)
     /// </summary>
     public override string ToString() => Name;
 }
+
+/// <summary>One Autopilot step; the step id is its localization key.</summary>
+public sealed class AutopilotRow
+{
+    public AutopilotRow(AutopilotStep step, Strings strings)
+    {
+        Text = strings[step.Id];
+        Detail = step.Detail;
+        (Mark, MarkBrush) = step.State switch
+        {
+            StepState.Done => ("✓", Brushes2.Good),
+            StepState.Failed => ("✕", Brushes2.Frozen(180, 35, 54)),
+            StepState.Working => ("…", Brushes2.Warn),
+            _ => ("–", Brushes2.Dim),
+        };
+    }
+
+    public string Text { get; }
+    public string Detail { get; }
+    public string Mark { get; }
+    public System.Windows.Media.Brush MarkBrush { get; }
+}
+
+/// <summary>One device without a working driver.</summary>
+public sealed class DeviceRow
+{
+    public DeviceRow(UndrivenDevice device, Strings strings)
+    {
+        Name = device.Name;
+        // Network hardware is named first: without it the PC cannot fetch any other driver.
+        Detail = string.Join(" · ", new[] { device.IsNetwork ? strings["rescue.network"] : null, device.Class, device.HardwareIds.FirstOrDefault() }
+            .Where(x => !string.IsNullOrWhiteSpace(x)));
+        Reason = strings[device.Reason];
+    }
+
+    public string Name { get; }
+    public string Detail { get; }
+    public string Reason { get; }
+}
+
+/// <summary>One hardware part; Group is the localized heading the Hardware page groups by.</summary>
+public sealed class PartRow
+{
+    public PartRow(Part part, Strings strings)
+    {
+        Group = strings[part.Group];
+        Name = part.Name;
+        Detail = part.Detail;
+        Reading = part.Reading;
+        ReadingBrush = part.IsWarning ? Brushes2.Frozen(180, 35, 54) : Brushes2.Dim;
+        Note = part.NoteKey is null ? null : strings[part.NoteKey];
+    }
+
+    public string Group { get; }
+    public string Name { get; }
+    public string Detail { get; }
+    public string? Reading { get; }
+    public System.Windows.Media.Brush ReadingBrush { get; }
+    public string? Note { get; }
+    public bool HasNote => !string.IsNullOrEmpty(Note);
+}
+
+/// <summary>One game runtime; a missing one starts ticked, an installed one cannot be ticked.</summary>
+public sealed class RuntimeRow : INotifyPropertyChanged
+{
+    public RuntimeRow(Runtime runtime, Strings strings)
+    {
+        Runtime = runtime;
+        Name = runtime.Name;
+        Why = strings[runtime.WhyKey];
+        State = runtime.IsInstalled
+            ? (strings["runtime.installed"] + " " + runtime.InstalledVersion).TrimEnd()
+            : strings["runtime.missing"];
+        StateBrush = runtime.IsInstalled ? Brushes2.Good : Brushes2.Warn;
+        _isSelected = CanInstall;
+    }
+
+    public Runtime Runtime { get; }
+    public string Name { get; }
+    public string Why { get; }
+    public string State { get; }
+    public System.Windows.Media.Brush StateBrush { get; }
+    public bool CanInstall => !Runtime.IsInstalled;
+
+    private bool _isSelected;
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set { if (_isSelected == value) return; _isSelected = value; Raise(); }
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+    private void Raise([System.Runtime.CompilerServices.CallerMemberName] string? name = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
+
+/// <summary>One suspicious file the Shield scan found; the hit id is its localization key.</summary>
+public sealed class ScanHitRow(ScanHit hit, Strings strings)
+{
+    public ScanHit Hit { get; } = hit;
+    public string Text { get; } = strings[hit.Id];
+    public string Path { get; } = hit.Path;
+    public string Detail { get; } = hit.Detail;
+    public bool CanQuarantine { get; } = hit.CanQuarantine;
+    public string QuarantineLabel { get; } = strings["shield.quarantine"];
+    public System.Windows.Media.Brush LevelBrush { get; } =
+        hit.Level >= Severity.Serious ? Brushes2.Frozen(180, 35, 54) : Brushes2.Warn;
+}
+
+/// <summary>One file held in quarantine.</summary>
+public sealed class QuarantineRow(QuarantinedItem item, Strings strings)
+{
+    public string Id { get; } = item.Id;
+    public string Path { get; } = item.OriginalPath;
+    public string Detail { get; } = $"{item.TakenUtc.LocalDateTime:yyyy-MM-dd HH:mm} · {RainEngine.FormatSize(item.Size)} · {item.Reason}";
+    public string RestoreLabel { get; } = strings["shield.restore"];
+    public string DeleteLabel { get; } = strings["shield.delete"];
+}
+
+/// <summary>The support tool of a maker whose hardware is in this PC.</summary>
+public sealed record VendorRow(string Name, string Url, string OpenLabel);
