@@ -183,7 +183,7 @@ public partial class MainWindow
         body.Children.Add(new TextBlock { Text = head, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         body.Children.Add(new TextBlock
         {
-            Text = value ?? _strings["lab.eco.nodata"], Style = (Style)FindResource("Number"), FontSize = 20,
+            Text = value ?? _strings["evidence.nodata"], Style = (Style)FindResource("Number"), FontSize = 20,
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 2),
             Foreground = (Brush)FindResource(idle || value is null ? "InkMuted" : "Ink"),
         });
@@ -250,7 +250,7 @@ public partial class MainWindow
     {
         var maker = _engine.Machine.Manufacturer;
         var tools = await RunTracked(() => FindVendorTools(maker));
-        VendorItems.ItemsSource = tools.Select(t => new VendorRow(t.Tool, t.Url, _strings["drivers.vendor.open"])).ToList();
+        VendorItems.ItemsSource = tools.Select(t => new VendorRow(t.Tool, t.Url, _strings["dash.open"])).ToList();
     }
 
     /// <summary>The tools of the PC's maker and of the makers of its installed drivers.</summary>

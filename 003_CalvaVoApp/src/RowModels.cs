@@ -356,8 +356,7 @@ public sealed class DeviceRow
     public DeviceRow(UndrivenDevice device, Strings strings)
     {
         Name = device.Name;
-        // Network hardware is named first: without it the PC cannot fetch any other driver.
-        Detail = string.Join(" · ", new[] { device.IsNetwork ? strings["rescue.network"] : null, device.Class, device.HardwareIds.FirstOrDefault() }
+        Detail = string.Join(" · ", new[] { device.Class, device.HardwareIds.FirstOrDefault() }
             .Where(x => !string.IsNullOrWhiteSpace(x)));
         Reason = strings[device.Reason];
     }
@@ -397,9 +396,7 @@ public sealed class RuntimeRow : INotifyPropertyChanged
         Runtime = runtime;
         Name = runtime.Name;
         Why = strings[runtime.WhyKey];
-        State = runtime.IsInstalled
-            ? (strings["runtime.installed"] + " " + runtime.InstalledVersion).TrimEnd()
-            : strings["runtime.missing"];
+        State = runtime.IsInstalled ? ("✓ " + runtime.InstalledVersion).TrimEnd() : strings["runtime.missing"];
         StateBrush = runtime.IsInstalled ? Brushes2.Good : Brushes2.Warn;
         _isSelected = CanInstall;
     }
