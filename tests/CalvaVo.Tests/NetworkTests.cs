@@ -50,22 +50,23 @@ public sealed class NetworkTests
     {
         private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
 
-        public Responder(int delayMs) => Task.Run(() => Answer(delayMs));
+        public Responder(int delayMs) => new Thread(() => Answer(delayMs)) { IsBackground = true }.Start();
 
         public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
 
-        private async Task Answer(int delayMs)
+        private void Answer(int delayMs)
         {
             try
             {
                 while (true)
                 {
-                    var query = await _udp.ReceiveAsync();
-                    await Task.Delay(delayMs);
-                    var answer = query.Buffer;
+                    IPEndPoint? from = null;
+                    var answer = _udp.Receive(ref from);
+                    if (answer.Length < 12) continue; // not a DNS query
+                    Thread.Sleep(delayMs);
                     answer[2] |= 0x80; // response
                     answer[3] |= 0x80; // recursion available, no error
-                    await _udp.SendAsync(answer, query.RemoteEndPoint);
+                    _udp.Send(answer, answer.Length, from);
                 }
             }
             catch (Exception e) when (e is ObjectDisposedException or SocketException) { }

@@ -37,8 +37,11 @@ public sealed class NetworkTuner
     internal static NetworkReading Measure(IReadOnlyList<DnsServer> servers, Func<DnsServer, bool> isCurrent,
         TimeSpan timeout, int queries = 3)
     {
-        // All servers at once; the waits are asynchronous, so no thread sits blocked on a slow one.
-        var medians = Task.WhenAll(servers.Select(s => MedianAsync(s, timeout, queries))).GetAwaiter().GetResult();
+        // All servers at once, each on its own thread so that a round trip is timed the moment it ends.
+        var medians = new double?[servers.Count];
+        var threads = servers.Select((s, i) => new Thread(() => medians[i] = Median(s, timeout, queries)) { IsBackground = true }).ToList();
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
         var readings = servers.Select((s, i) => new DnsReading(s.Name, s.Address, isCurrent(s), medians[i]));
         // The app takes the first measured entry as the fastest.
         return new NetworkReading([.. readings.OrderBy(r => r.MedianMs ?? double.MaxValue)]);
@@ -86,11 +89,12 @@ public sealed class NetworkTuner
         return ok;
     }
 
-    private static async Task<double?> MedianAsync(DnsServer server, TimeSpan timeout, int queries)
+    private static double? Median(DnsServer server, TimeSpan timeout, int queries)
     {
         if (!IPAddress.TryParse(server.Address, out var address)) return null;
         var times = new List<double>();
         using var udp = new UdpClient(address.AddressFamily);
+        udp.Client.ReceiveTimeout = (int)timeout.TotalMilliseconds;
         try
         {
             udp.Connect(address, server.Port);
@@ -100,18 +104,19 @@ public sealed class NetworkTuner
         for (var i = 0; i < queries; i++)
         {
             var id = (ushort)Random.Shared.Next(ushort.MaxValue + 1);
-            using var wait = new CancellationTokenSource(timeout);
             try
             {
                 var watch = Stopwatch.StartNew();
-                await udp.SendAsync(Query(id), wait.Token).ConfigureAwait(false);
+                udp.Send(Query(id));
                 // An answer is the same id with the response bit set; a late answer to an earlier query is passed over.
+                bool Answers(byte[] r) => r.Length >= 12 && r[0] == id >> 8 && r[1] == (byte)id && (r[2] & 0x80) != 0;
+                IPEndPoint? from = null;
                 byte[] reply;
-                do reply = (await udp.ReceiveAsync(wait.Token).ConfigureAwait(false)).Buffer;
-                while (reply.Length < 12 || reply[0] != id >> 8 || reply[1] != (byte)id || (reply[2] & 0x80) == 0);
-                times.Add(watch.Elapsed.TotalMilliseconds);
+                do reply = udp.Receive(ref from);
+                while (!Answers(reply) && watch.Elapsed < timeout);
+                if (Answers(reply)) times.Add(watch.Elapsed.TotalMilliseconds);
             }
-            catch (Exception e) when (e is SocketException or OperationCanceledException)
+            catch (SocketException)
             {
                 // timed out, or refused by the host
             }
