@@ -297,7 +297,7 @@ public partial class MainWindow
         NetBestButton.IsEnabled = false;
         try
         {
-            _reading = await TrackAsync(() => Task.Run(() => NetworkTuner.Measure()), _strings["progress.title.measure-connection"]);
+            _reading = await RunTracked(() => _internet.Measure());
         }
         catch (Exception ex)
         {
