@@ -1,10 +1,7 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
 using CalvaVo.Core;
-using CalvaVo.Core.History;
-using CalvaVo.Core.Knowledge;
 using CalvaVo.Core.Localization;
-using CalvaVo.Core.PerfLab;
 
 namespace CalvaVo.Tests;
 
@@ -15,10 +12,13 @@ public sealed class StringsTests
 
     // A lookup with a literal key: _strings["k"], strings["k"], t("k"), OperationProgress.Text("k", …).
     private const string Lookup = @"(?:\b_?strings\[|\bt\(|OperationProgress\.Text\()\s*""([^""]+)""\s*[\]),]";
-    // Both keys of a choice inside a lookup: _strings[x ? "a" : "b"].
-    private const string Choice = @"\b_?strings\[[^\[\];""]*\?\s*""([^""]+)""\s*:\s*""([^""]+)""\s*\]";
-    // Keys carried as data and looked up later (part groups and notes, advice lines, reasons, …).
-    private const string DataKey = @"""((?:hw|lab|matrix\.in|rescue\.reason|runtime\.why|boost|crash\.code|remind|evidence|pro|dash|feat|progress)\.[\w.-]*\w):?""";
+    // The keys of a choice inside a lookup, nested choices too: _strings[x ? "a" : y ? "b" : "c"].
+    private const string Choice = @"\b_?strings\[([^\[\];]*\?[^\[\];]*)\]";
+    private const string Branch = @"[?:]\s*""([^""]+)""";
+    // Keys carried as data and looked up later (part groups and notes, advice lines, reasons, step and hit ids, …).
+    private const string DataKey = @"""((?:hw|lab|matrix\.in|rescue\.reason|runtime\.why|boost|crash\.code|remind|evidence|pro|dash|feat|progress|autopilot\.step|shield\.hit)\.[\w.-]*\w):?""";
+    // A key built in a lookup: strings["prefix." + …] or strings[$"prefix.{…}"].
+    private const string Built = @"\b_?strings\[\s*\$?""([a-z][\w.]*\.)(?:""\s*\+|\{)";
 
     private static readonly Lazy<Dictionary<string, string>> Sources = new(() =>
     {
@@ -33,32 +33,35 @@ public sealed class StringsTests
 
     private static string All => string.Join("\n", Sources.Value.Values);
 
-    private static string[] Matches(string pattern, int group = 1) =>
-        Regex.Matches(All, pattern, RegexOptions.Singleline).Select(m => m.Groups[group].Value).Distinct().ToArray();
+    private static string[] Matches(string pattern) =>
+        Regex.Matches(All, pattern, RegexOptions.Singleline).Select(m => m.Groups[1].Value).Distinct().ToArray();
 
-    /// <summary>Members of an enum as its source declares them (for files the core build still holds out).</summary>
+    private static IEnumerable<string> Branches(string lookups) => Regex.Matches(lookups, Branch).Select(m => m.Groups[1].Value);
+
+    /// <summary>Members of an enum as its source declares them.</summary>
     private static IEnumerable<string> EnumNames(string name)
     {
         var body = Regex.Match(All, @"\benum\s+" + name + @"\b[^{]*\{(.*?)\}", RegexOptions.Singleline).Groups[1].Value;
-        return Regex.Replace(body, @"//[^\n]*", "").Split(',').Select(x => x.Split('=')[0].Trim()).Where(x => x.Length > 0);
+        return Regex.Replace(body, @"//[^\n]*|/\*.*?\*/", "", RegexOptions.Singleline).Split(',').Select(x => x.Split('=')[0].Trim()).Where(x => x.Length > 0);
     }
 
     private static int[] Placeholders(string text) =>
         Regex.Matches(text.Replace("{{", "").Replace("}}", ""), @"\{(\d+)[^}]*\}").Select(m => int.Parse(m.Groups[1].Value)).Distinct().Order().ToArray();
 
-    [Fact]
-    public void Every_key_the_code_looks_up_or_builds_has_English_text()
+    /// <summary>Every key the code looks up, with the built ones expanded.</summary>
+    private static readonly Lazy<List<string>> Keys = new(() =>
     {
-        var keys = Matches(Lookup).Concat(Matches(Choice)).Concat(Matches(Choice, 2)).Concat(Matches(DataKey)).ToList();
-
-        foreach (var kind in EnumNames("SlowCauseKind")) keys.Add("feat.slow.c." + kind.ToLowerInvariant());
-        foreach (var fix in EnumNames("SlowFix").Where(f => f != "None")) keys.Add("feat.slow.fix." + fix.ToLowerInvariant());
-        keys.AddRange(Enum.GetNames<HistoryKind>().Select(k => "history.kind." + k));
-        keys.AddRange(Enum.GetNames<HistoryOutcome>().Select(k => "history.outcome." + k));
-        keys.AddRange(Enum.GetNames<Reversibility>().Select(k => "history.reversible." + k));
-        keys.AddRange(Enum.GetNames<RiskLevel>().Select(k => "risk." + k.ToLowerInvariant()));
-        keys.AddRange(Enum.GetNames<Workload>().Select(k => "lab.wl." + k));
-        keys.AddRange(Enum.GetNames<Component>().Select(k => "lab.comp." + k));
+        var keys = Matches(Lookup).Concat(Branches(string.Join(" ", Matches(Choice)))).Concat(Matches(DataKey)).ToList();
+        // Keys built from an enum member, as its name or lower-cased.
+        foreach (var (prefix, type, lower) in new[]
+        {
+            ("feat.slow.c.", "SlowCauseKind", true), ("feat.slow.fix.", "SlowFix", true), ("risk.", "RiskLevel", true),
+            ("health.issue.", "HealthIssueKind", true), ("shield.level.", "Severity", true), ("rl.step.", "PairStep", true),
+            ("history.kind.", "HistoryKind", false), ("history.outcome.", "HistoryOutcome", false),
+            ("history.reversible.", "Reversibility", false), ("lab.wl.", "Workload", false), ("lab.comp.", "Component", false),
+        })
+            keys.AddRange(EnumNames(type).Where(n => n != "None").Select(n => prefix + (lower ? n.ToLowerInvariant() : n)));
+        keys.Add("feat.slow.fix.disk");   // SlowFixClicked offers SlowFix.Disk's text as well
         foreach (var level in Enum.GetValues<EvidenceLevel>())
             keys.AddRange(Enum.GetValues<EvidenceSourceKind>().Select(source => new EvidenceTag(level, source).LabelKey));
         // The Pro cards (id, icon path, orb): title, description, short name; "space" and "turbo" have on/off actions instead of ".a".
@@ -68,15 +71,22 @@ public sealed class StringsTests
             keys.AddRange(new[] { ".t", ".p", ".per", ".d" }.Select(s => "pro.plan." + plan + s));
         keys.AddRange(Matches(@"\bBlocker\s*=[^;]*?""([a-z-]+)""").Select(b => "blocker." + b));
         keys.AddRange(Matches(@"\bNotice\s*=[^;]*?""([a-z-]+):").Select(n => "notice." + n));
+        keys.AddRange(Matches(@"\bMoment\s*=\s*""(\w+)""").Select(m => "lab.eco.moment." + m));
+        keys.AddRange(Regex.Matches(Matches(@"\bRlBrandNotes\s*=\s*new\(\)\s*\{([^}]*)\}").Single(), @"""(\w+)""")
+            .Select(m => "rl.brand.note." + m.Groups[1].Value));
+        return keys.Distinct().ToList();
+    });
 
-        Assert.True(keys.Count > 600);
-        var missing = keys.Distinct().Where(k => !English.Has(k)).Order().ToList();
+    [Fact]
+    public void Every_key_the_code_looks_up_or_builds_has_English_text()
+    {
+        var keys = Keys.Value;
+        Assert.True(keys.Count > 750);
+        var missing = keys.Where(k => !English.Has(k)).Order().ToList();
         Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
+        // A prefix the code builds keys from and the expansions above do not know breaks here.
+        Assert.All(Matches(Built), prefix => Assert.Contains(keys, k => k.StartsWith(prefix)));
         Assert.DoesNotContain(English.All(), e => string.IsNullOrWhiteSpace(e.Text));
-        // Built keys whose calls pass one argument: the cause's value, the notice's count.
-        Assert.All(EnumNames("SlowCauseKind").Select(k => "feat.slow.c." + k.ToLowerInvariant())
-            .Concat(Matches(@"\bNotice\s*=[^;]*?""([a-z-]+):").Select(n => "notice." + n)),
-            k => Assert.Equal(new[] { 0 }, Placeholders(English[k])));
     }
 
     [Fact]
@@ -96,10 +106,13 @@ public sealed class StringsTests
             {
                 var args = Arguments(source, call.Index + call.Length - 1);
                 var first = args[0].Trim();
-                var keys = call.Value.StartsWith("string")
-                    ? Regex.Match(first, "^(?:" + Lookup + "|" + Choice + ")$").Groups.Values.Skip(1)
-                    : Regex.Match(first, @"^""([^""]+)""$").Groups.Values.Skip(1);
-                foreach (var key in keys.Where(g => g.Success)) Check(file, key.Value, args.Count - 1);
+                var keys = !call.Value.StartsWith("string") ? Regex.Match(first, @"^""([^""]+)""$").Groups.Values.Skip(1).Select(g => g.Value)
+                    : Regex.Match(first, "^" + Lookup + "$").Groups.Values.Skip(1).Select(g => g.Value)
+                        .Concat(Regex.IsMatch(first, "^" + Choice + "$") ? Branches(first) : [])
+                        // A built key: every expansion of its prefix; the protection line ignores the empty argument it gets.
+                        .Concat(Regex.Match(first, "^" + Built).Groups[1] is { Success: true } built
+                            ? Keys.Value.Where(k => k.StartsWith(built.Value) && k != "health.issue.protectionoff") : []);
+                foreach (var key in keys.Where(k => k.Length > 0)) Check(file, key, args.Count - 1);
             }
             // Advice lines (UpgradeAdvice, AdviceReason): component, key, confidence or ratio, then the key's arguments.
             foreach (Match line in Regex.Matches(source, @"\bnew(?:\s+\w+)?\((?=\s*Component\.)"))
@@ -108,7 +121,7 @@ public sealed class StringsTests
                 foreach (Match key in Regex.Matches(args[1], @"""([^""]+)""")) Check(file, key.Groups[1].Value, args.Count - 3);
             }
         }
-        Assert.True(checkedCalls > 150);
+        Assert.True(checkedCalls > 200);
         Assert.True(wrong.Count == 0, string.Join("\n", wrong));
     }
 
