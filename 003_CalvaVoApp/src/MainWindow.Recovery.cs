@@ -155,8 +155,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Adds the recovery tool, its pairing key and the USB network drivers to a copy of this PC's
-    /// Windows RE image and reads the copy back; the live image is not touched.
+    /// Adds the recovery tool, its pairing key and the USB network drivers to this PC's Windows RE
+    /// image, once the same change has passed on a copy of it.
     /// </summary>
     private async void RlWinReApplyClicked(object sender, RoutedEventArgs e)
     {
@@ -178,9 +178,15 @@ public partial class MainWindow
         {
             string pcKey;
             using (var me = PcLinkStore.LoadOrCreate()) pcKey = me.ExportForRecovery();
-            report = await RunTracked(() => WinReInstaller.TestOnCopy(toolDir, pcKey, work));
+            report = await RunTracked(() => WinReInstaller.Apply(toolDir, pcKey, work));
         }
         catch (Exception ex) { error = ex.Message; }
+        if (report is { Ok: true })
+        {
+            var status = LinkStatus.Load();
+            status.RecoveryInstalledAt = DateTimeOffset.Now;
+            status.Save();
+        }
         _rlBusy = false;
         ShowRecoveryLink();
         if (report is { Ok: true })

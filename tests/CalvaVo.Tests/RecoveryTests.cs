@@ -48,5 +48,9 @@ public sealed class RecoveryTests
         var report = WinReInstaller.TestOnCopy(dir.Path, "key", work);
         Assert.False(report.Ok);
         Assert.Contains("not enabled", report.Error);
+        // The live image is never reached when the copy fails: no step beyond the test is taken.
+        var applied = WinReInstaller.Apply(dir.Path, "key", work);
+        Assert.Equal((false, report.Error), (applied.Ok, applied.Error));
+        Assert.DoesNotContain(applied.Steps, s => s.Contains("Windows RE off"));
     }
 }

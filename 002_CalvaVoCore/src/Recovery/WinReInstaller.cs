@@ -138,6 +138,51 @@ public static class WinReInstaller
         return report;
     }
 
+    /// <summary>
+    /// Puts the tool into the live recovery image, and only after the same change has passed on a
+    /// copy: Windows RE is switched off (reagentc moves its image into System32\Recovery), that
+    /// image is changed and saved, and Windows RE is switched on again, which moves it back.
+    /// </summary>
+    public static WinReReport Apply(string toolDir, string pcKey, string workDir)
+    {
+        var report = TestOnCopy(toolDir, pcKey, Path.Combine(workDir, "test"));
+        if (!report.Ok) return report;
+        report.Ok = false;
+        report.DriversAdded.Clear();
+        var mount = Path.Combine(workDir, "mnt");
+        var image = Path.Combine(Environment.SystemDirectory, "Recovery", "Winre.wim");
+        bool disabled = false, mounted = false;
+        try
+        {
+            Must(report, Run("reagentc.exe", "/disable"), "switch Windows RE off");
+            disabled = true;
+            Directory.CreateDirectory(mount);
+            Must(report, Dism($"/Mount-Image /ImageFile:\"{image}\" /Index:1 /MountDir:\"{mount}\""), "mount the recovery image");
+            mounted = true;
+            AddEverything(report, mount, toolDir, pcKey);
+            Must(report, Dism($"/Unmount-Image /MountDir:\"{mount}\" /Commit"), "save the recovery image");
+            mounted = false;
+            report.Ok = report.Missing.Count == 0;
+        }
+        catch (Exception ex)
+        {
+            report.Error = ex.Message;
+        }
+        finally
+        {
+            if (mounted) report.Step("unmount (discard): " + Dism($"/Unmount-Image /MountDir:\"{mount}\" /Discard").Summary);
+            // Switched on again whatever happened, so the PC is never left without Windows RE.
+            if (disabled)
+            {
+                var on = Run("reagentc.exe", "/enable");
+                report.Step("switch Windows RE on: " + on.Summary);
+                report.Ok &= on.Ok;
+            }
+            try { Directory.Delete(workDir, true); } catch { }
+        }
+        return report;
+    }
+
     private static void AddEverything(WinReReport r, string mnt, string toolDir, string pcKey)
     {
         var winInf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF");
