@@ -58,7 +58,6 @@ public sealed class SettingsTests
         Assert.True(UpdateNotice.ShouldShow(info, current, "1.2.5", now));
         Assert.False(UpdateNotice.ShouldShow(info, current, "1.3.0", now));
         Assert.False(UpdateNotice.ShouldShow(info, new Version(1, 3), null, now));
-        Assert.False(UpdateNotice.ShouldShow(info with { Published = now.AddDays(1) }, current, null, now));
         Assert.False(UpdateNotice.ShouldShow(null, current, null, now));
     }
 

@@ -9,7 +9,7 @@ namespace CalvaVo.Core.Updates;
 
 /// <summary>
 /// Asks the vendor's feed which version is the latest. The feed is a small JSON document:
-/// <c>{ "version": "1.4.0", "url": "...", "notes": { "en": "...", "de": "..." }, "published": "2026-05-01T00:00:00Z" }</c>.
+/// <c>{ "version": "1.4.0", "url": "...", "notes": { "en": "...", "de": "..." } }</c>.
 /// Nothing is downloaded or installed here.
 /// </summary>
 public static class UpdateCheck
@@ -39,16 +39,15 @@ public static class UpdateCheck
                 if (notes == null && n.TryGetProperty(lang, out var text) && text.ValueKind == JsonValueKind.String)
                     notes = text.GetString();
 
-        return new UpdateInfo(version, Text(root, "url"), notes,
-            DateTimeOffset.TryParse(Text(root, "published"), out var published) ? published : null);
+        return new UpdateInfo(version, Text(root, "url"), notes);
     }
 
     private static string? Text(JsonElement root, string name) =>
         root.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
 }
 
-/// <summary>One release as the feed describes it. <see cref="Published"/> null means already out.</summary>
-public sealed record UpdateInfo(Version Version, string? Url, string? Notes, DateTimeOffset? Published = null)
+/// <summary>One release as the feed describes it.</summary>
+public sealed record UpdateInfo(Version Version, string? Url, string? Notes)
 {
     /// <summary>Missing parts count as 0, so 1.2 and 1.2.0.0 are the same version.</summary>
     public bool IsNewerThan(Version v) => Full(Version) > Full(v);
@@ -66,8 +65,8 @@ public static class UpdateNotice
     public static bool DueForCheck(DateTimeOffset? last, DateTimeOffset now) =>
         last is not { } was || was > now || now - was >= CheckEvery;
 
-    /// <summary>Shown for a release newer than this one, out by now, and not the one answered with "later".</summary>
+    /// <summary>Shown for a release newer than this one and not the one answered with "later".</summary>
     public static bool ShouldShow([NotNullWhen(true)] UpdateInfo? info, Version current, string? dismissed, DateTimeOffset now) =>
-        info != null && info.IsNewerThan(current) && !(info.Published > now)
+        info != null && info.IsNewerThan(current)
         && !(dismissed != null && Version.TryParse(dismissed, out var later) && !info.IsNewerThan(later));
 }
