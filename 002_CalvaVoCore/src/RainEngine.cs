@@ -18,7 +18,7 @@ public sealed class RainEngine
     {
         new UserTempScanner(), new WindowsTempScanner(), new ThumbnailCacheScanner(), new CrashDumpScanner(),
         new WindowsUpdateCacheScanner(), new DeliveryOptimizationScanner(), new SetupLogScanner(),
-        new WindowsOldScanner(), new HibernationFileScanner(), new ComponentStoreScanner(),
+        new WindowsOldScanner(), new HibernationFileScanner(), new ComponentStoreScanner(), new RecycleBinScanner(),
     };
     private readonly Lazy<KnowledgeBase> _knowledge = new(KnowledgeBase.Load);
     private bool _serverActionsAllowed;

@@ -24,6 +24,7 @@ public partial class MainWindow : Window
         if (!RequirePlus()) { _loadingSettings = true; box.IsChecked = !box.IsChecked; _loadingSettings = false; return; }   // checkboxes aren't ICommand sources, so the gate can't disable them
         // Exclusions are the boxes left unchecked, stored by their Tag. Every box in TurboList
         // must carry a string Tag, or this cast throws.
+        _schedule = ScheduleConfig.Load();
         _schedule.TurboExclusions = TurboList.Children.OfType<CheckBox>().Where(b => b.IsChecked != true).Select(b => (string)b.Tag!).ToList();
         _schedule.Save();
     }
@@ -41,6 +42,7 @@ public partial class MainWindow : Window
         // set.
         var dialog = new OpenFolderDialog { InitialDirectory = ReportFolderBox.Text };   // cancel leaves the setting alone
         if (dialog.ShowDialog(this) != true) return;
+        _schedule = ScheduleConfig.Load();
         _schedule.ReportFolder = dialog.FolderName;
         _schedule.Save();
         ShowReportFolder();
@@ -50,6 +52,7 @@ public partial class MainWindow : Window
     {
         // Clearing to an empty string, rather than writing the default path, keeps the setting
         // following HealthReport.DefaultFolder.
+        _schedule = ScheduleConfig.Load();
         _schedule.ReportFolder = "";
         _schedule.Save();
         ShowReportFolder();

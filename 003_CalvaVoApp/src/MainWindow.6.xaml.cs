@@ -357,6 +357,7 @@ public partial class MainWindow
             return;
         // A copy of the old values is taken before the controls are read so the Plus autopilot
         // change can be compared and recorded after saving.
+        _schedule = ScheduleConfig.Load();
         var previous = new ScheduleConfig
         {
             Cadence = _schedule.Cadence, Hour = _schedule.Hour,

@@ -24,7 +24,12 @@ public sealed class AutopilotTests
         try
         {
             var engine = new RainEngine();
-            engine.Machine.AdviseOnly = server;
+            if (server)
+            {
+                // A server as Windows reports it, after the Clean page allowed a reviewed clean.
+                typeof(MachineProfile).GetProperty(nameof(MachineProfile.Kind))!.SetValue(engine.Machine, MachineKind.Server);
+                engine.ServerActionsExplicitlyAllowed = true;
+            }
             var sink = new Sink();
             var report = new Autopilot(engine).Run(cleanNow: true, sink);
 

@@ -28,11 +28,13 @@ public sealed class ScheduleTests
         Assert.Equal(At(11, 3), daily.NextRun(At(10, 12)));
         var weekly = new ScheduleConfig { Cadence = ScheduleCadence.Weekly, Hour = 22, LastRunUtc = At(1, 22) };
         Assert.Equal(At(8, 22), weekly.NextRun(At(2, 9)));
-        // Never run: today at the hour if it's still ahead, else tomorrow.
+        // Never run: today at the hour if it's still ahead, else now, since it is already due.
         var first = new ScheduleConfig { Cadence = ScheduleCadence.Monthly, Hour = 3 };
         Assert.True(first.IsDue(At(5, 3)));
-        Assert.Equal(At(6, 3), first.NextRun(At(5, 4)));
+        Assert.Equal(At(5, 4), first.NextRun(At(5, 4)));
         Assert.Equal(At(5, 3), first.NextRun(At(5, 1)));
+        // Overdue: due now, not at the next coming hour.
+        Assert.Equal(At(12, 9), daily.NextRun(At(12, 9)));
         Assert.Null(new ScheduleConfig { Cadence = ScheduleCadence.Off }.NextRun(At(5, 1)));
     }
 }

@@ -67,7 +67,7 @@ public sealed class Autopilot(RainEngine engine)
         if (cleanNow)
             Step(Clean, () =>
             {
-                if (engine.Machine.AdviseOnly) return new(Clean, StepState.Skipped, "server: checks only");
+                if (engine.Machine.Kind == MachineKind.Server) return new(Clean, StepState.Skipped, "server: checks only");
                 if (scan is null) return new(Clean, StepState.Skipped, "no scan to clean from");
                 var safe = scan.Findings.Where(f => f.Action == ActionKind.DeleteFiles && f.Blocker == null
                                                     && CleanProfiles.Selects(CleanProfile.Quick, f)).ToList();

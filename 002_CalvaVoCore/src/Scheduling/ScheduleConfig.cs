@@ -58,9 +58,8 @@ public sealed class ScheduleConfig
     {
         if (Slot(from) is not { } slot) return null;
         if (slot >= from) return slot;
-        // An overdue or first run goes at the next coming hour.
-        var today = At(from.Date, from.Offset);
-        return today >= from ? today : At(from.Date.AddDays(1), from.Offset);
+        // An overdue or first run is already due (IsDue), so it runs now.
+        return from;
     }
 
     private DateTimeOffset? Slot(DateTimeOffset now)
