@@ -83,7 +83,7 @@ public partial class MainWindow : Window
 
     private async Task RunDesignSmoke()
     {
-        var folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../design/artifacts"));
+        var folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../design/artifacts"));
         Directory.CreateDirectory(folder); var lines = new List<string>();
         try
         {

@@ -297,7 +297,7 @@ public partial class MainWindow
         NetBestButton.IsEnabled = false;
         try
         {
-            _reading = await RunTracked(() => _internet.Measure());
+            _reading = await RunTracked(() => _internet.Measure(_settings.DnsServers));
         }
         catch (Exception ex)
         {

@@ -30,7 +30,7 @@ public partial class MainWindow
                 : episode is null ? _strings["shield.state.on"]
                 : string.Format(_strings["shield.state.alarm"], _strings["shield.level." + episode.Level.ToString().ToLowerInvariant()],
                       episode.WhenUtc.LocalDateTime.ToString("yyyy-MM-dd HH:mm"), episode.Score)
-                  + string.Concat(episode.Evidence.Select(line => "\n• " + line))
+                  + string.Concat(episode.Evidence.Select(line => "\n• " + (ShieldEntry.Rule(line) is { } rule ? _strings[rule] + ": " + ShieldEntry.Rest(line) : line)))
                   + (episode.SnapshotTaken ? "\n" + _strings["shield.state.snapshot"] : "");
             ShieldStateText.Foreground = (Brush)FindResource(!config.Enabled ? "RiskMild" : episode is null ? "RiskSafe" : "RiskConsidered");
             // The journal is hash-chained: a line edited or removed breaks the chain there.

@@ -372,7 +372,7 @@ public sealed class PartRow
     public PartRow(Part part, Strings strings)
     {
         Group = strings[part.Group];
-        Name = part.Name;
+        Name = strings[part.Name];
         Detail = part.Detail;
         Reading = part.Reading;
         ReadingBrush = part.IsWarning ? Brushes2.Frozen(180, 35, 54) : Brushes2.Dim;

@@ -1,4 +1,5 @@
 using CalvaVo.Core;
+using CalvaVo.Core.Hardware;
 using CalvaVo.Core.History;
 using CalvaVo.Core.Knowledge;
 using CalvaVo.Core.Localization;
@@ -28,6 +29,14 @@ public sealed class RowTests
         Assert.False(Row(ActionKind.DeleteFiles, "pending-reboot:x", false).CanBeSelected);
         Assert.Equal(Strings["blocker.pending-reboot"], Row(ActionKind.DeleteFiles, "pending-reboot:x", false).BlockerText);
         Assert.False(Row(ActionKind.SystemCommand, null, false).CanBeSelected);
+    }
+
+    [Fact]
+    public void A_part_named_by_a_string_key_shows_its_text_and_a_plain_name_stays()
+    {
+        PartRow Row(string name) => new(new Part { Group = "hw.group.temperature", Name = name }, Strings);
+        Assert.Equal("No temperature reading", Row("hw.name.notemperature").Name);
+        Assert.Equal("Samsung SSD 980", Row("Samsung SSD 980").Name);
     }
 
     [Fact]

@@ -26,6 +26,19 @@ public sealed class BoostTests
     }
 
     [Fact]
+    public void A_folder_is_counted_only_until_it_holds_a_games_assets()
+    {
+        using var dir = new TempDir();
+        // 2 GB of sparse files: counting stops at the 300 MB GameScore asks about.
+        for (var i = 0; i < 20; i++)
+        {
+            using var file = File.Create(Path.Combine(dir.Path, $"asset{i}.pak"));
+            file.SetLength(100 * MB);
+        }
+        Assert.Equal(300 * MB, GameDetector.FolderBytes(dir.Path));
+    }
+
+    [Fact]
     public void Boost_refuses_without_Pro_and_nothing_joins_a_session_it_never_started()
     {
         var booster = new GameBooster();

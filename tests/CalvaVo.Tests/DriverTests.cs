@@ -48,6 +48,9 @@ public sealed class DriverTests
             Class Name:                 Net
             Status:                     Problem
             Problem Code:               28 (0x1C) [CM_PROB_FAILED_INSTALL]
+            Hardware IDs:               PCI\VEN_8086&DEV_15F3&SUBSYS_00008086&REV_03
+                                        PCI\VEN_8086&DEV_15F3&SUBSYS_00008086
+            Compatible IDs:             PCI\VEN_8086&DEV_15F3&REV_03
 
             Instance ID:                USB\VID_0BDA&PID_5689\200901010001
             Class Name:                 Camera
@@ -64,6 +67,8 @@ public sealed class DriverTests
         Assert.Equal(("Ethernet Controller", 28, "rescue.reason.nodriver", true),
             (devices[0].Name, devices[0].ErrorCode, devices[0].Reason, devices[0].IsNetwork));
         Assert.Equal(@"PCI\VEN_8086&DEV_15F3&SUBSYS_00008086&REV_03\3&11583659&0&E8", devices[0].DeviceId);
+        Assert.Equal([@"PCI\VEN_8086&DEV_15F3&SUBSYS_00008086&REV_03", @"PCI\VEN_8086&DEV_15F3&SUBSYS_00008086"], devices[0].HardwareIds);
+        Assert.Empty(devices[1].HardwareIds);
         Assert.Equal((@"USB\VID_0BDA&PID_5689\200901010001", "rescue.reason.cannotstart", false),
             (devices[1].Name, devices[1].Reason, devices[1].IsNetwork));
     }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using CalvaVo.Core.Network;
+using CalvaVo.Core.Settings;
 
 namespace CalvaVo.Tests;
 
@@ -13,9 +14,13 @@ public sealed class NetworkTests
     public void A_server_that_answers_gets_a_median_and_one_that_does_not_gets_none()
     {
         using var answering = new Responder(0);
-        var reading = NetworkTuner.Measure(
-            [new("Closed", "127.0.0.1", ClosedPort()), new("Local", "127.0.0.1", answering.Port), new("Bad", "not-an-address")],
-            _ => false, Timeout);
+        using var dir = new TempDir();
+        // The Net page measures the servers settings.json lists, and no public one.
+        var settings = AppSettings.Load(dir.File("settings.json", $$"""
+            { "DnsServers": [ { "Name": "Closed", "Address": "127.0.0.1", "Port": {{ClosedPort()}} },
+              { "Name": "Local", "Address": "127.0.0.1", "Port": {{answering.Port}} }, { "Name": "Bad", "Address": "not-an-address" } ] }
+            """));
+        var reading = new NetworkTuner().Measure(settings.DnsServers);
 
         Assert.Equal(["Local", "Closed", "Bad"], reading.Dns.Select(d => d.Name));
         Assert.InRange(reading.Dns[0].MedianMs!.Value, 0, Timeout.TotalMilliseconds);

@@ -53,9 +53,9 @@ public sealed class ProFeaturesTests
         Assert.Equal(low, SpaceGuard.IsLow(totalGb << 30, freeGb << 30));
 
     [Fact]
-    public void Space_guard_does_not_clean_when_it_is_not_due()
+    public void Space_guard_makes_no_engine_when_the_system_drive_cannot_be_read()
     {
-        // Here the system drive can't be read, so nothing is low and no engine is made.
+        // An unreadable drive is not low: no engine is made and nothing is cleaned.
         Assert.Null(SpaceGuard.RunIfDue(new ScheduleConfig { SpaceGuard = true }, () => throw new InvalidOperationException(), default));
     }
 

@@ -35,7 +35,7 @@ public sealed class ShieldGuardTests
 
             var note = Path.Combine(desktop, "HOW_TO_RESTORE.txt");
             File.WriteAllText(note, ShieldTests.NoteText);
-            WaitFor(journal, e => e.Kind == "alarm" && e.Evidence.Any(x => x.StartsWith("shield.note " + note)));
+            WaitFor(journal, e => e.Kind == "alarm" && e.Evidence.Any(x => x.StartsWith("shield.ransomnote " + note)));
 
             guard.Stop();
             Assert.False(guard.Watching);

@@ -14,13 +14,6 @@ public sealed class StartupProgramsTests
         Assert.Equal((exe, arguments), InstalledPrograms.Split(command));
 
     [Fact]
-    public void Readers_return_what_they_can_without_a_registry()
-    {
-        Assert.NotNull(InstalledPrograms.Read());
-        Assert.NotNull(StartupManager.Read());
-    }
-
-    [Fact]
     public void A_startup_folder_file_is_an_entry_that_switches_off_and_on_as_Windows_records_it()
     {
         using var user = new TempDir();

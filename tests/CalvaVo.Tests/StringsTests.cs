@@ -71,6 +71,8 @@ public sealed class StringsTests
             keys.AddRange(new[] { ".t", ".p", ".per", ".d" }.Select(s => "pro.plan." + plan + s));
         keys.AddRange(Matches(@"\bBlocker\s*=[^;]*?""([a-z-]+)""").Select(b => "blocker." + b));
         keys.AddRange(Matches(@"\bNotice\s*=[^;]*?""([a-z-]+):").Select(n => "notice." + n));
+        // The Shield's evidence rules, shown on the Shield page by their text.
+        keys.AddRange(Matches(@"\(""(shield\.[\w.]+)"",\s"));
         keys.AddRange(Matches(@"\bMoment\s*=\s*""(\w+)""").Select(m => "lab.eco.moment." + m));
         keys.AddRange(Regex.Matches(Matches(@"\bRlBrandNotes\s*=\s*new\(\)\s*\{([^}]*)\}").Single(), @"""(\w+)""")
             .Select(m => "rl.brand.note." + m.Groups[1].Value));

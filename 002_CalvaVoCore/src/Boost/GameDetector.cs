@@ -84,13 +84,16 @@ public sealed class GameDetector
             : new DetectedGame(name, path, confidence, reasons, workingSetBytes);
     }
 
-    private static long FolderBytes(string folder)
+    /// <summary>The folder's size, counted only until it reaches what GameScore asks about.</summary>
+    internal static long FolderBytes(string folder)
     {
         try
         {
-            return new DirectoryInfo(folder)
-                .EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
-                .Sum(f => f.Length);
+            long bytes = 0;
+            foreach (var file in new DirectoryInfo(folder)
+                         .EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
+                if ((bytes += file.Length) >= GameScore.AssetFolderBytes) break;
+            return bytes;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

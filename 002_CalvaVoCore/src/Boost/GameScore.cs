@@ -20,6 +20,9 @@ public static class GameScore
 {
     public const int Threshold = 45;
 
+    /// <summary>A folder this large holds a game's assets.</summary>
+    public const long AssetFolderBytes = 300L * 1024 * 1024;
+
     /// <summary>
     /// Each test alone would flag browsers and compilers, so the library folder
     /// (45) carries it and the rest stack on top. Anything under 45 stays a
@@ -42,7 +45,7 @@ public static class GameScore
             reasons.Add("boost.reason.graphics:" + e.GraphicsImport);
         }
 
-        if (e.FolderBytes >= 300L * 1024 * 1024)
+        if (e.FolderBytes >= AssetFolderBytes)
         {
             percent += 20;
             reasons.Add("boost.reason.assets");

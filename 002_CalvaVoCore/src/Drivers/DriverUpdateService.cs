@@ -55,12 +55,6 @@ public sealed class DriverUpdateService
                     (code is 2 or 3 ? result.Installed : result.Failed).Add(titles[i]);
                 }
                 result.RebootRequired = (bool)outcome.RebootRequired;
-                ActionHistory.Note(HistoryKind.DriverInstall,
-                    $"Driver updates installed through Windows Update: {result.Installed.Count} of {titles.Count}",
-                    result.Failed.Count == 0, result.RestorePointCreated ? Reversibility.Yes : Reversibility.Partial,
-                    "Drivers page → restore point \"CalvaVo: before driver updates\", or Device Manager → Roll Back Driver.",
-                    result.Installed.Select(t => "installed: " + t).Concat(result.Failed.Select(t => "failed: " + t)),
-                    after: result.BackupFolder is null ? null : new Dictionary<string, string> { ["backup"] = result.BackupFolder });
             }
         }
         catch (Exception e) when (e is PlatformNotSupportedException or System.Runtime.InteropServices.COMException
@@ -69,6 +63,13 @@ public sealed class DriverUpdateService
         }
         // Chosen drivers Windows Update no longer offers, or that it never got to, did not install.
         result.Failed.AddRange(wanted.Select(u => u.Title).Where(t => !result.Installed.Contains(t) && !result.Failed.Contains(t)));
+        if (titles.Count > 0)
+            ActionHistory.Note(HistoryKind.DriverInstall,
+                $"Driver updates installed through Windows Update: {result.Installed.Count} of {wanted.Count}",
+                result.Failed.Count == 0, result.RestorePointCreated ? Reversibility.Yes : Reversibility.Partial,
+                "Drivers page → restore point \"CalvaVo: before driver updates\", or Device Manager → Roll Back Driver.",
+                result.Installed.Select(t => "installed: " + t).Concat(result.Failed.Select(t => "failed: " + t)),
+                after: result.BackupFolder is null ? null : new Dictionary<string, string> { ["backup"] = result.BackupFolder });
         return result;
     }
 

@@ -16,7 +16,7 @@ public static class OfflineDrivers
     /// <summary>The present devices with a Device Manager problem; throws when pnputil can't list them.</summary>
     public static IReadOnlyList<UndrivenDevice> DevicesWithoutDrivers()
     {
-        var (code, output) = PnpUtil("/enum-devices", "/problem");
+        var (code, output) = PnpUtil("/enum-devices", "/problem", "/deviceids");
         if (code != 0) throw new InvalidOperationException(LastLine(output));
         return ParseProblemDevices(output);
     }
@@ -135,18 +135,26 @@ public static class OfflineDrivers
             Name = b.GetValueOrDefault("Device Description") is { Length: > 0 } name ? name : b["Instance ID"],
             Class = b.GetValueOrDefault("Class Name", ""),
             ErrorCode = int.TryParse(new string(b.GetValueOrDefault("Problem Code", "").TakeWhile(char.IsDigit).ToArray()), out var c) ? c : 0,
+            HardwareIds = b.GetValueOrDefault("Hardware IDs", "").Split('\n', StringSplitOptions.RemoveEmptyEntries),
         }).Where(d => d.ErrorCode != Disabled).ToList();
 
     private static List<Dictionary<string, string>> Blocks(string output, string firstKey)
     {
         var blocks = new List<Dictionary<string, string>>();
+        string? last = null;
         foreach (var line in output.Split('\n'))
         {
+            // An indented line continues the entry above it, one more of its values per line.
+            if (line.Length > 0 && char.IsWhiteSpace(line[0]))
+            {
+                if (last != null && line.Trim() is { Length: > 0 } more) blocks[^1][last] += "\n" + more;
+                continue;
+            }
             var colon = line.IndexOf(':');
-            if (colon <= 0 || char.IsWhiteSpace(line[0])) continue;
+            if (colon <= 0) continue;
             var key = line[..colon].Trim();
             if (key == firstKey) blocks.Add(new Dictionary<string, string>());
-            if (blocks.Count > 0) blocks[^1][key] = line[(colon + 1)..].Trim();
+            if (blocks.Count > 0) blocks[^1][last = key] = line[(colon + 1)..].Trim();
         }
         return blocks;
     }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using CalvaVo.Core.Localization;
+using CalvaVo.Core.Network;
 using CalvaVo.Core.Updates;
 
 namespace CalvaVo.Core.Settings;
@@ -20,6 +21,8 @@ public sealed class AppSettings
     public WindowPlacement? Window { get; set; }
     /// <summary>Where the update check reads the latest version; the vendor's feed unless changed.</summary>
     public string UpdateFeed { get; set; } = UpdateCheck.DefaultFeed;
+    /// <summary>The DNS servers the Net page measures; unset, the public ones (<see cref="NetworkTuner.PublicDns"/>).</summary>
+    public List<DnsServer>? DnsServers { get; set; }
 
     private string _path = DefaultPath;
 

@@ -128,7 +128,7 @@ public sealed class ShieldService : IDisposable
             try
             {
                 if (RansomNote.IsCandidate(path) && RansomNote.JudgeFile(path) is { IsNote: true } note)
-                    evidence.Add(new Evidence("shield.note", path, string.Join(", ", note.Signals), 50));
+                    evidence.Add(new Evidence("shield.ransomnote", path, string.Join(", ", note.Signals), 50));
                 else if (Entropy.LooksLikeItsOwnType(path) == false && Entropy.OfFile(path).Head is var head && head >= 7.2)
                     evidence.Add(new Evidence("shield.file.encrypted", path, $"{head:0.0} bits/byte", 15));
                 if (RansomNote.LooksRenamedByEncryptor(name)) renamedIn.Add(Path.GetDirectoryName(path)!);
