@@ -46,6 +46,16 @@ public sealed class CleanTests
     }
 
     [Fact]
+    public async Task A_command_that_writes_more_than_a_pipe_holds_still_finishes()
+    {
+        var command = new ScanFinding { KnowledgeId = "component.store", Action = ActionKind.SystemCommand, Command = "head -c 1000000 /dev/zero" };
+        var run = Task.Run(() => new RainEngine().Execute(new[] { command }, dryRun: false));
+
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.Empty((await run).Errors);
+    }
+
+    [Fact]
     public void Folder_contents_leave_out_files_younger_than_the_cut_off()
     {
         using var dir = new TempDir();

@@ -89,6 +89,10 @@ public sealed class MatrixCoreTests
         // Only the first reading had a temperature: no value, but its input stays, marked "first".
         Assert.False(c.DegreesOff.HasValue);
         Assert.Equal(("matrix.in.thermalzone", "first"), (c.DegreesOff.Inputs.Single().LabelKey, c.DegreesOff.Inputs.Single().Moment));
+
+        // A capture where one drive returned no log page keeps the other drive's temperature.
+        var frame = new RawFrame(0, [], [], null, [], null, null);
+        Assert.Equal(310, VectorStateTransformer.Transform(frame, frame, [new DriveLogRead(0, page, 0, "ok"), new DriveLogRead(1, null, 5, "open")]).DriveKelvin);
     }
 
     [Fact]

@@ -52,6 +52,9 @@ public sealed class PhoneLinkTests
         Assert.Equal(3, DriverBundle.Unpack(arrived, back.Path));
         foreach (var rel in new[] { "oem12/net.inf", "oem12/net.sys", "oem3.inf" })
             Assert.Equal(File.ReadAllBytes(Path.Combine(drivers.Path, rel)), File.ReadAllBytes(Path.Combine(back.Path, rel)));
+        // A target folder chosen with a trailing separator takes the bundle as well.
+        using var slash = new TempDir();
+        Assert.Equal(3, DriverBundle.Unpack(arrived, slash.Path + Path.DirectorySeparatorChar));
     }
 
     [Fact]

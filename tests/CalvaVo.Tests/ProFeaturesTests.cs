@@ -1,6 +1,7 @@
 using CalvaVo.Core;
 using CalvaVo.Core.History;
 using CalvaVo.Core.ProFeatures;
+using CalvaVo.Core.Programs;
 using CalvaVo.Core.Scheduling;
 
 namespace CalvaVo.Tests;
@@ -57,6 +58,21 @@ public sealed class ProFeaturesTests
     {
         // An unreadable drive is not low: no engine is made and nothing is cleaned.
         Assert.Null(SpaceGuard.RunIfDue(new ScheduleConfig { SpaceGuard = true }, () => throw new InvalidOperationException(), default));
+    }
+
+    [Fact]
+    public void Ghost_tasks_removed_in_two_quick_runs_each_restore_their_own()
+    {
+        using var tasks = new TempDir();
+        using var backups = new TempDir();
+        tasks.File("A", "<Task>a</Task>");
+        tasks.File("B", "<Task>b</Task>");
+        var first = GhostTasks.Remove([new GhostTask(@"\A", @"C:\gone\a.exe")], tasks.Path, backups.Path, _ => true, record: false);
+        GhostTasks.Remove([new GhostTask(@"\B", @"C:\gone\b.exe")], tasks.Path, backups.Path, _ => true, record: false);
+
+        var created = new List<string>();
+        Assert.True(GhostTasks.Restore(first.Id, backups.Path, (name, xml) => { created.Add(name + " " + File.ReadAllText(xml)); return true; }));
+        Assert.Equal([@"\A <Task>a</Task>"], created);
     }
 
     [Fact]

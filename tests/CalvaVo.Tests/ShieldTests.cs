@@ -59,6 +59,7 @@ public sealed class ShieldGuardTests
     }
 }
 
+[Collection("env")]
 public sealed class ShieldTests
 {
     internal const string NoteText =
@@ -124,6 +125,34 @@ public sealed class ShieldTests
     }
 
     [Fact]
+    public void Quarantine_keeps_the_file_and_the_earlier_items_while_the_index_cannot_be_read()
+    {
+        using var dir = new TempDir();
+        var quarantine = new Quarantine();
+        var first = quarantine.Take(dir.File("first.exe", "first"), "test");
+        var second = dir.File("second.exe", "second");
+        var index = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "CalvaVo", "shield", "quarantine", "index.json");
+        try
+        {
+            using (new FileStream(index, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.ThrowsAny<IOException>(() => quarantine.Take(second, "test"));
+            Assert.True(File.Exists(second));
+            Assert.Contains(quarantine.Items(), i => i.Id == first.Id);
+        }
+        finally { quarantine.Delete(first.Id); }
+    }
+
+    [Fact]
+    public void A_genuine_mp4_looks_like_its_type()
+    {
+        using var dir = new TempDir();
+        var clip = Path.Combine(dir.Path, "clip.mp4");
+        File.WriteAllBytes(clip, [0, 0, 0, 0x20, .. "ftypisom"u8, .. new byte[24]]);
+        Assert.True(Entropy.LooksLikeItsOwnType(clip));
+    }
+
+    [Fact]
     public void Journal_verify_finds_the_edited_line()
     {
         using var dir = new TempDir();
@@ -138,5 +167,9 @@ public sealed class ShieldTests
 
         // The edited line still points at its predecessor; the line after it no longer points at it.
         Assert.Equal(3, journal.Verify());
+
+        // A blank line is damage too, not an intact chain.
+        File.WriteAllLines(journal.Path, [File.ReadAllLines(journal.Path)[0], ""]);
+        Assert.Equal(2, journal.Verify());
     }
 }

@@ -238,6 +238,10 @@ public sealed class CleanExecutor
             };
             using var process = Process.Start(psi);
             if (process is null) { result.Errors.Add(command + ": could not start"); return; }
+            // Both outputs are drained while it runs, so a tool that writes more than a pipe holds
+            // is not left blocked on a write.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             // Only exit code 0 counts as success.
             process.WaitForExit();
             if (process.ExitCode != 0)

@@ -60,8 +60,9 @@ internal static class VectorStateTransformer
         {
             using var searcher = new ManagementObjectSearcher(
                 @"\\.\root\wmi", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
+            using var results = searcher.Get();
             double? best = null;
-            foreach (ManagementObject mo in searcher.Get())
+            foreach (ManagementObject mo in results)
                 using (mo)
                 {
                     if (mo["CurrentTemperature"] == null) continue;
@@ -89,8 +90,8 @@ internal static class VectorStateTransformer
             OnBattery = b.OnBattery,
             ThermalZoneKelvin = b.ThermalZoneKelvin,
             DriveLogs = logs ?? Array.Empty<DriveLogRead>(),
-            DriveKelvin = logs?.Where(l => l.Page.TemperatureKelvin is not null)
-                               .Select(l => (double?)l.Page.TemperatureKelvin!.Value).Max(),
+            DriveKelvin = logs?.Where(l => l.Page?.TemperatureKelvin is not null)
+                               .Select(l => (double?)l.Page!.TemperatureKelvin!.Value).Max(),
         };
         // A zero or negative window would divide by zero below. The vector then keeps only the
         // battery, thermal and drive-log fields, and every rate stays null.

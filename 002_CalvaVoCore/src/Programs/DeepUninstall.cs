@@ -487,7 +487,25 @@ public static class DeepUninstall
         }
 
         // The source is deleted only after every file has copied; a failed copy throws before
-        // this, so the source stays whole.
-        Directory.Delete(from, true);
+        // this, so the source stays whole. A delete that stops partway, on a locked or read-only
+        // file, first copies what it removed back from the copy, so the source is whole then too.
+        try
+        {
+            Directory.Delete(from, true);
+        }
+        catch
+        {
+            foreach (string file in Directory.EnumerateFiles(to, "*", SearchOption.AllDirectories))
+            {
+                string back = Path.Combine(from, Path.GetRelativePath(to, file));
+                _ = Directory.CreateDirectory(Path.GetDirectoryName(back)!);
+                if (!File.Exists(back))
+                {
+                    File.Copy(file, back);
+                }
+            }
+
+            throw;
+        }
     }
 }

@@ -94,8 +94,9 @@ public static class GhostTasks
     {
         root ??= TasksRoot;
         delete ??= name => Schtasks("/delete", "/tn", name, "/f");
-        // The id has one-second resolution, so two runs in the same second share a backup folder.
-        var id = "tasks-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+        // A timestamp keeps backups in time order, and six hex characters of a GUID keep two runs
+        // in the same second apart.
+        var id = "tasks-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6];
         var dir = Path.Combine(backupRoot ?? DeepUninstall.BackupRoot, id);
         Directory.CreateDirectory(dir);
         var saved = new List<Saved>();

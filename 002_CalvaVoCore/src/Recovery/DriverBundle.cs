@@ -93,6 +93,8 @@ public static class DriverBundle
 
         using var r = new BinaryReader(new MemoryStream(pack, 4, pack.Length - 4), Encoding.UTF8);
         var root = Path.GetFullPath(target);
+        // A target given with a trailing separator, or a drive root, already ends in one.
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         int count = 0;
         while (r.BaseStream.Position < r.BaseStream.Length)
         {
@@ -108,7 +110,7 @@ public static class DriverBundle
             var dest = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
             // Ordinal prefix check against root plus a separator, so a sibling like "C:\outX"
             // cannot pass for "C:\out"; dest equal to root itself is also refused.
-            if (!dest.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            if (!dest.StartsWith(prefix, StringComparison.Ordinal))
                 throw new InvalidDataException("unsafe path in bundle: " + rel);
 
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);

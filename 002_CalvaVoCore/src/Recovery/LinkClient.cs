@@ -253,11 +253,13 @@ public static class PcLinkStore
         string tmp = KeyFile + ".tmp";
         // Writing to a temporary file and then moving it over the old one means a crash never
         // leaves a half-written key file.
-        File.WriteAllText(tmp, id.Export());
-        // The ACL is set on the temporary file before the move, so the key never sits at its final
-        // path with inherited permissions.
+        // The ACL is set on the still empty temporary file before the key is written into it, so
+        // the key never sits anywhere with inherited permissions, and a failed ACL call leaves no
+        // key behind.
+        File.WriteAllText(tmp, "");
         if (OperatingSystem.IsWindows())
             RestrictToAdmins(tmp);
+        File.WriteAllText(tmp, id.Export());
         File.Move(tmp, KeyFile, overwrite: true);
     }
 

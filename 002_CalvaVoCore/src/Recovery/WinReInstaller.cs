@@ -225,16 +225,20 @@ public static class WinReInstaller
         // null is returned.
         if (!state.Enabled || state.PartitionOffset <= 0) return null;
 
-        // The partition is found by its offset, not by drive letter.
+        // The partition is found by its offset on the disk Windows boots from, as the Recovery
+        // page lists it, not by drive letter.
         try
         {
             using var searcher = new System.Management.ManagementObjectSearcher(
-                @"\\.\root\microsoft\windows\storage", "SELECT Offset, AccessPaths FROM MSFT_Partition");
-            foreach (System.Management.ManagementObject p in searcher.Get())
+                @"\\.\root\microsoft\windows\storage", "SELECT DiskNumber, Offset, AccessPaths, IsBoot FROM MSFT_Partition");
+            var partitions = searcher.Get().Cast<System.Management.ManagementObject>().ToList();
+            var bootDisk = partitions.FirstOrDefault(p => p["IsBoot"] is true)?["DiskNumber"];
+            foreach (var p in partitions)
             {
-                // Only the partition whose offset equals the one in ReAgent.xml is used. A
-                // partition with no \\?\Volume access path is passed over, and the loop goes on.
-                if (Convert.ToInt64(p["Offset"]) != state.PartitionOffset) continue;
+                // Only the partition on that disk whose offset equals the one in ReAgent.xml is
+                // used. A partition with no \\?\Volume access path is passed over, and the loop
+                // goes on.
+                if (!Equals(p["DiskNumber"], bootDisk) || Convert.ToInt64(p["Offset"]) != state.PartitionOffset) continue;
                 var volume = ((p["AccessPaths"] as string[]) ?? Array.Empty<string>())
                     .FirstOrDefault(a => a.StartsWith(@"\\?\Volume", StringComparison.OrdinalIgnoreCase));
                 // The volume path's trailing backslash is trimmed before Location is appended. For
@@ -243,7 +247,7 @@ public static class WinReInstaller
                 if (volume is not null) return volume.TrimEnd('\\') + state.Location + "\\winre.wim";
             }
         }
-        catch { /* fall through */ }
+        catch (Exception e) { throw new InvalidOperationException("the recovery partition could not be looked up: " + e.Message, e); }
         return null;
     }
 

@@ -215,6 +215,10 @@ public sealed class GamingEssentials
             {
                 return false;
             }
+            // Both outputs are drained while it runs, so an installer that writes more than a pipe
+            // holds is not left blocked on a write.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             // Waits up to ten minutes; if the installer is still running, reading ExitCode throws
             // and the catch reports failure.
             process.WaitForExit(600000);

@@ -80,15 +80,18 @@ public static class Entropy
         {
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
-            // The buffer is sized to the longest signature for this extension, so one read covers
-            // all of them.
-            var head = new byte[sigs.Max(s => s.Length)];
+            // An MP4's "ftyp" marker follows the four-byte size of its first box; every other
+            // signature starts the file.
+            var offset = ext == ".mp4" ? 4 : 0;
+            // The buffer is sized to the offset and the longest signature for this extension, so
+            // one read covers all of them.
+            var head = new byte[offset + sigs.Max(s => s.Length)];
             var read = fs.Read(head, 0, head.Length);
             // An empty file tells us nothing about its type and is treated as unknown.
             if (read <= 0) return null;
             // A short file passes only for signatures it fully contains.
-            return sigs.Any(signature => read >= signature.Length &&
-                                        head.AsSpan(0, signature.Length).SequenceEqual(signature));
+            return sigs.Any(signature => read >= offset + signature.Length &&
+                                        head.AsSpan(offset, signature.Length).SequenceEqual(signature));
         }
         catch { return null; }
     }

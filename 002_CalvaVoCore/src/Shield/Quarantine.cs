@@ -66,15 +66,15 @@ public sealed class Quarantine
             stream.Write(cipher);
         }
 
-        // The original is deleted only once the stream above is closed; if writing throws, the
-        // file is still in place.
-        File.Delete(path);
-
-        // The index is updated after the delete, so a failure here leaves an encrypted copy that
-        // Items does not list.
-        var items = Items().ToList();
+        // The index is updated before the delete, so a failure here, an unreadable index
+        // included, leaves the original in place.
+        var items = ReadIndex();
         items.Add(item);
         SaveIndex(items);
+
+        // The original is deleted only once the stream above is closed and the index lists it; if
+        // either throws, the file is still in place.
+        File.Delete(path);
 
         // The one reversible action that matters most: the user can take this back, byte for byte, from the
         // protection screen. Recording it as unreversed would be a lie.
@@ -133,17 +133,23 @@ public sealed class Quarantine
     public void Delete(string id)
     {
         var item = Items().FirstOrDefault(i => i.Id == id);
-        Remove(id);
-        if (item is not null)
+        if (Remove(id) && item is not null)
             History.ActionHistory.Note(History.HistoryKind.ShieldAction, "Quarantined copy deleted for good: " + item.OriginalPath,
                                         result: true, History.Reversibility.No, notes: new[] { "sha256: " + item.Sha256 });
     }
 
-    private void Remove(string id)
+    private bool Remove(string id)
     {
-        try { File.Delete(Path.Combine(Root, id + ".bin")); } catch { }
-        SaveIndex(Items().Where(i => i.Id != id).ToList());
+        // A stored copy that cannot be deleted keeps its index entry, so it stays listed.
+        try { File.Delete(Path.Combine(Root, id + ".bin")); } catch { return false; }
+        SaveIndex(ReadIndex().Where(i => i.Id != id).ToList());
+        return true;
     }
+
+    // Read before a change, unlike Items: an index that cannot be read throws, so a change never
+    // saves over it from an empty list.
+    private static List<QuarantinedItem> ReadIndex()
+        => File.Exists(IndexPath) ? JsonSerializer.Deserialize<List<QuarantinedItem>>(File.ReadAllText(IndexPath)) ?? [] : [];
 
     private static void SaveIndex(List<QuarantinedItem> items)
     {

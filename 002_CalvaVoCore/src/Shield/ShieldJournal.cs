@@ -125,7 +125,10 @@ public sealed class ShieldJournal
             foreach (var line in File.ReadLines(Path))
             {
                 n++;
-                var entry = JsonSerializer.Deserialize<ShieldEntry>(line);
+                // A damaged or blank line breaks the chain at that line.
+                ShieldEntry? entry;
+                try { entry = JsonSerializer.Deserialize<ShieldEntry>(line); }
+                catch (JsonException) { return n; }
                 if (entry is null) return n;
                 // The first line must carry an empty Prev.
                 if (entry.Prev != expected) return n;
