@@ -208,7 +208,8 @@ public partial class MainWindow : Window
         string? tempValue = null, tempCaption = null;
         // Temperature differences under half a degree either way are treated as no measurement,
         // and wake-ups are shown instead.
-        if (eco.DegreesOff.Value is { } degrees && Math.Abs(degrees) >= 0.5)
+        var degreesShown = Math.Abs(eco.DegreesOff.Value ?? 0) >= 0.5;
+        if (eco.DegreesOff.Value is { } degrees && degreesShown)
         {
             tempValue = string.Format(_strings["lab.eco.calm.degrees"], fm(Math.Abs(degrees), "0.#"));
             // Negative degrees mean warmer; the absolute value is shown and the caption carries
@@ -223,15 +224,15 @@ public partial class MainWindow : Window
         // An input at moment "now" without a value means the sensor read but had nothing to
         // compare against, which picks the "not compared" note over "no sensor".
         var tempNow = eco.DegreesOff.Inputs.Any(i => i.Moment == "now");
-        // The calm card shows degrees when they were measured, otherwise wake-ups, citing both sets of inputs.
-        var calmFigure = (eco.DegreesOff.HasValue ? eco.DegreesOff : eco.WakeupsCalmed) with
+        // The calm card cites the figure it shows, degrees or wake-ups, with both sets of inputs.
+        var calmFigure = (degreesShown ? eco.DegreesOff : eco.WakeupsCalmed) with
         {
             Inputs = eco.DegreesOff.Inputs.Concat(eco.WakeupsCalmed.Inputs).ToArray(),
         };
-        // No footnote when degrees were measured or the ledger is idle; otherwise it explains why
+        // No footnote when degrees are shown or the ledger is idle; otherwise it explains why
         // wake-ups replaced degrees.
         grid.Children.Add(EcoCard("calm", _strings["lab.eco.calm.head"], calmFigure,
-            tempValue, tempCaption, eco.DegreesOff.HasValue || eco.Idle ? null : _strings[tempNow ? "lab.eco.calm.notcompared" : "lab.eco.calm.nosensor"], eco.Idle));
+            tempValue, tempCaption, degreesShown || eco.Idle ? null : _strings[eco.DegreesOff.HasValue ? "lab.eco.calm.small" : tempNow ? "lab.eco.calm.notcompared" : "lab.eco.calm.nosensor"], eco.Idle));
         grid.Children.Add(EcoCard("memory", _strings["lab.eco.memory.head"], eco.BytesAvoided,
             eco.BytesAvoided.Value is { } bytes && bytes > 0 ? RainEngine.FormatSize((long)bytes) : _strings["lab.eco.memory.none"],
             eco.BytesAvoided.Value is > 0 ? _strings["lab.eco.memory.caption"] : null, eco.DriveLogMissing ? _strings["lab.eco.memory.nolog"] : null, false));

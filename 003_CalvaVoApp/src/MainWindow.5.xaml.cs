@@ -176,6 +176,9 @@ namespace CalvaVo.App
                     // the sizes match the disk. SetBusy(false) has already cleared the busy flag,
                     // so this scan is not skipped.
                     await RunScan();
+                    // The clean's own result is put back over the follow-up scan's summary, so
+                    // the freed size, errors and journal stay in view.
+                    StatusLine.Text = summary;
                     ShowCleanProNudge(freed);
                 }
             }
@@ -279,14 +282,24 @@ namespace CalvaVo.App
         {
             BackupDriversButton.IsEnabled = false;
             DriverStatus.Text = _strings["scan.running"];
-            // The folder is named from the local time to the second, for example 20240102-030405.
-            // Separate backups land in separate folders.
-            var folder = System.IO.Path.Combine(
-                new Core.Drivers.DriverUpdateService().BackupRoot,
-                System.DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-            var ok = await RunTracked(() => Core.Drivers.WindowsUpdateDrivers.BackupInstalledDrivers(folder), "BackupDriversClicked", "() => WindowsUpdateDrivers.BackupInstalledDrivers(folder)");
-            DriverStatus.Text = ok ? folder : "pnputil could not export the drivers";
-            BackupDriversButton.IsEnabled = true;
+            try
+            {
+                // The folder is named from the local time to the second, for example 20240102-030405.
+                // Separate backups land in separate folders.
+                var folder = System.IO.Path.Combine(
+                    new Core.Drivers.DriverUpdateService().BackupRoot,
+                    System.DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                var ok = await RunTracked(() => Core.Drivers.WindowsUpdateDrivers.BackupInstalledDrivers(folder), "BackupDriversClicked", "() => WindowsUpdateDrivers.BackupInstalledDrivers(folder)");
+                DriverStatus.Text = ok ? folder : "pnputil could not export the drivers";
+            }
+            catch (System.Exception ex)
+            {
+                DriverStatus.Text = ex.Message;
+            }
+            finally
+            {
+                BackupDriversButton.IsEnabled = true;
+            }
         }
 
         private void RestoreClicked(object sender, RoutedEventArgs e)
@@ -323,6 +336,10 @@ namespace CalvaVo.App
 
         private async Task RunAutopilot(bool cleanNow)
         {
+            // Autopilot scans and cleans through the same engine, so it waits its turn with Scan
+            // and Clean and holds the busy flag while it runs.
+            if (_cleanBusy) return;
+            SetBusy(true, _strings["scan.running"]);
             AutoRunButton.IsEnabled = AutoCleanButton.IsEnabled = false;
             AutoStatus.Text = _strings["scan.running"];
             var rows = new List<AutopilotRow>();
@@ -334,15 +351,26 @@ namespace CalvaVo.App
                 steps[step.Id] = step;
                 AutoSteps.ItemsSource = steps.Values.Select(s => new AutopilotRow(s, _strings)).ToList();
             });
-            var report = await RunTracked(() => new Autopilot(_engine).Run(cleanNow, progress), "RunAutopilot", "() => new Autopilot(_engine).Run(cleanNow, progress)");
-            // When the run ends, the final report's steps replace the live progress rows.
-            rows.AddRange(report.Steps.Select(step => new AutopilotRow(step, _strings)));
-            AutoSteps.ItemsSource = rows;
-            var parts = new List<string> { _strings["autopilot.done"] };
-            if (report.FreedBytes > 0) parts.Add($"{_strings["result.freed"]}: {RainEngine.FormatSize(report.FreedBytes)}");
-            if (report.JournalPath != null) parts.Add(report.JournalPath);
-            AutoStatus.Text = string.Join("  ·  ", parts);
-            AutoRunButton.IsEnabled = AutoCleanButton.IsEnabled = true;
+            try
+            {
+                var report = await RunTracked(() => new Autopilot(_engine).Run(cleanNow, progress), "RunAutopilot", "() => new Autopilot(_engine).Run(cleanNow, progress)");
+                // When the run ends, the final report's steps replace the live progress rows.
+                rows.AddRange(report.Steps.Select(step => new AutopilotRow(step, _strings)));
+                AutoSteps.ItemsSource = rows;
+                var parts = new List<string> { _strings["autopilot.done"] };
+                if (report.FreedBytes > 0) parts.Add($"{_strings["result.freed"]}: {RainEngine.FormatSize(report.FreedBytes)}");
+                if (report.JournalPath != null) parts.Add(report.JournalPath);
+                AutoStatus.Text = string.Join("  ·  ", parts);
+            }
+            catch (System.Exception ex)
+            {
+                AutoStatus.Text = ex.Message;
+            }
+            finally
+            {
+                AutoRunButton.IsEnabled = AutoCleanButton.IsEnabled = true;
+                SetBusy(false, StatusLine.Text);
+            }
             // Autopilot may have cleaned, so the main findings list is scanned again to match.
             await RunScan();
         }
@@ -372,22 +400,30 @@ namespace CalvaVo.App
 
             RtInstallButton.IsEnabled = false;
             RtStatus.Text = _strings["drivers.checking"];
-            var result = await RunTracked(() => Core.Runtimes.GamingEssentials.Install(chosen), "RuntimesInstallClicked", "() => GamingEssentials.Install(chosen)");
-            // When winget is absent nothing was attempted, so only that message is shown instead
-            // of counts.
-            if (result.WingetMissing)
+            try
             {
-                RtStatus.Text = _strings["runtime.nowinget"];
+                var result = await RunTracked(() => Core.Runtimes.GamingEssentials.Install(chosen), "RuntimesInstallClicked", "() => GamingEssentials.Install(chosen)");
+                // When winget is absent nothing was attempted, so only that message is shown instead
+                // of counts.
+                if (result.WingetMissing)
+                {
+                    RtStatus.Text = _strings["runtime.nowinget"];
+                }
+                else
+                {
+                    RtStatus.Text = $"{_strings["rescue.installed"]}: {result.Installed.Count}"
+                                    + (result.Failed.Count > 0 ? $" · {result.Failed.Count} ✕" : "");
+                }
+                // The binding is cleared before reloading. LoadRuntimes refills the same _runtimes
+                // list and binds it again.
+                RuntimeItems.ItemsSource = null;
+                await LoadRuntimes();
             }
-            else
+            catch (System.Exception ex)
             {
-                RtStatus.Text = $"{_strings["rescue.installed"]}: {result.Installed.Count}"
-                                + (result.Failed.Count > 0 ? $" · {result.Failed.Count} ✕" : "");
+                RtStatus.Text = ex.Message;
+                RtInstallButton.IsEnabled = true;
             }
-            // The binding is cleared before reloading. LoadRuntimes refills the same _runtimes
-            // list and binds it again.
-            RuntimeItems.ItemsSource = null;
-            await LoadRuntimes();
         }
 
         // ----- Rescue -----
@@ -423,9 +459,19 @@ namespace CalvaVo.App
             var folder = System.IO.Path.Combine(dialog.FolderName, "CalvaVo-drivers");
             RescueKitButton.IsEnabled = false;
             RescueStatus.Text = _strings["scan.running"];
-            var result = await RunTracked(() => Core.Rescue.OfflineDrivers.BuildRescueKit(folder, true), "RescueKitClicked", "() => OfflineDrivers.BuildRescueKit(folder)");
-            RescueStatus.Text = $"{_strings["rescue.kitdone"]}  {folder}  ({result.Installed})";
-            RescueKitButton.IsEnabled = true;
+            try
+            {
+                var result = await RunTracked(() => Core.Rescue.OfflineDrivers.BuildRescueKit(folder, true), "RescueKitClicked", "() => OfflineDrivers.BuildRescueKit(folder)");
+                RescueStatus.Text = $"{_strings["rescue.kitdone"]}  {folder}  ({result.Installed})";
+            }
+            catch (System.Exception ex)
+            {
+                RescueStatus.Text = ex.Message;
+            }
+            finally
+            {
+                RescueKitButton.IsEnabled = true;
+            }
         }
     }
 }

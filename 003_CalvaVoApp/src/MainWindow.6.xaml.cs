@@ -200,9 +200,8 @@ public partial class MainWindow
         if (sender is not CheckBox { Tag: StartupRow row })
             return;
         var wanted = sender is CheckBox toggle && toggle.IsChecked == true;
-        // The toggle is dropped only when it already matches the entry while the list is unbound;
-        // with the list bound, SetEnabled is called even when nothing changed.
-        if (wanted == row.Entry.IsEnabled && StartupItems.ItemsSource == null)
+        // A toggle that already matches the entry is dropped, so nothing is written or recorded.
+        if (wanted == row.Entry.IsEnabled)
             return;
         if (!StartupManager.SetEnabled(row.Entry, wanted))
         {

@@ -323,10 +323,10 @@ public partial class MainWindow
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 6, 0, 2),
         });
+        // The reason is the row's note, so a component below the workload's need is marked.
         foreach (var r in advice.Reasons)
-            LabRow(_strings["lab.comp." + r.Component],
-                string.Format(_strings[r.Key], r.Args), null,
-                null, null, r.Ratio < 1 ? (Brush)FindResource("RiskMild") : null);
+            LabRow(_strings["lab.comp." + r.Component], null, null,
+                null, string.Format(_strings[r.Key], r.Args), r.Ratio < 1 ? (Brush)FindResource("RiskMild") : null);
         if (advice.NotReported.Count > 0)
             LabNoteLine(string.Format(_strings["lab.wl.unknown"],
                 string.Join(", ", advice.NotReported.Select(x => _strings["lab.comp." + x]))));
