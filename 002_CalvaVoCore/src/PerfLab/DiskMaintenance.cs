@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using CalvaVo.Core.History;
 
 namespace CalvaVo.Core.PerfLab;
@@ -70,17 +69,8 @@ public static class DiskMaintenance
     {
         try
         {
-            var psi = new ProcessStartInfo(exe, args)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-            };
-            using var p = Process.Start(psi)!;
-            var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            return (p.ExitCode == 0, output);
+            var result = Recovery.WinReInstaller.Run(exe, args);
+            return (result.Ok, result.Output);
         }
         // Not Windows, or the tool is missing: the error is the message.
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)

@@ -261,7 +261,7 @@ public static class WinReInstaller
 
     private static ToolResult Dism(string args) => Run("dism.exe", "/English " + args);
 
-    private static ToolResult Run(string exe, string args)
+    internal static ToolResult Run(string exe, string args)
     {
         var psi = new ProcessStartInfo(exe, args)
         {
