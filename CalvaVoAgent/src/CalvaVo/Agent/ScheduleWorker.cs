@@ -31,9 +31,9 @@ public sealed class ScheduleWorker : BackgroundService
     /// after start.
     /// </summary>
     private DateTimeOffset _lastEco = DateTimeOffset.UtcNow;
-    private readonly string _logPath = System.IO.Path.Combine(
+    private readonly string _logPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CalvaVo", "agent.log");
-    private Core.Shield.ShieldService? _shield;
+    private ShieldService? _shield;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
