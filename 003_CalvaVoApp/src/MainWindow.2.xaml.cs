@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 using CalvaVo.Core;
 using CalvaVo.Core.History;
 using CalvaVo.Core.Localization;
-using CalvaVo.Core.MatrixCore;
+using CalvaVo.Core.Eco;
 
 namespace CalvaVo.App;
 
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             var ecoHistory = EcoHistory;
             // The seeded run goes into EcoHistory, which in design preview is the temp-folder
             // history, so the user's real activity history is not touched.
-            await Task.Run(() => MatrixCorePipeline.After(ecoHistory, MatrixCorePipeline.Before()));
+            await Task.Run(() => EcoLedger.After(ecoHistory, EcoLedger.Before()));
             // LoadLabEco returns at once if a read is still busy, so this depends on the wait
             // above having let the first read finish.
             await LoadLabEco();
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         if (_labEcoBusy) return;
         _labEcoBusy = true;
         LabStatus.Text = _strings["lab.eco.reading"];
-        try { _labEco = await RunTracked(() => MatrixCorePipeline.Run(EcoHistory), caller: nameof(LoadLabEco)); }
+        try { _labEco = await RunTracked(() => EcoLedger.Run(EcoHistory), caller: nameof(LoadLabEco)); }
         finally { _labEcoBusy = false; }
         LabStatus.Text = _strings["lab.local"];
         RenderLab();

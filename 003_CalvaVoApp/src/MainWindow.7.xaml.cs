@@ -16,7 +16,7 @@ using CalvaVo.Core.Doctor;
 using CalvaVo.Core.Drivers;
 using CalvaVo.Core.Hardware;
 using CalvaVo.Core.History;
-using CalvaVo.Core.MatrixCore;
+using CalvaVo.Core.Eco;
 using CalvaVo.Core.Network;
 using CalvaVo.Core.ProFeatures;
 using CalvaVo.Core.Programs;

@@ -8,7 +8,7 @@ using CalvaVo.Core.Cleaning;
 using CalvaVo.Core.Drivers;
 using CalvaVo.Core.Health;
 using CalvaVo.Core.History;
-using CalvaVo.Core.MatrixCore;
+using CalvaVo.Core.Eco;
 using CalvaVo.Core.Network;
 using CalvaVo.Core.PerfLab;
 using CalvaVo.Core.Shield;
@@ -176,7 +176,7 @@ public partial class MainWindow
     /// One ledger figure at a fixed height; its evidence (how the figure is known, and each input
     /// with its reading) opens inside the card.
     /// </summary>
-    private UIElement EcoCard(string key, string head, MatrixValue figure, string? value, string? caption, string? note, bool idle)
+    private UIElement EcoCard(string key, string head, EcoValue figure, string? value, string? caption, string? note, bool idle)
     {
         var open = _labEcoOpen.Contains(key);
         var body = new StackPanel();

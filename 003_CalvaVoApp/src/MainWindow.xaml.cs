@@ -26,7 +26,7 @@ using CalvaVo.Core.Shield;
 using CalvaVo.Core.Startup;
 using CalvaVo.Core.Updates;
 using CalvaVo.Core.Licensing;
-using CalvaVo.Core.MatrixCore;
+using CalvaVo.Core.Eco;
 using CalvaVo.Core.PerfLab;
 using CalvaVo.Guard;
 using Microsoft.Win32;
@@ -35,7 +35,7 @@ namespace CalvaVo.App;
 
 public partial class MainWindow : Window
 {
-    private Core.MatrixCore.EcoReport? _labEco;
+    private Core.Eco.EcoReport? _labEco;
     private bool _labEcoBusy;
     /// <summary>
     /// Fixed height in device-independent units for the eco card.

@@ -4,7 +4,7 @@ using System.IO;
 using System.Management;
 using System.Text.Json;
 using CalvaVo.Core.History;
-using CalvaVo.Core.MatrixCore;
+using CalvaVo.Core.Eco;
 
 /// <summary>
 /// Stops the services nobody asked for, for as long as you are playing, and
@@ -76,7 +76,7 @@ public sealed class TurboMode
         // Turning Turbo on is its own operation: the services it stops do not
         // belong to the repair that preceded it, and a scan opened now must
         // read clean.
-        var eco = _record ? MatrixCorePipeline.Before() : null;
+        var eco = _record ? EcoLedger.Before() : null;
 
         // Only what actually stopped is recorded: a service that refused (a
         // policy, or one that vanished) is not this session's to restart.
@@ -88,7 +88,7 @@ public sealed class TurboMode
 
         if (stopped.Count > 0)
         {
-            MatrixCorePipeline.AfterSettled(ActionHistory.Default, eco);
+            EcoLedger.AfterSettled(ActionHistory.Default, eco);
         }
 
         if (_record)
@@ -123,7 +123,7 @@ public sealed class TurboMode
 
         if (_record)
         {
-            MatrixCorePipeline.Ended(ActionHistory.Default);
+            EcoLedger.Ended(ActionHistory.Default);
         }
 
         if (_record)

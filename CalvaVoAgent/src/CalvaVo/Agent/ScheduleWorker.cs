@@ -2,7 +2,7 @@ using CalvaVo.Core;
 using CalvaVo.Core.History;
 using CalvaVo.Core.Knowledge;
 using CalvaVo.Core.Licensing;
-using CalvaVo.Core.MatrixCore;
+using CalvaVo.Core.Eco;
 using CalvaVo.Core.ProFeatures;
 using CalvaVo.Core.Scheduling;
 using CalvaVo.Core.Scanning;
@@ -65,7 +65,7 @@ public sealed class ScheduleWorker : BackgroundService
                 if (DateTimeOffset.UtcNow - _lastEco >= EcoEvery)
                 {
                     _lastEco = DateTimeOffset.UtcNow;
-                    MatrixCorePipeline.Sample(ActionHistory.Default);
+                    EcoLedger.Sample(ActionHistory.Default);
                 }
             }
             catch (Exception e) { Log("eco snapshot failed: " + e.Message); }

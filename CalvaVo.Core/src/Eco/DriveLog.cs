@@ -1,6 +1,6 @@
 using System;
 
-namespace CalvaVo.Core.MatrixCore
+namespace CalvaVo.Core.Eco
 {
     /// <summary>
     /// Outcome of a storage reliability query for a single drive.

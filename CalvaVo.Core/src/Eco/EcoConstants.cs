@@ -1,9 +1,9 @@
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 /// <summary>
 /// Physical constants. Named rather than inlined so a grep for the constant finds every use.
 /// </summary>
-internal static class MatrixConstants
+internal static class EcoConstants
 {
     /// <summary>Boltzmann's constant in eV/K — the first input of the wear-out model.</summary>
     internal const double KB_EV_PER_K = 8.617333262e-05;

@@ -1,16 +1,16 @@
 using System.Globalization;
 using CalvaVo.Core.History;
 
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 /// <summary>
 /// Writes eco measurements into the action history as snapshot entries, in three roles: the
 /// before/after pair around an action, periodic samples that carry the elapsed saving, and the end
 /// of a saving phase. Each entry holds the readings, the savings compared by
-/// <c>TensorCoefficientResolver</c> (`wattsSaved`, `degreesOff`, `wakeupsCalmed`,
+/// <c>EcoCalculator</c> (`wattsSaved`, `degreesOff`, `wakeupsCalmed`,
 /// `bytesPerSecondAvoided`) and the running totals `totWh` and `totBytes`.
 /// </summary>
-internal static class MatrixHistorySync
+internal static class EcoSnapshots
 {
     /// <summary>
     /// Caps the time one snapshot may credit, so a long gap between snapshots (sleep, shutdown)
@@ -47,11 +47,11 @@ internal static class MatrixHistorySync
             && DateTimeOffset.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind,
                 out DateTimeOffset t) ? t : null;
 
-    private static void PutVector(Dictionary<string, string> after, TelemetryVector v, string prefix)
+    private static void PutReading(Dictionary<string, string> entry, TelemetryReading v, string prefix)
     {
         void Put(string key, double? value)
         {
-            if (value is { } x) after[prefix + key] = N(x);
+            if (value is { } x) entry[prefix + key] = N(x);
         }
 
         Put("irq", v.InterruptsPerSecond);
@@ -61,31 +61,31 @@ internal static class MatrixHistorySync
         Put("driveK", v.DriveKelvin);
         Put("writeBps", v.WriteBytesPerSecond);
         Put("busy", v.BusyShare);
-        if (v.OnBattery is { } b) after[prefix + "battery"] = b ? "1" : "0";
-        after[prefix + "at"] = v.At.ToString("O", CultureInfo.InvariantCulture);
+        if (v.OnBattery is { } b) entry[prefix + "battery"] = b ? "1" : "0";
+        entry[prefix + "at"] = v.At.ToString("O", CultureInfo.InvariantCulture);
     }
 
-    private static TelemetryVector GetVector(
-        IReadOnlyDictionary<string, string> a, string prefix, DateTimeOffset fallbackAt)
+    private static TelemetryReading GetReading(
+        IReadOnlyDictionary<string, string> values, string prefix, DateTimeOffset fallbackAt)
         => new()
         {
-            At = T(a, prefix + "at") ?? fallbackAt,
-            InterruptsPerSecond = D(a, prefix + "irq"),
-            TimerMs = D(a, prefix + "timerMs"),
-            DefaultTimerMs = D(a, prefix + "timerDefaultMs"),
-            ThermalZoneKelvin = D(a, prefix + "acpiK"),
-            DriveKelvin = D(a, prefix + "driveK"),
-            WriteBytesPerSecond = D(a, prefix + "writeBps"),
-            BusyShare = D(a, prefix + "busy"),
-            OnBattery = a.TryGetValue(prefix + "battery", out string? b) ? b == "1" : null,
+            At = T(values, prefix + "at") ?? fallbackAt,
+            InterruptsPerSecond = D(values, prefix + "irq"),
+            TimerMs = D(values, prefix + "timerMs"),
+            DefaultTimerMs = D(values, prefix + "timerDefaultMs"),
+            ThermalZoneKelvin = D(values, prefix + "acpiK"),
+            DriveKelvin = D(values, prefix + "driveK"),
+            WriteBytesPerSecond = D(values, prefix + "writeBps"),
+            BusyShare = D(values, prefix + "busy"),
+            OnBattery = values.TryGetValue(prefix + "battery", out string? b) ? b == "1" : null,
         };
 
     internal static HistoryEntry ToEntry(
         string role,
         DateTimeOffset at,
-        MatrixTotals carried,
-        TelemetryVector? before = null,
-        TelemetryVector? after = null,
+        EcoTotals carried,
+        TelemetryReading? before = null,
+        TelemetryReading? after = null,
         double? wattHours = null,
         double? bytesAvoided = null)
     {
@@ -99,13 +99,13 @@ internal static class MatrixHistorySync
         // totals alone.
         if (before is not null && after is not null)
         {
-            PutVector(d, after, "");
-            PutVector(d, before, BeforePrefix);
+            PutReading(d, after, "");
+            PutReading(d, before, BeforePrefix);
             // Marks the reading when there were drive logs and every one of them failed; with no
             // logs at all the flag is not set.
             if (after.DriveLogs.Count > 0 && after.DriveLogs.All(l => !l.Ok)) d["nolog"] = "1";
-            MatrixComparison c = TensorCoefficientResolver.Compare(
-                TensorCoefficientResolver.Resolve(before), TensorCoefficientResolver.Resolve(after));
+            EcoComparison c = EcoCalculator.Compare(
+                EcoCalculator.Resolve(before), EcoCalculator.Resolve(after));
             Put("wattsSaved", c.WattsSaved.Value);
             Put("degreesOff", c.DegreesOff.Value);
             Put("wakeupsCalmed", c.WakeupsCalmed.Value);
@@ -153,7 +153,7 @@ internal static class MatrixHistorySync
         return e;
     }
 
-    internal static MatrixTotals Summarize(IEnumerable<HistoryRecord> records, DateTimeOffset bootedAt)
+    internal static EcoTotals Summarize(IEnumerable<HistoryRecord> records, DateTimeOffset bootedAt)
     {
         List<HistoryEntry> ecos = records
             .Select(r => r.Entry)
@@ -181,8 +181,8 @@ internal static class MatrixHistorySync
         // Totals, count and start come from the newest entry of any role, since each entry already
         // carries the running totals.
         HistoryEntry? final = ecos.LastOrDefault();
-        TelemetryVector? before = action is null ? null : GetVector(action.After, BeforePrefix, action.When);
-        TelemetryVector? after = action is null ? null : GetVector(action.After, "", action.When);
+        TelemetryReading? before = action is null ? null : GetReading(action.After, BeforePrefix, action.When);
+        TelemetryReading? after = action is null ? null : GetReading(action.After, "", action.When);
         DateTimeOffset? actionAt = action?.When;
         bool nolog = action?.After.ContainsKey("nolog") ?? false;
         DateTimeOffset? since = final is null ? null : T(final.After, "since");
@@ -194,11 +194,11 @@ internal static class MatrixHistorySync
     }
 
     /// <summary>The open phase's power and write savings, never below zero; none without an open phase.</summary>
-    private static (double? Watts, double? Bps) Rate(MatrixTotals t)
+    private static (double? Watts, double? Bps) Rate(EcoTotals t)
     {
         if (!t.Active) return (null, null);
-        MatrixComparison c = TensorCoefficientResolver.Compare(
-            TensorCoefficientResolver.Resolve(t.Before), TensorCoefficientResolver.Resolve(t.After));
+        EcoComparison c = EcoCalculator.Compare(
+            EcoCalculator.Resolve(t.Before), EcoCalculator.Resolve(t.After));
         // A reading that got worse after the action counts as zero saving rather than lowering the
         // totals.
         double? watts = c.WattsSaved.Value is { } w ? Math.Max(0, w) : null;
@@ -206,7 +206,7 @@ internal static class MatrixHistorySync
         return (watts, bps);
     }
 
-    private static (double? WattHours, double? Bytes) Share(MatrixTotals t, DateTimeOffset at)
+    private static (double? WattHours, double? Bytes) Share(EcoTotals t, DateTimeOffset at)
     {
         (double? watts, double? bps) = Rate(t);
         // With no earlier snapshot the share is zero. A clock that went backward also gives zero,
@@ -225,7 +225,7 @@ internal static class MatrixHistorySync
     /// </summary>
     internal static bool Accrue(ActionHistory history, DateTimeOffset at, DateTimeOffset bootedAt)
     {
-        MatrixTotals t = Summarize(history.Read(), bootedAt);
+        EcoTotals t = Summarize(history.Read(), bootedAt);
         // Without an open phase nothing is written, and false is returned.
         if (!t.Active) return false;
         (double? wh, double? bytes) = Share(t, at);
@@ -234,11 +234,11 @@ internal static class MatrixHistorySync
 
     internal static void RecordAction(
         ActionHistory history,
-        TelemetryVector before,
-        TelemetryVector after,
+        TelemetryReading before,
+        TelemetryReading after,
         DateTimeOffset bootedAt)
     {
-        MatrixTotals t = Summarize(history.Read(), bootedAt);
+        EcoTotals t = Summarize(history.Read(), bootedAt);
         (double? wh, double? bytes) = t.Active ? Share(t, after.At) : (null, null);
         history.Append(ToEntry(RoleAction, after.At, t,
             t.Before ?? before, after, wh, bytes));
@@ -246,7 +246,7 @@ internal static class MatrixHistorySync
 
     internal static void RecordEnd(ActionHistory history, DateTimeOffset at, DateTimeOffset bootedAt)
     {
-        MatrixTotals t = Summarize(history.Read(), bootedAt);
+        EcoTotals t = Summarize(history.Read(), bootedAt);
         // Ends only an open phase; otherwise nothing is appended.
         if (!t.Active) return;
         (double? wh, double? bytes) = Share(t, at);

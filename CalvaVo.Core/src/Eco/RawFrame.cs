@@ -1,4 +1,4 @@
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 /// <summary>
 /// Arrays hold one entry per core or disk, and a null Timer or OnBattery means that source gave no

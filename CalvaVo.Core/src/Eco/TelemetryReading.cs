@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 // Absent or untrusted readings are null; a zero means the counter said zero.
-internal sealed record TelemetryVector
+internal sealed record TelemetryReading
 {
     /// <summary>
     /// Defaults to local time at construction, so set it explicitly when the window ended earlier.

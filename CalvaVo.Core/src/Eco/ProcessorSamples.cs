@@ -1,4 +1,4 @@
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 /// <summary>
 /// One clock reading per core, all values in MHz.

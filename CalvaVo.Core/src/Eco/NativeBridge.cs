@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 /// <summary>
 /// The Windows calls behind a <see cref="RawFrame"/>. Where Windows can't answer (another OS, a
@@ -38,7 +38,7 @@ internal static class NativeBridge
             var info = new ProcessorPerformanceInformation[Environment.ProcessorCount];
             if (NtQuerySystemInformation(SystemProcessorPerformanceInformation, info,
                     info.Length * Marshal.SizeOf<ProcessorPerformanceInformation>(), out var written) != 0) return [];
-            // Kernel time includes idle time, as the transformer expects.
+            // Kernel time includes idle time, as Transform expects.
             return info.Take(written / Marshal.SizeOf<ProcessorPerformanceInformation>())
                 .Select(p => new CoreTimeSample(p.Idle, p.Kernel, p.User, p.Dpc, p.Interrupt, p.InterruptCount)).ToArray();
         }

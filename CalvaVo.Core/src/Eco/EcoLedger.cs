@@ -1,16 +1,16 @@
 using CalvaVo.Core.History;
 using System.Globalization;
 
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
 /// <summary>
 /// Action sampler for the eco report. Each feature action brackets its run
 /// with <see cref="Before"/> and <see cref="After"/>, which capture a
-/// <see cref="TelemetryVector"/>. Those frames land in the
+/// <see cref="TelemetryReading"/>. Those frames land in the
 /// <see cref="ActionHistory"/>, alongside what
-/// <see cref="MatrixHistorySync.Accrue"/> integrates between samples.
+/// <see cref="EcoSnapshots.Accrue"/> integrates between samples.
 /// </summary>
-public static class MatrixCorePipeline
+public static class EcoLedger
 {
     /// <summary>
     /// How long cleanup gets to settle before the ledger re-reads free space:
@@ -34,19 +34,19 @@ public static class MatrixCorePipeline
         => DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64);
 
     /// <summary>
-    /// Captures the vector before an action; null when the capture fails.
+    /// Captures the reading before an action; null when the capture fails.
     /// </summary>
     public static EcoMark? Before()
     {
         // Any failure in the capture yields null, which After and AfterSettled treat as "skip
         // recording" instead of throwing into the feature action.
-        try { return new EcoMark(VectorStateTransformer.Capture(450, false)); }
+        try { return new EcoMark(TelemetryCapture.Capture(TelemetryCapture.DefaultPauseMs, false)); }
 
         catch { return null; }
     }
 
     /// <summary>
-    /// Captures the vector after an action and records the pair.
+    /// Captures the reading after an action and records the pair.
     /// </summary>
     public static bool After(ActionHistory history, EcoMark? mark)
     {
@@ -58,8 +58,8 @@ public static class MatrixCorePipeline
         }
         try
         {
-            MatrixHistorySync.RecordAction(history, mark.Before,
-                VectorStateTransformer.Capture(450, true), BootedAt());
+            EcoSnapshots.RecordAction(history, mark.Before,
+                TelemetryCapture.Capture(TelemetryCapture.DefaultPauseMs, true), BootedAt());
             return true;
         }
         catch { return false; }
@@ -94,7 +94,7 @@ public static class MatrixCorePipeline
         // throws.
         try
         {
-            MatrixHistorySync.RecordEnd(history, DateTimeOffset.Now, BootedAt());
+            EcoSnapshots.RecordEnd(history, DateTimeOffset.Now, BootedAt());
         }
         catch { }
     }
@@ -102,7 +102,7 @@ public static class MatrixCorePipeline
     /// <summary>
     /// Accrues a sample into the history.
     /// </summary>
-    public static bool Sample(ActionHistory history) => MatrixHistorySync.Accrue(history, DateTimeOffset.Now, BootedAt());
+    public static bool Sample(ActionHistory history) => EcoSnapshots.Accrue(history, DateTimeOffset.Now, BootedAt());
 
     /// <summary>
     /// Accrues a final sample and builds the report from the history.
@@ -114,44 +114,44 @@ public static class MatrixCorePipeline
         DateTimeOffset boot = BootedAt();
         // A final accrual brings the integrated energy up to now before the totals are read; its
         // result is ignored.
-        _ = MatrixHistorySync.Accrue(history, DateTimeOffset.Now, boot);
-        return Build(MatrixHistorySync.Summarize(history.Read(), boot));
+        _ = EcoSnapshots.Accrue(history, DateTimeOffset.Now, boot);
+        return Build(EcoSnapshots.Summarize(history.Read(), boot));
     }
 
     /// <summary>
     /// Input totals to the report rows, one derivation each. The counterfactual
-    /// rows take their Before and After from <see cref="TensorCoefficientResolver"/>. The measured
+    /// rows take their Before and After from <see cref="EcoCalculator"/>. The measured
     /// rows take the averaged rate and the actions folded together.
     /// </summary>
-    internal static EcoReport Build(MatrixTotals totals)
+    internal static EcoReport Build(EcoTotals totals)
     {
-        MatrixValue none = MatrixValue.NoData();
-        // The comparison needs both vectors; when either is missing, every comparison row falls
+        EcoValue none = EcoValue.NoData();
+        // The comparison needs both readings; when either is missing, every comparison row falls
         // back to NoData and the report is flagged idle.
-        MatrixComparison? compare = totals.Active
-            ? TensorCoefficientResolver.Compare(TensorCoefficientResolver.Resolve(totals.Before!), TensorCoefficientResolver.Resolve(totals.After!))
+        EcoComparison? compare = totals.Active
+            ? EcoCalculator.Compare(EcoCalculator.Resolve(totals.Before!), EcoCalculator.Resolve(totals.After!))
             : null;
-        MatrixInput[] since =
+        EcoInput[] since =
         [
             new("matrix.in.since", totals.Since?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) ?? "-",
                 EvidenceTag.Measured),
             new("matrix.in.samples", totals.Samples.ToString(CultureInfo.InvariantCulture), EvidenceTag.Measured),
         ];
-        MatrixInput energy = new("matrix.in.wh", F(totals.WattHours.GetValueOrDefault(), "G3") + " Wh",
+        EcoInput energy = new("matrix.in.wh", F(totals.WattHours.GetValueOrDefault(), "G3") + " Wh",
             EvidenceTag.Estimated(EvidenceSourceKind.WindowsApi));
-        MatrixInput grid = new("matrix.in.grid", F(242d, "0") + " g/kWh",
+        EcoInput grid = new("matrix.in.grid", F(EcoConstants.GRID_G_CO2_PER_KWH, "0") + " g/kWh",
             EvidenceTag.FromVendor);
-        MatrixInput tree = new("matrix.in.tree", F(21d, "0") + " kg/year",
+        EcoInput tree = new("matrix.in.tree", F(EcoConstants.TREE_KG_CO2_PER_YEAR, "0") + " kg/year",
             EvidenceTag.FromVendor);
-        EvidenceTag actions = EvidenceTag.Estimated(EvidenceSourceKind.WindowsApi);
+        EvidenceTag estimated = EvidenceTag.Estimated(EvidenceSourceKind.WindowsApi);
         // Carbon rests on the energy figure, so without watt-hours it carries only the window
         // inputs and no value.
-        MatrixValue kgCo2 = totals.KgCo2 is { } kg
-        ? new MatrixValue(kg, actions, [.. since, energy, grid])
-        : MatrixValue.NoData([.. since]);
+        EcoValue kgCo2 = totals.KgCo2 is { } kg
+        ? new EcoValue(kg, estimated, [.. since, energy, grid])
+        : EcoValue.NoData([.. since]);
         // Tree-years reuses the carbon row's evidence and inputs and adds the tree rate; when
         // carbon has no value the NoData row passes through unchanged.
-        MatrixValue treeYears = kgCo2.HasValue
+        EcoValue treeYears = kgCo2.HasValue
             ? kgCo2 with
             {
                 Value = totals.TreeYears,
@@ -160,10 +160,10 @@ public static class MatrixCorePipeline
             : kgCo2;
         // Avoided bytes cite the comparison's write-rate inputs when a comparison exists,
         // otherwise only the window inputs.
-        MatrixValue bytesAvoided = totals.BytesAvoided is { } b
-            ? new MatrixValue(b, actions,
+        EcoValue bytesAvoided = totals.BytesAvoided is { } b
+            ? new EcoValue(b, estimated,
                 [.. since, .. compare?.WriteBytesPerSecondAvoided.Inputs ?? []])
-            : MatrixValue.NoData([.. since]);
+            : EcoValue.NoData([.. since]);
         return new EcoReport(compare is null, totals.Since,
             compare?.WattsSaved ?? none,
             compare?.Bulbs ?? none,
@@ -178,17 +178,17 @@ public static class MatrixCorePipeline
 }
 
 /// <summary>
-/// The telemetry vector captured before an action.
+/// The telemetry reading captured before an action.
 /// </summary>
 public sealed class EcoMark
 {
-    internal EcoMark(TelemetryVector before)
+    internal EcoMark(TelemetryReading before)
     {
         Before = before;
     }
 
     /// <summary>
-    /// The vector captured before the action ran.
+    /// The reading captured before the action ran.
     /// </summary>
-    internal TelemetryVector Before { get; }
+    internal TelemetryReading Before { get; }
 }

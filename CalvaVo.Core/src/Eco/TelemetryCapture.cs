@@ -1,16 +1,16 @@
 using System.Diagnostics;
 using System.Management;
 
-namespace CalvaVo.Core.MatrixCore;
+namespace CalvaVo.Core.Eco;
 
-/// <summary>Turns two machine frames taken a short interval apart into a <see cref="TelemetryVector"/>.</summary>
+/// <summary>Turns two machine frames taken a short interval apart into a <see cref="TelemetryReading"/>.</summary>
 /// <remarks>
-/// <para>A vector comes from <i>two</i> frames, not one. Rates, shares and latencies are
+/// <para>A reading comes from <i>two</i> frames, not one. Rates, shares and latencies are
 /// differences between two observations, divided by the elapsed time that
 /// <see cref="Stopwatch"/> measures between them. A <see cref="RawFrame"/> is the machine
 /// at one instant.</para>
 /// </remarks>
-internal static class VectorStateTransformer
+internal static class TelemetryCapture
 {
     /// <summary>Default interval between the two frames of a capture.</summary>
     internal const int DefaultPauseMs = 450;
@@ -19,7 +19,7 @@ internal static class VectorStateTransformer
     private const int MaxDisks = 16;
 
     /// <summary>Runs the capture on the current thread. It sleeps between the two frames.</summary>
-    internal static TelemetryVector Capture(int pauseMs = DefaultPauseMs, bool readDriveLogs = true)
+    internal static TelemetryReading Capture(int pauseMs = DefaultPauseMs, bool readDriveLogs = true)
     {
         // Both frames must come from the same process run, because Transform subtracts their
         // Stopwatch ticks and per-core counters.
@@ -79,12 +79,12 @@ internal static class VectorStateTransformer
     }
 
     /// <summary>The labeled difference of two frames.</summary>
-    internal static TelemetryVector Transform(RawFrame a, RawFrame b,
+    internal static TelemetryReading Transform(RawFrame a, RawFrame b,
                                               IReadOnlyList<DriveLogRead>? logs = null)
     {
         // Example: ticks differing by 4,500,000 at a frequency of 10,000,000 give 0.45 s.
         var seconds = (b.Ticks - a.Ticks) / (double)Stopwatch.Frequency;
-        var v = new TelemetryVector
+        var v = new TelemetryReading
         {
             WindowSeconds = seconds,
             OnBattery = b.OnBattery,
@@ -93,7 +93,7 @@ internal static class VectorStateTransformer
             DriveKelvin = logs?.Where(l => l.Page?.TemperatureKelvin is not null)
                                .Select(l => (double?)l.Page!.TemperatureKelvin!.Value).Max(),
         };
-        // A zero or negative window would divide by zero below. The vector then keeps only the
+        // A zero or negative window would divide by zero below. The reading then keeps only the
         // battery, thermal and drive-log fields, and every rate stays null.
         if (seconds <= 0) return v;
 
@@ -113,18 +113,18 @@ internal static class VectorStateTransformer
             };
         }
 
-        var times = a.Times;
+        var startTimes = a.Times;
         // Per-core deltas pair cores by index, so both frames must list the same number of cores.
-        if (times is { Length: > 0 } && b.Times is { } t1 && times.Length == t1.Length)
+        if (startTimes is { Length: > 0 } && b.Times is { } endTimes && startTimes.Length == endTimes.Length)
         {
             long idle = 0, busy = 0, interrupt = 0;
             ulong interrupts = 0;
-            for (var i = 0; i < times.Length; i++)
+            for (var i = 0; i < startTimes.Length; i++)
             {
-                idle += t1[i].Idle - times[i].Idle;
-                busy += (t1[i].Kernel - times[i].Kernel) + (t1[i].User - times[i].User);
-                interrupt += (t1[i].Interrupt - times[i].Interrupt) + (t1[i].Dpc - times[i].Dpc);
-                interrupts += t1[i].InterruptCount - times[i].InterruptCount;
+                idle += endTimes[i].Idle - startTimes[i].Idle;
+                busy += (endTimes[i].Kernel - startTimes[i].Kernel) + (endTimes[i].User - startTimes[i].User);
+                interrupt += (endTimes[i].Interrupt - startTimes[i].Interrupt) + (endTimes[i].Dpc - startTimes[i].Dpc);
+                interrupts += endTimes[i].InterruptCount - startTimes[i].InterruptCount;
             }
 
             // Idle is subtracted from busy, so busy is taken to include idle. The shares are set
@@ -135,7 +135,7 @@ internal static class VectorStateTransformer
                 {
                     BusyShare = 1.0 - (double)idle / busy,
                     InterruptTimeShare = Math.Clamp((double)interrupt / busy, 0, 1),
-                    Cores = v.Cores ?? times.Length,
+                    Cores = v.Cores ?? startTimes.Length,
                 };
             // The interrupt rate is set even when the share check above rejects the deltas.
             v = v with { InterruptsPerSecond = interrupts / seconds };
