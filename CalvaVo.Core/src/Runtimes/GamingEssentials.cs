@@ -28,7 +28,7 @@ public sealed class RuntimeResult
     public bool WingetMissing { get; set; }
 }
 
-/// <summary>GPL-001: primary Microsoft runtimes for Windows games, installed over winget only after the
+/// <summary>Primary Microsoft runtimes for Windows games, installed over winget only after the
 /// user asks — the Package Manager already manages version detection and install-ups.</summary>
 public sealed class GamingEssentials
 {
@@ -133,7 +133,7 @@ public sealed class GamingEssentials
             // Index is bumped after the install finishes, so progress reaches the total only once
             // every package has been tried.
             OperationProgress.Report(OperationProgress.Text("progress.message.runtime-installations"), ++runtimeIndex, all.Count, OperationProgress.Text("progress.message.0-installed-1-failed", result.Installed.Count, result.Failed.Count));
-            // INV-008: the history records each runtime installed and how to remove it again.
+            // The history records each runtime installed and how to remove it again.
             ActionHistory.Note(HistoryKind.SoftwareInstall, "Runtime installed through winget: " + runtime.Name, result: ok, reversibility: Reversibility.Yes, how: "Programs screen → uninstall it like any other program.", notes: new[] { $"package: {runtime.Package}" });
         }
         return result;

@@ -25,7 +25,7 @@ public sealed class ComponentStoreScanner : IScanner
             yield break;
         }
 
-        // PERF-013: do not measure the store synchronously during scan creation.
+        // Do not measure the store synchronously during scan creation.
         yield return new ScanFinding
         {
             KnowledgeId = "component.store",

@@ -7,11 +7,11 @@ namespace CalvaVo.Core.Scanning.Scanners;
 
 /// <summary>
 /// Old crash dumps: minidumps, <c>MEMORY.DMP</c> and archived error reports. Dumps written recently
-/// are counted into a notice as evidence a driver may still be failing (DEP-009).
+/// are counted into a notice as evidence a driver may still be failing.
 /// </summary>
 public sealed class CrashDumpScanner : IScanner
 {
-    /// <summary>"Recent" for DEP-009: the two-week window the crash-evidence notice counts.</summary>
+    /// <summary>"Recent": the two-week window the crash-evidence notice counts.</summary>
     public static readonly TimeSpan CrashEvidenceWindow = TimeSpan.FromDays(14);
 
     public string Name => "crash-dumps";

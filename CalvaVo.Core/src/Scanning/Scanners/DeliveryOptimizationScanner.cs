@@ -6,7 +6,7 @@ using CalvaVo.Core.Knowledge;
 namespace CalvaVo.Core.Scanning.Scanners;
 
 /// <summary>
-/// BIB-009: transferred (and seeded) update payloads that may cost a slower check for a future update.
+/// Transferred (and seeded) update payloads that may cost a slower check for a future update.
 /// </summary>
 public sealed class DeliveryOptimizationScanner : IScanner
 {

@@ -7,7 +7,7 @@ namespace CalvaVo.Core.Scanning.Scanners;
 
 /// <summary>
 /// Turning hibernation off removes <c>hiberfil.sys</c> and quietly takes Fast Startup with it —
-/// so it is framed as "stop using Hibernate", never "delete this file" (IDT-031).
+/// so it is framed as "stop using Hibernate", never "delete this file".
 /// </summary>
 public sealed class HibernationFileScanner : IScanner
 {

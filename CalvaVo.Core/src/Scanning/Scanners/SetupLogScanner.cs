@@ -6,7 +6,7 @@ using CalvaVo.Core.Knowledge;
 namespace CalvaVo.Core.Scanning.Scanners;
 
 /// <summary>
-/// `SCAN-006` / BIB-002: old servicing and setup logs. Not the active rollback folders — only logs
+/// Old servicing and setup logs. Not the active rollback folders — only logs
 /// untouched for at least 7 days.
 /// </summary>
 public sealed class SetupLogScanner : IScanner

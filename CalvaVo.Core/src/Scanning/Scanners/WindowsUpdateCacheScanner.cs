@@ -7,7 +7,7 @@ using CalvaVo.Core.Knowledge;
 namespace CalvaVo.Core.Scanning.Scanners;
 
 /// <summary>
-/// BIB-009: unused update payloads that may cost a slower check for a future update. Removing the
+/// Unused update payloads that may cost a slower check for a future update. Removing the
 /// *downloaded* payloads only — never the update history, never the servicing store itself.
 /// </summary>
 public sealed class WindowsUpdateCacheScanner : IScanner
@@ -42,7 +42,7 @@ public sealed class WindowsUpdateCacheScanner : IScanner
     }
 
     /// <summary>
-    /// `IDT-042`: these keys are read but never deleted, even when the size evidence is fresh —
+    /// These keys are read but never deleted, even when the size evidence is fresh —
     /// clearing the cache cannot help while a restart is already waiting to load the install.
     /// </summary>
     internal static bool PendingReboot()
