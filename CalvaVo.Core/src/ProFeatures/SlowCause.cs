@@ -1,22 +1,19 @@
-namespace CalvaVo.Core.ProFeatures;
-
-/// <summary>Why the machine is slow.</summary>
-public enum SlowCauseKind
-{
-    DiskFailing,
-    DiskFull,
-    Memory,
-    Startup,
-    Crashes,
-}
-
-/// <summary>What the app can do about a slow cause.</summary>
-public enum SlowFix
+namespace CalvaVo.Core.ProFeatures
 {
     /// <summary>
-    /// None is zero, so an unset fix means nothing to run.
+    /// One slowness cause; Weight and Value come from the diagnosis, Fix is the suggested remedy.
     /// </summary>
-    None,
-    Clean,
-    Startup,
+    public sealed record SlowCause(SlowCauseKind Kind, int Weight, double Value, SlowFix Fix);
+
+    /// <summary>
+    /// Every measurement is nullable so diagnosis can proceed when a reading is unavailable.
+    /// </summary>
+    public sealed record SlowInputs(
+        long? SystemTotal,
+        long? SystemFree,
+        int? DiskHealth,
+        long? MemoryTotal,
+        long? MemoryAvailable,
+        int? StartupPrograms,
+        int? RecentCrashes);
 }

@@ -17,7 +17,7 @@ public sealed record OperationUpdate(
 }
 
 /// <summary>Ambient progress channel used by slow but killable shell/network work. Callers such as
-/// <see cref="CleanupSession"/> and <see cref="SelfUpdate"/> must not need to know which lower layer is running.</summary>
+/// <see cref="Execution.CleanExecutor"/> and <see cref="Programs.DeepUninstall"/> must not need to know which lower layer is running.</summary>
 public static class OperationProgress
 {
     private sealed class State
