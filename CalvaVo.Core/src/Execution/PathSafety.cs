@@ -71,10 +71,10 @@ public sealed class PathSafety
     private static string? ReparsePointBelowRoot(string full, string root)
     {
         var chain = new Stack<string>();
-        var rootSlash = root.TrimEnd('\\', '/');
+        var trimmedRoot = root.TrimEnd('\\', '/');
         // Root C:\R and target C:\R\a\b push C:\R\a\b then C:\R\a. Popping checks nearest the root
         // first, and the root itself is never checked.
-        for (var cursor = full; cursor is not null && cursor.Length > rootSlash.Length;
+        for (var cursor = full; cursor is not null && cursor.Length > trimmedRoot.Length;
              cursor = Path.GetDirectoryName(cursor))
             chain.Push(cursor);
         while (chain.Count > 0)

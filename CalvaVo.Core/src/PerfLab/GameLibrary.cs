@@ -4,26 +4,26 @@ using Microsoft.Win32;
 namespace CalvaVo.Core.PerfLab;
 
 /// <summary>
-/// Локальная библиотека Steam и Epic — без сети и без ключей: Steam хранит
-/// установленные игры в appmanifest_*.acf рядом с библиотеками (reg Steam +
-/// libraryfolders.vdf), Epic — в Manifests/*.item (JSON). Принцип проекта:
-/// наблюдаем локально, не вмешиваемся во внешние сервисы.
+/// Local Steam and Epic library - no network and no keys: Steam keeps
+/// installed games in appmanifest_*.acf next to its libraries (Steam reg +
+/// libraryfolders.vdf), Epic in Manifests/*.item (JSON). Project principle:
+/// observe locally, do not interfere with external services.
 /// </summary>
 public static class GameLibrary
 {
-    /// <summary>Appid-ы служебных пакетов Steam, которые не являются играми —
-    /// фильтруются.</summary>
+    /// <summary>Appids of Steam utility packages that are not games; these are
+    /// filtered out.</summary>
     private static readonly HashSet<string> SteamNotGames = ["228980", "1070560", "1391110", "1628350"];
 
-    /// <summary>Все установленные игры обоих лаунчеров; для корней дисков
-    /// подтягивается тип носителя (SystemProfileReader.DiskMedia()).</summary>
+    /// <summary>All installed games from both launchers; the media type of each
+    /// drive root is filled in (SystemProfileReader.DiskMedia()).</summary>
     public static IReadOnlyList<InstalledGame> Find()
     {
         var games = new List<InstalledGame>();
         // Each launcher has its own catch, so a failure in one keeps the other's games, and a
         // missing launcher yields nothing instead of an error.
-        try { games.AddRange(Steam()); } catch { /* нет Steam — пусто */ }
-        try { games.AddRange(Epic()); } catch { /* нет Epic — пусто */ }
+        try { games.AddRange(Steam()); } catch { /* no Steam - empty */ }
+        try { games.AddRange(Epic()); } catch { /* no Epic - empty */ }
         var media = SystemProfileReader.DiskMedia();
         // Drives absent from the media map get a null DriveMedia; games of unknown size (0) sort
         // last.
@@ -60,15 +60,15 @@ public static class GameLibrary
         }
     }
 
-    /// <summary>Библиотеки из libraryfolders.vdf (разделы "path" с диска).</summary>
+    /// <summary>Libraries from libraryfolders.vdf (the "path" entries on disk).</summary>
     internal static List<string> SteamLibraries(string vdf)
         => [.. System.Text.RegularExpressions.Regex
             .Matches(vdf, "\"path\"\\s+\"([^\"]+)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
             .Select(m => m.Groups[1].Value.Replace("\\\\", "\\"))
             .Distinct(StringComparer.OrdinalIgnoreCase)];
 
-    /// <summary>Одна игра из appmanifest_*.acf: appid/name/installdir/SizeOnDisk.
-    /// Без name не игра вовсе; Steamworks и Proton — не игры по определению.</summary>
+    /// <summary>One game from appmanifest_*.acf: appid/name/installdir/SizeOnDisk.
+    /// Without a name it is not a game at all; Steamworks and Proton are never games.</summary>
     internal static InstalledGame? SteamManifest(string acf, string steamapps)
     {
         string? Field(string name)
@@ -104,13 +104,13 @@ public static class GameLibrary
             // Only malformed JSON skips a single file; any other exception ends the Epic scan and
             // is caught in Find.
             try { g = EpicManifest(System.IO.File.ReadAllText(item)); }
-            catch (JsonException) { /* битый манифест — пропуск */ }
+            catch (JsonException) { /* broken manifest - skip */ }
             if (g is not null) yield return g;
         }
     }
 
-    /// <summary>Одна игра из Epic-.item (JSON): DisplayName/InstallLocation/
-    /// InstallSize; если AppCategories задан, в нём должно быть "games".</summary>
+    /// <summary>One game from an Epic .item file (JSON): DisplayName/InstallLocation/
+    /// InstallSize; if AppCategories is set, it must contain "games".</summary>
     internal static InstalledGame? EpicManifest(string json)
     {
         using var doc = JsonDocument.Parse(json);

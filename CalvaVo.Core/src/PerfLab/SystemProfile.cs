@@ -6,8 +6,8 @@ using Microsoft.Win32;
 namespace CalvaVo.Core.PerfLab;
 
 /// <summary>
-/// Профиль машины: устройство, процессор, память, видеоадаптер, системный
-/// диск, экран и сборка Windows. Неопределённые поля остаются null.
+/// Machine profile: device, processor, memory, graphics adapter, system
+/// drive, screen and Windows build. Fields that were not determined stay null.
 /// </summary>
 public sealed record SystemProfile
 {
@@ -25,17 +25,17 @@ public sealed record SystemProfile
     public bool? IsLaptop { get; init; }
     public string? CpuName { get; init; }
     public int? CpuCores { get; init; }
-    public int? CpuThreads { get; init; }       // логические ядра = потоки
+    public int? CpuThreads { get; init; }       // logical cores = threads
     public long? RamBytes { get; init; }
     public string? RamType { get; init; }
     public int? RamSpeedMHz { get; init; }
-    public string? RamFormFactor { get; init; } // DIMM/SODIMM/Другой
-    /// <summary>Объёмы модулей памяти по отдельности.</summary>
+    public string? RamFormFactor { get; init; } // DIMM/SODIMM/Other
+    /// <summary>Sizes of the individual memory modules.</summary>
     public IReadOnlyList<long> RamModules { get; init; } = [];
     public int? RamSlots { get; init; }
-    /// <summary>Максимально поддерживаемый объём памяти, не установленный.</summary>
+    /// <summary>Maximum supported memory size, not the installed amount.</summary>
     public long? RamMaxBytes { get; init; }
-    /// <summary>Активный видеоадаптер.</summary>
+    /// <summary>Active graphics adapter.</summary>
     public string? GpuName { get; init; }       // NVIDIA GeForce RTX 4090
     public long? VramBytes { get; init; }
     public string? SystemDriveMedia { get; init; } // NVMe SSD / SSD / HDD / USB HDD
@@ -44,14 +44,14 @@ public sealed record SystemProfile
     /// score.
     /// </summary>
     public long? SystemDriveFreeBytes { get; init; }
-    public long? SystemDriveTotalBytes { get; init; } // ёмкость диска: остаток 95 ГБ у диска 256 — одна история, 931 ГБ — другая
-    public bool? HasSsd { get; init; }          // по любому тому, не только системному
+    public long? SystemDriveTotalBytes { get; init; } // drive capacity: 95 GB left on a 256 GB drive is one story, on a 931 GB drive another
+    public bool? HasSsd { get; init; }          // on any volume, not only the system one
     public int? ScreenWidth { get; init; }
     public int? ScreenHeight { get; init; }
     public int? RefreshHz { get; init; }
     public string? WindowsBuild { get; init; }
 
-    /// <summary>Сколько ключевых полей определилось.</summary>
+    /// <summary>How many key fields were determined.</summary>
     public int Known => new object?[] {
         IsLaptop, CpuThreads, RamBytes, RamType, GpuName, VramBytes,
         SystemDriveMedia, SystemDriveFreeBytes

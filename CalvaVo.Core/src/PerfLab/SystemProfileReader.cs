@@ -243,7 +243,7 @@ public static class SystemProfileReader
         {
             // A partition without a letter reports '\0' and is skipped.
             string? letter = o["DriveLetter"] is char c and not '\0' ? c.ToString() : null;
-            if (letter != null && byNumber.TryGetValue(((long)Number(o, "DiskNumber")).ToString(), out string? media))
+            if (letter != null && byNumber.TryGetValue(Number(o, "DiskNumber").ToString(), out string? media))
                 byDrive[letter] = media;
         }
         return byDrive;

@@ -6,7 +6,7 @@ using CalvaVo.Core.Startup;
 
 namespace CalvaVo.Core.ProFeatures;
 
-/// <summary>נתוני דו״ח הבריאות — קלט טהור ל-<see cref="HealthReport.ToHtml"/>.</summary>
+/// <summary>Health report data - pure input for <see cref="HealthReport.ToHtml"/>.</summary>
 public sealed record HealthReportData(
     DateTimeOffset When,
     IReadOnlyList<Part> Drives,
@@ -17,14 +17,15 @@ public sealed record HealthReportData(
     IReadOnlyList<HistoryEntry> Cleans);
 
 /// <summary>
-/// דו״ח בריאות PC — HTML מעוצב שפותחים בדפדפן ושולחים למי שמתקן. בלי תוכנה, בלי אישור,
-/// בלי ספרייה: הדף עצמו הוא המוצר. <see cref="ToHtml"/> טהור על נתונים (בלי I/O) ⇒
-/// בדיק. ה-HTML נשמר כ-UTF-8 עם BOM. <see cref="Save"/> מעביר דרך
-/// <see cref="Redactor"/> — אותו סינון של היומן: ה-HTML נשלח הלאה.
+/// PC health report - styled HTML that is opened in a browser and sent to whoever does the
+/// repair. No software, no approval, no library: the page itself is the product.
+/// <see cref="ToHtml"/> is pure over data (no I/O), so it is testable. The HTML is saved as
+/// UTF-8 with a BOM. <see cref="Save"/> passes it through <see cref="Redactor"/> - the same
+/// filtering as the log, because the HTML gets sent on.
 /// </summary>
 public static class HealthReport
 {
-    /// <summary>כמה ניקויים אחרונים מוצגים.</summary>
+    /// <summary>How many of the most recent cleans are shown.</summary>
     public const int CleansShown = 10;
 
     /// <summary>
@@ -47,7 +48,7 @@ public static class HealthReport
         h.Append("<h1>").Append(Q(t("feat.report.t"))).Append("</h1><p class=\"note\">")
          .Append(Q(string.Format(t("feat.report.made"), d.When.ToString("yyyy-MM-dd HH:mm")))).Append("</p>");
 
-        // מקום פנוי במערכת
+        // Free space on the system
         h.Append("<h2>").Append(Q(t("feat.report.h.space"))).Append("</h2>");
         // A total of zero is treated like missing data, which keeps SpaceGuard.IsLow from being
         // given an empty drive.
@@ -62,7 +63,7 @@ public static class HealthReport
             h.Append("<p class=\"note\">").Append(Q(t("feat.report.nodata"))).Append("</p>");
         }
 
-        // כוננים — מה-HardwareInventory
+        // Drives - from HardwareInventory
         h.Append("<h2>").Append(Q(t("feat.report.h.drives"))).Append("</h2>");
         if (d.Drives.Count == 0)
         {
@@ -83,18 +84,18 @@ public static class HealthReport
             h.Append("</table>");
         }
 
-        // גורמי איטיות — זיהוי בלבד
+        // Causes of slowness - detection only
         h.Append("<h2>").Append(Q(t("feat.slow.t"))).Append("</h2>");
         AppendList(h, d.SlowCauses, t("feat.slow.none"));
 
-        // עלייה לאתחול
+        // Startup
         h.Append("<h2>").Append(Q(string.Format(t("feat.report.h.startup"), d.Startup.Count))).Append("</h2>");
         // The publisher is appended only when it is non-empty, so the line never ends in a bare
         // dash.
         AppendList(h, d.Startup.Select(s => s.Publisher.Length > 0
             ? $"{s.Name} — {s.Publisher}" : s.Name).ToList(), t("feat.report.none"));
 
-        // ניקויים אחרונים — מהיומן
+        // Recent cleans - from the log
         h.Append("<h2>").Append(Q(t("feat.report.h.cleans"))).Append("</h2>");
         // Cleans arrive newest first, limited to CleansShown (10) by LastCleans.
         AppendList(h, d.Cleans.Select(c => $"{c.When:yyyy-MM-dd HH:mm} · {c.Summary}").ToList(),
@@ -119,14 +120,14 @@ public static class HealthReport
         h.Append("</ul>");
     }
 
-    /// <summary>10 הניקויים האחרונים מהיומן — לטבלה ולרינדור, בלי I/O.</summary>
+    /// <summary>The 10 most recent cleans from the log - for the table and rendering, no I/O.</summary>
     public static IReadOnlyList<HistoryEntry> LastCleans(IEnumerable<HistoryRecord> records) =>
         records.Select(r => r.Entry).OfType<HistoryEntry>().Where(e => e.Kind == HistoryKind.Clean)
             .OrderByDescending(e => e.When).Take(CleansShown).ToList();
 
     /// <summary>
-    /// איסוף הדו״ח — כוננים, אתחול ויומן נקראים כל אחד בזהירות בנפרד: כשל משאיר את
-    /// הסעיף ריק. טקסט גורמי האיטיות מגיע מבחוץ.
+    /// Collects the report - drives, startup and log are each read carefully and separately: a
+    /// failure leaves that section empty. The slowness-cause text is supplied by the caller.
     /// </summary>
     public static HealthReportData Collect(Func<SlowCause, string> slowText)
     {
@@ -148,16 +149,16 @@ public static class HealthReport
         // A null system drive gives null total and free values, which the space section shows as
         // no data. The slow-cause measurement sits outside any try block, so a throw there fails
         // the whole collection.
-        return new HealthReportData(DateTimeOffset.Now, drives, sys?.Item1, sys?.Item2,
+        return new HealthReportData(DateTimeOffset.Now, drives, sys?.Total, sys?.Free,
             SlowPcDoctor.Rank(SlowPcDoctor.Measure()).Select(slowText).ToList(),
             startup, cleans);
     }
 
-    /// <summary>תיקיית ברירת מחדל: Documents\CalvaVo.</summary>
+    /// <summary>Default folder: Documents\CalvaVo.</summary>
     public static string DefaultFolder =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CalvaVo");
 
-    /// <summary>שמירה מסוננת + BOM; מחזיר את נתיב הקובץ.</summary>
+    /// <summary>Redacted save + BOM; returns the file path.</summary>
     public static string Save(string html, string? folder = null)
     {
         folder ??= DefaultFolder;
@@ -174,21 +175,22 @@ public static class HealthReport
     }
 
     /// <summary>
-    /// סינון הדו״ח ב-Redactor של היומן. שם המוצר מוגן מהסינון בזמן ההחלפה, ומצייני
-    /// הסינון (&lt;user&gt; וכו') מקודדים כדי שהדפדפן יציג אותם ולא יבלע אותם כתגיות.
+    /// Redacts the report with the log's Redactor. The product name is protected from redaction
+    /// during the replacement, and the redaction markers (&lt;user&gt; etc.) are encoded so the
+    /// browser shows them instead of swallowing them as tags.
     /// </summary>
     public static string Redact(string html, Redactor redactor)
     {
         // The product name is swapped for a control-character token before redaction so the
         // redactor cannot rewrite it, then restored afterwards; the token must not occur in normal
         // report text.
-        var s = redactor.Apply(html.Replace("CalvaVo", MsixPlaceholder));
+        var s = redactor.Apply(html.Replace("CalvaVo", ProductNamePlaceholder));
         // The redactor leaves markers such as <user> in the text; a browser would parse them as
         // unknown tags and hide them, so they are re-encoded as visible text. Only these five
         // marker names are handled.
         foreach (var tag in new[] { "user", "computer", "id", "ip", "mac" })
             s = s.Replace("<" + tag + ">", "&lt;" + tag + "&gt;");
-        return s.Replace(MsixPlaceholder, "CalvaVo");
+        return s.Replace(ProductNamePlaceholder, "CalvaVo");
     }
 
     /// <summary>
@@ -197,5 +199,5 @@ public static class HealthReport
     /// </summary>
     internal static string Q(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
 
-    private const string MsixPlaceholder = "\u0001RC\u0001";
+    private const string ProductNamePlaceholder = "\u0001RC\u0001";
 }

@@ -59,7 +59,7 @@ public static class DeepUninstall
         string? ourKey = FindKeys(bareName, _ => true).FirstOrDefault()?.Path;
         // Absolute deadline covering both the process wait and the polling below, so the total
         // never runs past one timeout from here.
-        DateTime start2 = DateTime.UtcNow + timeout;
+        DateTime deadline = DateTime.UtcNow + timeout;
         if (process != null)
         {
             try
@@ -77,7 +77,7 @@ public static class DeepUninstall
 
         // Some uninstallers hand off to a child process and exit early, so the key is polled until
         // the deadline rather than judged the moment the process exits.
-        while (DateTime.UtcNow < start2)
+        while (DateTime.UtcNow < deadline)
         {
             if (ourKey == null || !KeyExists(ourKey))
             {
@@ -149,10 +149,10 @@ public static class DeepUninstall
         List<Leftover> found = [];
         // Candidates in normalized form, each only once.
         List<string> direct = candidates.Select(PathSafety.Normalize).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        int checked_ = 0;
+        int checkedCount = 0;
         foreach (string path in direct)
         {
-            OperationProgress.Report(OperationProgress.Text("progress.message.leftover-folder-candidates"), checked_++, direct.Count, path, true);
+            OperationProgress.Report(OperationProgress.Text("progress.message.leftover-folder-candidates"), checkedCount++, direct.Count, path, true);
             // Skipped: missing folders, a root itself, anything outside the roots, anything
             // PathSafety refuses, generic names, folders tied to a path in use, and folders inside
             // one already found.

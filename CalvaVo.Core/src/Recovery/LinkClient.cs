@@ -12,7 +12,7 @@ public sealed class LinkClient
     private readonly Uri _base;
     public const int ChunkSize = 256 * 1024;
 
-    public LinkClient(IPAddress phone, int port = 47110, HttpMessageHandler? handler = null)
+    public LinkClient(IPAddress phone, int port = LinkWire.Port, HttpMessageHandler? handler = null)
     {
         // IPv6 literals need brackets in a URI, otherwise the port colon would be misread.
         _base = new Uri($"http://{(phone.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? $"[{phone}]" : $"{phone}")}:{port}/");
@@ -55,7 +55,7 @@ public sealed class LinkClient
             progress?.Invoke(PairStep.Connecting);
             byte[] pcPub = LinkCrypto.PublicKeyBytes(me.Key), pcNonce = RandomNumberGenerator.GetBytes(16);
             var hello = await _http.PostAsync(new Uri(_base, "link/v1/hello"),
-                Body(new LinkWire.Hello(1, B64(pcPub), B64(pcNonce))), ct);
+                Body(new LinkWire.Hello(LinkCrypto.Version, B64(pcPub), B64(pcNonce))), ct);
             // A 403 body is matched by substring, so the phone's refusal reason only needs to
             // contain the marker text.
             if (hello.StatusCode == HttpStatusCode.Forbidden)
@@ -72,7 +72,7 @@ public sealed class LinkClient
             var h = await hello.Content.ReadFromJsonAsync<LinkWire.HelloReply>(ct);
             // A null reply and any version other than 1 both end here, before any key material
             // from the reply is used.
-            if (h?.V != 1)
+            if (h?.V != LinkCrypto.Version)
                 return Fail("The phone speaks a different Rain Link version. Update both apps.");
             byte[] phonePub = UnB64(h.PhonePub), phoneNonce = UnB64(h.PhoneNonce);
             var keys = LinkCrypto.Derive(me.Key, phonePub, pcNonce, phoneNonce);
@@ -134,7 +134,7 @@ public sealed class LinkClient
             return null;
         byte[] pcPub = LinkCrypto.PublicKeyBytes(me.Key), pcNonce = RandomNumberGenerator.GetBytes(16);
         var hello = await _http.PostAsync(new Uri(_base, "link/v1/rhello"),
-            Body(new { v = 1, pc = LinkCrypto.PeerId(pcPub), pcNonce = B64(pcNonce) }), ct);
+            Body(new { v = LinkCrypto.Version, pc = LinkCrypto.PeerId(pcPub), pcNonce = B64(pcNonce) }), ct);
         if (!hello.IsSuccessStatusCode)
             return null;
         using var doc = JsonDocument.Parse(await hello.Content.ReadAsStringAsync(ct));

@@ -69,7 +69,7 @@ public static class LinkCrypto
             // same order. The 64 bytes of output are split into a 32-byte message key and a
             // 32-byte confirm key.
             byte[] okm = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 64, Concat(pcNonce, phoneNonce), info);
-            return new SessionKeys(okm[..32].ToArray(), okm[32..].ToArray());
+            return new SessionKeys(okm[..32], okm[32..]);
         }
         finally
         {

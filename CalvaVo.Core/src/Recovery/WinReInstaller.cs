@@ -103,14 +103,14 @@ public static class WinReInstaller
                 if (!listed.Output.Contains(d, StringComparison.OrdinalIgnoreCase))
                     report.Missing.Add("driver not listed after add: " + d);
             }
-            foreach (var notFile in RequiredInImage.Concat(new[]
+            foreach (var requiredFile in RequiredInImage.Concat(new[]
                      {
                          @"Sources\Recovery\Tools\" + ToolExe,
                          @"Sources\Recovery\Tools\WinREConfig.xml",
                          @"Sources\Recovery\Tools\pc.key",
                      }))
             {
-                if (!File.Exists(Path.Combine(mount, notFile))) report.Missing.Add(notFile);
+                if (!File.Exists(Path.Combine(mount, requiredFile))) report.Missing.Add(requiredFile);
             }
 
             report.Step(report.Missing.Count == 0

@@ -75,7 +75,7 @@ public sealed class GamingEssentials
                 case "xna":
                     // The 32-bit node path is fixed, and only the existence of the Installed value
                     // is tested, not its content.
-                    runtime.IsInstalled = RegistryKeyExists(@"SOFTWARE\WOW6432Node\Microsoft\XNA\Framework\v4.0", "Installed");
+                    runtime.IsInstalled = RegistryValueExists(@"SOFTWARE\WOW6432Node\Microsoft\XNA\Framework\v4.0", "Installed");
                     break;
             }
         }
@@ -190,7 +190,7 @@ public sealed class GamingEssentials
         return (false, "");
     }
 
-    private static bool RegistryKeyExists(string path, string value)
+    private static bool RegistryValueExists(string path, string value)
     {
         try
         {

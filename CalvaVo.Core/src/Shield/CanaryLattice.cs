@@ -5,13 +5,13 @@ using System.Text.Json;
 namespace CalvaVo.Core.Shield;
 
 /// <summary>
-/// Мрежа от файлове-примамки, които изглеждат като обикновени документи.
-/// Докато никой не ги пипа, нищо не се случва. Ако програма започне да ги
-/// криптира, промяната им е сигнал за тревога.
+/// A network of decoy files that look like ordinary documents.
+/// As long as nobody touches them, nothing happens. If a program starts to
+/// encrypt them, the change to them is the alarm signal.
 /// </summary>
 public sealed class CanaryLattice
 {
-    /// <summary>Маркерът в името на примамките.</summary>
+    /// <summary>The marker in the decoys' names.</summary>
     public const string Marker = "CalvaVo - do not delete";
 
     /// <summary>
@@ -63,7 +63,7 @@ public sealed class CanaryLattice
             catch { }
         }
 
-        // Стандартните потребителски папки: документи, снимки, музика, видео, работен плот.
+        // The standard user folders: documents, pictures, music, videos, desktop.
         foreach (var sd in new[]
         {
             Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures,
@@ -72,14 +72,14 @@ public sealed class CanaryLattice
         })
         {
             var path = Environment.GetFolderPath(sd);
-            // Под SYSTEM тези папки сочат в System32 – там примамки не се слагат.
+            // Under SYSTEM these folders point into System32 - no decoys are placed there.
             if (!path.Contains("\\system32\\", StringComparison.OrdinalIgnoreCase))
                 Add(path, folders);
         }
         Add(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), folders);
 
-        // Същите папки за всеки потребителски профил в Users\.
+        // The same folders for every user profile under Users\.
         try
         {
             // The Users root is found from the drive that holds the system directory, with C:\
@@ -136,18 +136,18 @@ public sealed class CanaryLattice
         File.Move(tmp, StatePath, true);
     }
 
-    /// <summary>Поставя примамките във всяка папка; съществуващите се презаписват.</summary>
+    /// <summary>Places the decoys in every folder; existing ones are overwritten.</summary>
     public IReadOnlyList<Canary> Place(IEnumerable<string>? folders = null)
     {
         var placed = new List<Canary>();
         // Passing folders explicitly replaces the defaults entirely; the two lists are not merged.
         foreach (var folder in folders ?? DefaultFolders())
         {
-            // Примамките със стари имена се премахват.
+            // Decoys with old names are removed.
             SweepRetired(folder);
             foreach (var (tag, name) in Slots)
             {
-                var path = Path.Combine(folder, name + "CalvaVo - do not delete.docx.txt");
+                var path = Path.Combine(folder, name + Marker + ".docx.txt");
                 try
                 {
                     var body = Body(folder, tag);
@@ -177,7 +177,7 @@ public sealed class CanaryLattice
     }
 
     /// <summary>
-    /// Разпознава собствените примамки по името: текущия маркер или някой от старите.
+    /// Recognizes our own decoys by name: the current marker or one of the old ones.
     /// </summary>
     private static bool IsOurDecoy(string fileName) =>
         fileName.Contains(Marker, StringComparison.OrdinalIgnoreCase) ||
@@ -201,7 +201,7 @@ public sealed class CanaryLattice
         try { if (File.Exists(StatePath)) File.Delete(StatePath); } catch { }
     }
 
-    /// <summary>Проверява всички примамки: липсващи / непроменени / променени / криптирани.</summary>
+    /// <summary>Checks all decoys: missing / intact / changed / encrypted.</summary>
     public IReadOnlyList<CanaryCheck> Verify()
     {
         var checks = new List<CanaryCheck>();
@@ -223,7 +223,7 @@ public sealed class CanaryLattice
                     checks.Add(new CanaryCheck { Canary = c, Verdict = CanaryVerdict.Intact });
                     continue;
                 }
-                // Променен. Висока ентропия или рязък скок = криптиране; иначе – просто променен.
+                // Changed. High entropy or a sharp jump = encryption; otherwise just changed.
                 var entropy = Entropy.Of(bytes);
                 // Entropy ranges from 0 to 8 bits per byte. The plain-text body sits around 4 to
                 // 5, so output above 7.2 is close to random. A rise of 2.5, for example from 4.6
@@ -248,8 +248,8 @@ public sealed class CanaryLattice
     }
 
     /// <summary>
-    /// Проба от файловете в папка: колко от файловете с познат тип
-    /// не приличат на типа, за който се представят.
+    /// A sample of the files in a folder: how many of the files of a known type
+    /// do not look like the type they claim to be.
     /// </summary>
     public static (int Sampled, int Suspicious) SampleTree(string folder, int limit = 40)
     {
@@ -264,7 +264,7 @@ public sealed class CanaryLattice
                 if (IsOurDecoy(Path.GetFileName(path))) continue;
                 switch (Entropy.LooksLikeItsOwnType(path))
                 {
-                    case null: // непознат тип – пропускаме
+                    case null: // unknown type - skip
                         continue;
                     case var known:
                         sampled++;

@@ -3,9 +3,9 @@ using System.Text;
 namespace CalvaVo.Core.Shield;
 
 /// <summary>
-/// Ентропия на Шанън (бита на байт) и проверка дали файл прилича на типа,
-/// за който се представя. Криптираните данни са почти неотличими от
-/// случаен шум, затова ентропията е основният им белег.
+/// Shannon entropy (bits per byte) and a check of whether a file looks like
+/// the type it claims to be. Encrypted data is almost indistinguishable from
+/// random noise, so entropy is its main telltale sign.
 /// </summary>
 public static class Entropy
 {
@@ -28,7 +28,7 @@ public static class Entropy
         return sum;
     }
 
-    /// <summary>Ентропията върху проба: началото и края на файла.</summary>
+    /// <summary>Entropy over a sample: the start and the end of the file.</summary>
     public static (double Head, double Tail) OfFile(string path, int sample = 4096)
     {
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
@@ -46,13 +46,13 @@ public static class Entropy
         return (Of(head), Of(tail));
     }
 
-    // Текстовите формати се проверяват като текст, не по сигнатура.
+    // Text formats are checked as text, not by signature.
     private static readonly HashSet<string> TextLike = new(StringComparer.OrdinalIgnoreCase)
     {
         ".txt", ".csv", ".log", ".md", ".json", ".xml", ".html", ".htm", ".ini", ".cfg", ".yml", ".yaml", ".sql"
     };
 
-    // Първите байтове на по-разпространените формати.
+    // The first bytes of the more common formats.
     private static readonly Dictionary<string, byte[][]> Signatures = new(StringComparer.OrdinalIgnoreCase)
     {
         [".docx"] = [Sig("PK")], [".xlsx"] = [Sig("PK")], [".pptx"] = [Sig("PK")], [".zip"] = [Sig("PK")], [".odt"] = [Sig("PK")],
@@ -67,8 +67,8 @@ public static class Entropy
     };
 
     /// <summary>
-    /// Прилича ли този файл на това, за което се представя?
-    /// null = типът не е известен.
+    /// Does this file look like what it claims to be?
+    /// null = the type is not known.
     /// </summary>
     public static bool? LooksLikeItsOwnType(string path)
     {
@@ -110,12 +110,12 @@ public static class Entropy
             int control = 0;
             foreach (var b in buf)
             {
-                if (b == 0) return false;                       // нулев байт – не е текст
+                if (b == 0) return false;                       // null byte - not text
                 // Tab, newline, carriage return and the other bytes from 9 to 13 are normal
                 // whitespace and are not counted.
-                if (b < 9 || (b > 13 && b < 32)) control++;     // управляващ знак
+                if (b < 9 || (b > 13 && b < 32)) control++;     // control character
             }
-            // < 20% управляващи знаци => текст, независимо от кодировката.
+            // < 20% control characters => text, regardless of the encoding.
             return control * 5 < buf.Length;
         }
         catch { return true; }

@@ -1,7 +1,7 @@
 namespace CalvaVo.Core.Shield;
 
 /// <summary>
-/// Попадение при проверка: сигнатурно или евристично.
+/// A hit found during a scan: signature-based or heuristic.
 /// </summary>
 public sealed class ScanHit
 {
