@@ -296,7 +296,7 @@ public partial class MainWindow
                 ProgramsStatus.Text = "";
                 return;
             }
-            var (_, removed) = await RunTracked(() => DeepUninstall.RemoveFolders(row.Name, leftovers));
+            var (_, removed) = await RunTracked(() => DeepUninstall.RemoveLeftovers(row.Name, leftovers));
             ProgramsStatus.Text = string.Format(_strings["feat.deepuninstall.done"], removed, row.Name);
         }
         catch (Exception ex)

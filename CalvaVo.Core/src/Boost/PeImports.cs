@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 
 /// <summary>
-/// Imported function names from the native side of a PE file: read straight off
+/// Imported library (DLL) names from the native side of a PE file: read straight off
 /// disk, so it works without privileges, without opening the process, and on a
 /// file that has since been deleted. .NET ships no such reader.
 /// </summary>
@@ -72,9 +72,9 @@ internal static class PeImports
         };
     }
 
-    private static List<string> Walk(BinaryReader reader, long sections, int count, long directories)
+    private static List<string> Walk(BinaryReader reader, long sectionTable, int count, long directories)
     {
-        var table = ReadSections(reader, sections, count);
+        var table = ReadSections(reader, sectionTable, count);
 
         var stream = reader.BaseStream;
         // Each directory entry is 8 bytes (RVA, size), so +8 skips the export entry.
@@ -85,8 +85,8 @@ internal static class PeImports
             return new List<string>();
         }
 
-        var at = ToFileOffset(table, rva);
-        if (at is null)
+        var importTable = ToFileOffset(table, rva);
+        if (importTable is null)
         {
             return new List<string>();
         }
@@ -96,7 +96,7 @@ internal static class PeImports
         {
             // Import descriptors are 20 bytes with the library name's RVA at offset 12. The limit
             // of 512 bounds the walk on a table with no zeroed terminator.
-            var entry = at.Value + (i * 20L);
+            var entry = importTable.Value + (i * 20L);
             if (entry + 20 > stream.Length)
             {
                 break;
@@ -109,21 +109,21 @@ internal static class PeImports
                 break; // the zeroed descriptor ends the table
             }
 
-            var name = ToFileOffset(table, nameRva);
-            if (name is null)
+            var nameOffset = ToFileOffset(table, nameRva);
+            if (nameOffset is null)
             {
                 break;
             }
 
-            var value = ReadAsciiZ(reader, name.Value);
-            if (value.Length == 0)
+            var library = ReadAsciiZ(reader, nameOffset.Value);
+            if (library.Length == 0)
             {
                 break;
             }
 
             // One entry per imported library, upper-cased so callers can compare names however the
             // file spells them.
-            names.Add(value.ToUpperInvariant());
+            names.Add(library.ToUpperInvariant());
         }
 
         return names;

@@ -73,9 +73,9 @@ public static class SystemProfileReader
             // The generic "RAM" type never overwrites a specific one, so the last specific type
             // reported wins.
             if (memoryType != "RAM") ramType = memoryType;
-            int module = (int)Number(o, "Speed");
+            int moduleSpeed = (int)Number(o, "Speed");
             // Keeps the lowest speed across modules, and modules that report 0 are left out.
-            if (module > 0) speed = speed == null ? module : Math.Min(speed.Value, module);
+            if (moduleSpeed > 0) speed = speed == null ? moduleSpeed : Math.Min(speed.Value, moduleSpeed);
             long form = Number(o, "FormFactor");
             // Codes other than 8 and 12 keep the earlier value, so one module with an unknown form
             // doesn't erase it.

@@ -301,7 +301,7 @@ public static class DeepUninstall
     /// <summary>Puts the approved leftover folders into a backup batch (first moving, then — via the
     /// manifest — restorable), registry keys through export-and-delete. Returns the backup's id,
     /// restorable with <see cref="Restore"/>. Nothing is deleted outright.</summary>
-    public static (string? BackupId, int Done) RemoveFolders(string program, IEnumerable<Leftover> chosen, string? backupRoot = null, bool record = true)
+    public static (string? BackupId, int Done) RemoveLeftovers(string program, IEnumerable<Leftover> chosen, string? backupRoot = null, bool record = true)
     {
         // A timestamp keeps backups in time order, and six hex characters of a GUID keep two runs
         // in the same second apart.

@@ -69,12 +69,12 @@ public sealed class LinkClient
                 return Fail(msg);
             }
             hello.EnsureSuccessStatusCode();
-            var h = await hello.Content.ReadFromJsonAsync<LinkWire.HelloReply>(ct);
+            var reply = await hello.Content.ReadFromJsonAsync<LinkWire.HelloReply>(ct);
             // A null reply and any version other than 1 both end here, before any key material
             // from the reply is used.
-            if (h?.V != LinkCrypto.Version)
+            if (reply?.V != LinkCrypto.Version)
                 return Fail("The phone speaks a different Rain Link version. Update both apps.");
-            byte[] phonePub = UnB64(h.PhonePub), phoneNonce = UnB64(h.PhoneNonce);
+            byte[] phonePub = UnB64(reply.PhonePub), phoneNonce = UnB64(reply.PhoneNonce);
             var keys = LinkCrypto.Derive(me.Key, phonePub, pcNonce, phoneNonce);
             string code = LinkCrypto.ShortCode(pcPub, phonePub, pcNonce, phoneNonce);
             progress?.Invoke(PairStep.ShowCode);

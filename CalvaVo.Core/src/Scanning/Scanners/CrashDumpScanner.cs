@@ -29,10 +29,10 @@ public sealed class CrashDumpScanner : IScanner
 
         // Minidumps, MEMORY.DMP and the report archive are summed into one finding, so the counts
         // add up across all three sources.
-        var (minidumps, mt, mc) = FolderContents.Measure(Path.Combine(windows, "Minidump"), context.Cancellation);
+        var (minidumps, minidumpBytes, minidumpCount) = FolderContents.Measure(Path.Combine(windows, "Minidump"), context.Cancellation);
         allTargets.AddRange(minidumps);
-        bytes += mt;
-        count += mc;
+        bytes += minidumpBytes;
+        count += minidumpCount;
 
         var memory = Path.Combine(windows, "MEMORY.DMP");
         if (File.Exists(memory))
@@ -51,12 +51,12 @@ public sealed class CrashDumpScanner : IScanner
             }
         }
 
-        var (reports, rt, rc) = FolderContents.Measure(
+        var (reports, reportBytes, reportCount) = FolderContents.Measure(
             Path.Combine(reportData, "Microsoft", "Windows", "WER", "ReportArchive"),
             context.Cancellation);
         allTargets.AddRange(reports);
-        bytes += rt;
-        count += rc;
+        bytes += reportBytes;
+        count += reportCount;
 
         if (count == 0)
         {

@@ -32,10 +32,10 @@ public sealed class SetupLogScanner : IScanner
         {
             // Seven-day age floor per folder; the totals from both folders are summed into one
             // finding.
-            var (targets, t, c) = FolderContents.Measure(folder, context.Cancellation, TimeSpan.FromDays(7));
+            var (targets, folderBytes, folderCount) = FolderContents.Measure(folder, context.Cancellation, TimeSpan.FromDays(7));
             allTargets.AddRange(targets);
-            bytes += t;
-            count += c;
+            bytes += folderBytes;
+            count += folderCount;
         }
         // The finding is emitted only when at least one old log was found across both folders.
         if (count == 0)
