@@ -37,7 +37,7 @@ public static class HealthReport
         var h = new StringBuilder();
         h.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\">")
          .Append("<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\"><title>")
-         .Append(Q(t("feat.report.t"))).Append("</title><style>")
+         .Append(Encode(t("feat.report.t"))).Append("</title><style>")
          .Append("body{font-family:Segoe UI,system-ui,sans-serif;margin:24px auto;color:#1b2430;")
          .Append("background:#fff;max-width:900px;padding:0 16px}")
          .Append("h1{font-size:24px;margin:0 0 4px}h2{font-size:17px;margin:26px 0 8px;border-bottom:1px solid #d9dee5;padding-bottom:4px}")
@@ -45,29 +45,29 @@ public static class HealthReport
          .Append("td{padding:5px 10px 5px 0;border-bottom:1px solid #eef1f4;vertical-align:top}.warn{color:#b45309;font-weight:600}")
          .Append("ul{padding-left:20px;font-size:14px}li{margin:3px 0}")
          .Append("</style></head><body>");
-        h.Append("<h1>").Append(Q(t("feat.report.t"))).Append("</h1><p class=\"note\">")
-         .Append(Q(string.Format(t("feat.report.made"), d.When.ToString("yyyy-MM-dd HH:mm")))).Append("</p>");
+        h.Append("<h1>").Append(Encode(t("feat.report.t"))).Append("</h1><p class=\"note\">")
+         .Append(Encode(string.Format(t("feat.report.made"), d.When.ToString("yyyy-MM-dd HH:mm")))).Append("</p>");
 
         // Free space on the system
-        h.Append("<h2>").Append(Q(t("feat.report.h.space"))).Append("</h2>");
+        h.Append("<h2>").Append(Encode(t("feat.report.h.space"))).Append("</h2>");
         // A total of zero is treated like missing data, which keeps SpaceGuard.IsLow from being
         // given an empty drive.
         if (d.SystemTotal is { } st && st > 0 && d.SystemFree is { } sf)
         {
             var low = SpaceGuard.IsLow(st, sf);
-            h.Append("<p").Append(low ? " class=\"warn\"" : "").Append('>').Append(Q(
+            h.Append("<p").Append(low ? " class=\"warn\"" : "").Append('>').Append(Encode(
                 string.Format(t("feat.report.space"), RainEngine.FormatSize(sf), RainEngine.FormatSize(st)))).Append("</p>");
         }
         else
         {
-            h.Append("<p class=\"note\">").Append(Q(t("feat.report.nodata"))).Append("</p>");
+            h.Append("<p class=\"note\">").Append(Encode(t("feat.report.nodata"))).Append("</p>");
         }
 
         // Drives - from HardwareInventory
-        h.Append("<h2>").Append(Q(t("feat.report.h.drives"))).Append("</h2>");
+        h.Append("<h2>").Append(Encode(t("feat.report.h.drives"))).Append("</h2>");
         if (d.Drives.Count == 0)
         {
-            h.Append("<p class=\"note\">").Append(Q(t("feat.report.nodata"))).Append("</p>");
+            h.Append("<p class=\"note\">").Append(Encode(t("feat.report.nodata"))).Append("</p>");
         }
         else
         {
@@ -77,31 +77,31 @@ public static class HealthReport
                 // An optional note key is translated, and a missing key leaves an empty cell so
                 // every row keeps three cells.
                 var note = p.NoteKey is null ? "" : t(p.NoteKey);
-                h.Append("<tr><td>").Append(Q(p.Name)).Append("</td><td>").Append(Q(p.Detail))
-                 .Append(p.Reading is null ? "" : " · " + Q(p.Reading)).Append("</td><td")
-                 .Append(p.IsWarning ? " class=\"warn\"" : "").Append('>').Append(Q(note)).Append("</td></tr>");
+                h.Append("<tr><td>").Append(Encode(p.Name)).Append("</td><td>").Append(Encode(p.Detail))
+                 .Append(p.Reading is null ? "" : " · " + Encode(p.Reading)).Append("</td><td")
+                 .Append(p.IsWarning ? " class=\"warn\"" : "").Append('>').Append(Encode(note)).Append("</td></tr>");
             }
             h.Append("</table>");
         }
 
         // Causes of slowness - detection only
-        h.Append("<h2>").Append(Q(t("feat.slow.t"))).Append("</h2>");
+        h.Append("<h2>").Append(Encode(t("feat.slow.t"))).Append("</h2>");
         AppendList(h, d.SlowCauses, t("feat.slow.none"));
 
         // Startup
-        h.Append("<h2>").Append(Q(string.Format(t("feat.report.h.startup"), d.Startup.Count))).Append("</h2>");
+        h.Append("<h2>").Append(Encode(string.Format(t("feat.report.h.startup"), d.Startup.Count))).Append("</h2>");
         // The publisher is appended only when it is non-empty, so the line never ends in a bare
         // dash.
         AppendList(h, d.Startup.Select(s => s.Publisher.Length > 0
             ? $"{s.Name} — {s.Publisher}" : s.Name).ToList(), t("feat.report.none"));
 
         // Recent cleans - from the log
-        h.Append("<h2>").Append(Q(t("feat.report.h.cleans"))).Append("</h2>");
+        h.Append("<h2>").Append(Encode(t("feat.report.h.cleans"))).Append("</h2>");
         // Cleans arrive newest first, limited to CleansShown (10) by LastCleans.
         AppendList(h, d.Cleans.Select(c => $"{c.When:yyyy-MM-dd HH:mm} · {c.Summary}").ToList(),
             t("feat.report.none"));
 
-        h.Append("<p class=\"note\" style=\"margin-top:28px\">").Append(Q(t("feat.report.foot")))
+        h.Append("<p class=\"note\" style=\"margin-top:28px\">").Append(Encode(t("feat.report.foot")))
          .Append("</p></body></html>");
         return h.ToString();
     }
@@ -197,7 +197,7 @@ public static class HealthReport
     /// Null is encoded as an empty string, so optional fields never throw and leave no gap in the
     /// markup.
     /// </summary>
-    internal static string Q(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+    internal static string Encode(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
 
     private const string ProductNamePlaceholder = "\u0001RC\u0001";
 }
