@@ -35,9 +35,9 @@ public sealed class HistoryRow : INotifyPropertyChanged
         {
             When = "";
             KindLabel = strings["history.unreadable"];
-            KindBrush = Brushes2.Warn;
+            KindBrush = StatusBrushes.Warn;
             Summary = $"{record.File}, line {record.Line}: {record.Problem}";
-            OutcomeLabel = ""; OutcomeBrush = Brushes2.Dim;
+            OutcomeLabel = ""; OutcomeBrush = StatusBrushes.Dim;
             ReversibleLabel = "";
             DetailText = "";
             return;
@@ -51,9 +51,9 @@ public sealed class HistoryRow : INotifyPropertyChanged
         // Any outcome other than Ok or Partial is drawn in red.
         OutcomeBrush = entry.Outcome switch
         {
-            HistoryOutcome.Ok => Brushes2.Good,
-            HistoryOutcome.Partial => Brushes2.Warn,
-            _ => Brushes2.Frozen(180, 35, 54),
+            HistoryOutcome.Ok => StatusBrushes.Good,
+            HistoryOutcome.Partial => StatusBrushes.Warn,
+            _ => StatusBrushes.Frozen(180, 35, 54),
         };
         ReversibleLabel = strings[$"history.reversible.{entry.Reversible}"];
 

@@ -208,7 +208,7 @@ public partial class MainWindow
         return new Border
         {
             Height = EcoCardHeight, Margin = new Thickness(0, 0, 10, 0), Padding = new Thickness(12),
-            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), BorderBrush = Brushes2.Frozen(0xDD, 0xE3, 0xEA),
+            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), BorderBrush = StatusBrushes.Frozen(0xDD, 0xE3, 0xEA),
             Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = body },
         };
     }

@@ -64,7 +64,7 @@ public partial class MainWindow
                           + (report.RecentCrashReports > 0
                               ? " " + string.Format(_strings["notice.crash-evidence"], report.RecentCrashReports)
                               : "");
-                    row.ResultBrush = Brushes2.Good;
+                    row.ResultBrush = StatusBrushes.Good;
                     break;
                 }
                 case "report":
@@ -73,7 +73,7 @@ public partial class MainWindow
                     row.OpenPath = await RunTracked(() => HealthReport.Save(HealthReport.ToHtml(HealthReport.Collect(c =>
                         string.Format(_strings[$"feat.slow.c.{c.Kind.ToString().ToLowerInvariant()}"], c.Value.ToString("0.#"))), k => _strings[k]), _schedule.ReportFolder.Length > 0 ? _schedule.ReportFolder : null));
                     row.Result = string.Format(_strings["feat.report.saved"], row.OpenPath);
-                    row.ResultBrush = Brushes2.Good;
+                    row.ResultBrush = StatusBrushes.Good;
                     OpenInBrowser(row.OpenPath);
                     break;
                 case "ghost":
@@ -82,7 +82,7 @@ public partial class MainWindow
                     if (ghosts.Count == 0)
                     {
                         row.Result = _strings["feat.ghost.none"];
-                        row.ResultBrush = Brushes2.Good;
+                        row.ResultBrush = StatusBrushes.Good;
                         break;
                     }
                     // At most 15 tasks are listed, with an ellipsis line when there are more; the
@@ -97,12 +97,12 @@ public partial class MainWindow
                     if (go != MessageBoxResult.OK)
                     {
                         row.Result = string.Format(_strings["feat.ghost.found"], ghosts.Count);
-                        row.ResultBrush = Brushes2.Warn;
+                        row.ResultBrush = StatusBrushes.Warn;
                         break;
                     }
                     var done = await RunTracked(() => CalvaVo.Core.Programs.GhostTasks.Remove(ghosts));
                     row.Result = string.Format(_strings["feat.ghost.done"], done.Item2);
-                    row.ResultBrush = Brushes2.Good;
+                    row.ResultBrush = StatusBrushes.Good;
                     break;
                 }
                 case "turbo":
@@ -112,13 +112,13 @@ public partial class MainWindow
                     {
                         var restored = await RunTracked(_turbo.Stop);
                         row.Result = string.Format(_strings["feat.turbo.off"], restored);
-                        row.ResultBrush = Brushes2.Dim;
+                        row.ResultBrush = StatusBrushes.Dim;
                     }
                     else
                     {
                         var paused = await RunTracked(() => _turbo.Start(ScheduleConfig.Load().TurboExclusions));
                         row.Result = string.Format(_strings["feat.turbo.on"], paused.Count);
-                        row.ResultBrush = Brushes2.Good;
+                        row.ResultBrush = StatusBrushes.Good;
                     }
                     break;
                 case "faster":
@@ -129,7 +129,7 @@ public partial class MainWindow
                     FasterPanel.Visibility = Visibility.Visible;
                     FasterPanel.BringIntoView();
                     row.Result = string.Format(_strings["feat.faster.found"], candidates.Count);
-                    row.ResultBrush = Brushes2.Dim;
+                    row.ResultBrush = StatusBrushes.Dim;
                     break;
                 }
 
@@ -144,7 +144,7 @@ public partial class MainWindow
                     row.Result = config.SpaceGuard
                         ? string.Format(_strings["feat.space.on"], free is { } f ? RainEngine.FormatSize(f.Item2) : "—")
                         : _strings["feat.space.off"];
-                    row.ResultBrush = config.SpaceGuard ? Brushes2.Good : Brushes2.Dim;
+                    row.ResultBrush = config.SpaceGuard ? StatusBrushes.Good : StatusBrushes.Dim;
                     break;
                 }
                 case "update":
@@ -155,7 +155,7 @@ public partial class MainWindow
                         + (report.RebootRequired ? " " + _strings["feat.update.reboot"] : "");
                     // Any driver or runtime failure turns the result to a warning, even when some
                     // installs succeeded.
-                    row.ResultBrush = report.DriversFailed + report.RuntimesFailed == 0 ? Brushes2.Good : Brushes2.Warn;
+                    row.ResultBrush = report.DriversFailed + report.RuntimesFailed == 0 ? StatusBrushes.Good : StatusBrushes.Warn;
                     break;
                 }
             }
@@ -164,7 +164,7 @@ public partial class MainWindow
         {
             // Any exception ends the action with its message shown in red.
             row.Result = ex.Message;
-            row.ResultBrush = Brushes2.Frozen(180, 35, 54);
+            row.ResultBrush = StatusBrushes.Frozen(180, 35, 54);
         }
         finally
         {

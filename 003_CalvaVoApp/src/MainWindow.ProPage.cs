@@ -98,7 +98,7 @@ public partial class MainWindow
             row.Badge = owned
                 ? _strings[plusFeature ? "pro.plus.included" : "pro.included"]
                 : _strings[plusFeature ? "pro.plus.chip" : "pro.locked"];
-            row.BadgeBrush = owned ? Brushes2.Good : Brushes2.Dim;
+            row.BadgeBrush = owned ? StatusBrushes.Good : StatusBrushes.Dim;
             row.OpenLabel = _strings["feat.report.open"];
             row.ActionLabel = row.Id switch
             {

@@ -43,12 +43,12 @@ public partial class MainWindow
             SlowPanel.Visibility = Visibility.Visible;
             SlowPanel.BringIntoView();
             row.Result = SlowNote.Text;
-            row.ResultBrush = causes.Count == 0 ? Brushes2.Good : Brushes2.Warn;
+            row.ResultBrush = causes.Count == 0 ? StatusBrushes.Good : StatusBrushes.Warn;
         }
         catch (Exception ex)
         {
             row.Result = ex.Message;
-            row.ResultBrush = Brushes2.Frozen(180, 35, 54);
+            row.ResultBrush = StatusBrushes.Frozen(180, 35, 54);
         }
         finally
         {
@@ -90,7 +90,7 @@ public partial class MainWindow
         if (FasterItems.ItemsSource is not IEnumerable<FasterRow> rows) return;
         var done = MakeFaster.Apply(rows.Where(r => r.IsSelected).Select(r => r.Entry).ToList());
         var set = _proRows?.FirstOrDefault(r => r.Id == "faster");
-        if (set is not null) { set.Result = string.Format(_strings["feat.faster.result"], done); set.ResultBrush = Brushes2.Good; }
+        if (set is not null) { set.Result = string.Format(_strings["feat.faster.result"], done); set.ResultBrush = StatusBrushes.Good; }
         FasterPanel.Visibility = Visibility.Collapsed;
     }
 
@@ -288,14 +288,14 @@ public partial class MainWindow
             if (!ok) problem = "remind.failed";
         }
         RemindMessage.Visibility = Visibility.Visible;
-        if (problem is not null) { RemindMessage.Foreground = Brushes2.Frozen(180, 35, 54); RemindMessage.Text = _strings[problem]; return; }
+        if (problem is not null) { RemindMessage.Foreground = StatusBrushes.Frozen(180, 35, 54); RemindMessage.Text = _strings[problem]; return; }
 
         // Only a successful send is remembered; on any problem the prompt stays and can be
         // retried.
         _settings.RemindAnswered = true;
         _settings.Save();
         _remindSent = true;
-        RemindMessage.Foreground = Brushes2.Good;
+        RemindMessage.Foreground = StatusBrushes.Good;
         RemindMessage.Text = _strings["remind.sent"];
         RemindSend.Content = _strings["remind.close"];
         RemindNo.Visibility = Visibility.Collapsed;

@@ -60,8 +60,8 @@ public sealed class ProFeatureRow : INotifyPropertyChanged
     /// </summary>
     private string _busy = "", _result = "", _actionLabel = "", _badge = "", _openPath = "";
     private bool _canRun = true;
-    private Brush _resultBrush = Brushes2.Good;
-    private Brush _badgeBrush = Brushes2.Dim;
+    private Brush _resultBrush = StatusBrushes.Good;
+    private Brush _badgeBrush = StatusBrushes.Dim;
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void Raise([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

@@ -337,10 +337,10 @@ public sealed class AutopilotRow
         Detail = step.Detail;
         (Mark, MarkBrush) = step.State switch
         {
-            StepState.Done => ("✓", Brushes2.Good),
-            StepState.Failed => ("✕", Brushes2.Frozen(180, 35, 54)),
-            StepState.Working => ("…", Brushes2.Warn),
-            _ => ("–", Brushes2.Dim),
+            StepState.Done => ("✓", StatusBrushes.Good),
+            StepState.Failed => ("✕", StatusBrushes.Frozen(180, 35, 54)),
+            StepState.Working => ("…", StatusBrushes.Warn),
+            _ => ("–", StatusBrushes.Dim),
         };
     }
 
@@ -375,7 +375,7 @@ public sealed class PartRow
         Name = strings[part.Name];
         Detail = part.Detail;
         Reading = part.Reading;
-        ReadingBrush = part.IsWarning ? Brushes2.Frozen(180, 35, 54) : Brushes2.Dim;
+        ReadingBrush = part.IsWarning ? StatusBrushes.Frozen(180, 35, 54) : StatusBrushes.Dim;
         Note = part.NoteKey is null ? null : strings[part.NoteKey];
     }
 
@@ -397,7 +397,7 @@ public sealed class RuntimeRow : INotifyPropertyChanged
         Name = runtime.Name;
         Why = strings[runtime.WhyKey];
         State = runtime.IsInstalled ? ("✓ " + runtime.InstalledVersion).TrimEnd() : strings["runtime.missing"];
-        StateBrush = runtime.IsInstalled ? Brushes2.Good : Brushes2.Warn;
+        StateBrush = runtime.IsInstalled ? StatusBrushes.Good : StatusBrushes.Warn;
         _isSelected = CanInstall;
     }
 
@@ -430,7 +430,7 @@ public sealed class ScanHitRow(ScanHit hit, Strings strings)
     public bool CanQuarantine { get; } = hit.CanQuarantine;
     public string QuarantineLabel { get; } = strings["shield.quarantine"];
     public System.Windows.Media.Brush LevelBrush { get; } =
-        hit.Level >= Severity.Serious ? Brushes2.Frozen(180, 35, 54) : Brushes2.Warn;
+        hit.Level >= Severity.Serious ? StatusBrushes.Frozen(180, 35, 54) : StatusBrushes.Warn;
 }
 
 /// <summary>One file held in quarantine.</summary>

@@ -16,5 +16,5 @@ public sealed class SlowRow(SlowCause cause, string text, string fixLabel)
     /// <summary>
     /// Causes weighing 80 or more get a red dot; all lighter causes use the warning colour.
     /// </summary>
-    public Brush Dot => Cause.Weight >= 80 ? Brushes2.Frozen(180, 35, 54) : Brushes2.Warn;
+    public Brush Dot => Cause.Weight >= 80 ? StatusBrushes.Frozen(180, 35, 54) : StatusBrushes.Warn;
 }

@@ -31,7 +31,7 @@ public sealed class StartupRow(StartupEntry entry, Strings strings) : INotifyPro
     /// Set once from the entry's starting state; later IsEnabled changes do not recolour it.
     /// </summary>
     public Brush StateBrush { get; } =
-        entry.IsEnabled ? Brushes2.Frozen(22, 115, 69) : Brushes2.Frozen(82, 102, 115);
+        entry.IsEnabled ? StatusBrushes.Good : StatusBrushes.Dim;
 
     private bool _isEnabled = entry.IsEnabled;
     public bool IsEnabled

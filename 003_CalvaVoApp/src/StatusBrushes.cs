@@ -5,9 +5,9 @@ using System.Windows.Media;
 namespace CalvaVo.App;
 
 /// <summary>
-/// Colori locali delle pagine.
+/// The pages' own status colours.
 /// </summary>
-internal static class Brushes2
+internal static class StatusBrushes
 {
     public static Brush Frozen(byte r, byte g, byte b)
     {
