@@ -198,27 +198,27 @@ public partial class MainWindow : Window
         // Zero or negative watts shows the "none" text, and a null value leaves the figure empty;
         // bulbs under 0.1 are not shown.
         grid.Children.Add(EcoCard("power", _strings["lab.eco.power.head"], eco.WattsSaved,
-            eco.WattsSaved.Value is { } watts ? watts > 0 ? string.Format(_strings["lab.eco.power.value"], fm(watts, "0.##")) : _strings["lab.eco.power.none"] : null,
-            eco.Bulbs.Value is >= 0.1 and { } bulbs ? string.Format(_strings["lab.eco.power.bulbs"], fm(bulbs, "0.##")) : null, null, eco.Idle));
+            eco.WattsSaved.Value is { } watts ? watts > 0 ? string.Format(_strings["lab.eco.power.value"], FormatNumber(watts, "0.##")) : _strings["lab.eco.power.none"] : null,
+            eco.Bulbs.Value is >= 0.1 and { } bulbs ? string.Format(_strings["lab.eco.power.bulbs"], FormatNumber(bulbs, "0.##")) : null, null, eco.Idle));
         // CO2 tiers: at or below zero shows "none"; under 0.00001 kg (0.01 g) shows "< 0.01"
         // grams; under 1 kg shows grams, e.g. 0.0425 kg as 42.5; 1 kg and up shows kilograms.
         grid.Children.Add(EcoCard("forest", _strings["lab.eco.forest.head"], eco.KgCo2,
-            eco.KgCo2.Value is { } kg ? kg <= 0 ? _strings["lab.eco.forest.none"] : kg < 0.00001 ? string.Format(_strings["lab.eco.forest.grams"], "< " + fm(0.01, "0.##")) : kg < 1 ? string.Format(_strings["lab.eco.forest.grams"], fm(kg * 1000, "0.##")) : string.Format(_strings["lab.eco.forest.value"], fm(kg, "0.##")) : _strings["lab.eco.forest.none"],
-            eco.TreeYears.Value is >= 0.01 and { } trees ? string.Format(_strings["lab.eco.forest.trees"], fm(trees, "0.##")) : null, null, false));
+            eco.KgCo2.Value is { } kg ? kg <= 0 ? _strings["lab.eco.forest.none"] : kg < 0.00001 ? string.Format(_strings["lab.eco.forest.grams"], "< " + FormatNumber(0.01, "0.##")) : kg < 1 ? string.Format(_strings["lab.eco.forest.grams"], FormatNumber(kg * 1000, "0.##")) : string.Format(_strings["lab.eco.forest.value"], FormatNumber(kg, "0.##")) : _strings["lab.eco.forest.none"],
+            eco.TreeYears.Value is >= 0.01 and { } trees ? string.Format(_strings["lab.eco.forest.trees"], FormatNumber(trees, "0.##")) : null, null, false));
         string? tempValue = null, tempCaption = null;
         // Temperature differences under half a degree either way are treated as no measurement,
         // and wake-ups are shown instead.
         var degreesShown = Math.Abs(eco.DegreesOff.Value ?? 0) >= 0.5;
         if (eco.DegreesOff.Value is { } degrees && degreesShown)
         {
-            tempValue = string.Format(_strings["lab.eco.calm.degrees"], fm(Math.Abs(degrees), "0.#"));
+            tempValue = string.Format(_strings["lab.eco.calm.degrees"], FormatNumber(Math.Abs(degrees), "0.#"));
             // Negative degrees mean warmer; the absolute value is shown and the caption carries
             // the direction.
             tempCaption = _strings[degrees >= 0 ? "lab.eco.calm.cooler" : "lab.eco.calm.warmerthan"];
         }
         else if (eco.WakeupsCalmed.Value is { } wakeups)
         {
-            tempValue = fm(Math.Abs(wakeups), "N0");
+            tempValue = FormatNumber(Math.Abs(wakeups), "N0");
             tempCaption = _strings[wakeups >= 0 ? "lab.eco.calm.fewerwakeups" : "lab.eco.calm.morewakeups"];
         }
         // An input at moment "now" without a value means the sensor read but had nothing to

@@ -59,7 +59,7 @@ public partial class MainWindow
         LabEcoBody.Children.Clear();
         bool eco = LabTabEco.IsChecked == true;
         LabScroll.Visibility = eco ? Visibility.Collapsed : Visibility.Visible;
-        LabEcoScale.Visibility = eco ? Visibility.Visible : Visibility.Collapsed;
+        LabEcoScroll.Visibility = eco ? Visibility.Visible : Visibility.Collapsed;
         // The scroll bar is reset on each render to Auto.
         LabScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         // Until the profile arrives nothing is drawn, not even the disk tab, although that tab
@@ -77,41 +77,41 @@ public partial class MainWindow
     private void RenderLabOverview()
     {
         var p = _labProfile!;
-        string nr = _strings["lab.notreported"];
+        string notReported = _strings["lab.notreported"];
         // IsLaptop is tri-state: null shows the not-reported text rather than guessing desktop.
-        string laptop = p.IsLaptop == null ? nr
+        string laptop = p.IsLaptop == null ? notReported
             : p.IsLaptop == true ? _strings["lab.laptop"] : _strings["lab.desktop"];
 
         LabSection(_strings["lab.ov.head"]);
         // The inner Join returns null when both maker and model are blank, so the not-reported
         // text takes their place and the laptop/desktop word still follows.
-        LabRow(_strings["lab.ov.system"], Join(Join(p.Manufacturer, p.Model) ?? nr, laptop));
-        LabRow(_strings["lab.ov.cpu"], Join(p.CpuName ?? nr,
+        LabRow(_strings["lab.ov.system"], Join(Join(p.Manufacturer, p.Model) ?? notReported, laptop));
+        LabRow(_strings["lab.ov.cpu"], Join(p.CpuName ?? notReported,
             p.CpuCores != null && p.CpuThreads != null
                 ? string.Format(_strings["lab.ov.cores"], p.CpuCores, p.CpuThreads) : null));
         // Trim drops the trailing space when RamType is null or empty, e.g. "16 GB " becomes "16
         // GB".
         LabRow(_strings["lab.ov.ram"], Join((p.RamBytes != null
-                ? $"{RainEngine.FormatMemory(p.RamBytes.Value)} {p.RamType}".Trim() : nr),
+                ? $"{RainEngine.FormatMemory(p.RamBytes.Value)} {p.RamType}".Trim() : notReported),
             p.RamSpeedMHz != null ? $"{p.RamSpeedMHz} MHz" : null,
             p.RamFormFactor,
             p.RamSlots != null ? string.Format(_strings["lab.ov.slots"],
                 p.RamModules.Count, p.RamSlots) : null));
         // A GPU with unknown VRAM says so explicitly; with no GPU name at all the VRAM part is
         // left out.
-        LabRow(_strings["lab.ov.gpu"], Join(p.GpuName ?? nr,
+        LabRow(_strings["lab.ov.gpu"], Join(p.GpuName ?? notReported,
             p.VramBytes != null ? string.Format(_strings["lab.ov.vram"],
                 WorkloadAdvisor.Gb(p.VramBytes.Value))
             : p.GpuName != null ? _strings["lab.ov.vram.nr"] : null));
-        LabRow(_strings["lab.ov.disk"], Join(p.SystemDriveMedia ?? nr,
+        LabRow(_strings["lab.ov.disk"], Join(p.SystemDriveMedia ?? notReported,
             p.SystemDriveFreeBytes != null && p.SystemDriveTotalBytes != null
                 ? string.Format(_strings["lab.ov.free"],
                     RainEngine.FormatSize(p.SystemDriveFreeBytes.Value),
                     RainEngine.FormatSize(p.SystemDriveTotalBytes.Value)) : null));
         LabRow(_strings["lab.ov.screen"], Join(
-            p.ScreenWidth != null ? $"{p.ScreenWidth} × {p.ScreenHeight}" : nr,
+            p.ScreenWidth != null ? $"{p.ScreenWidth} × {p.ScreenHeight}" : notReported,
             p.RefreshHz != null ? $"{p.RefreshHz} Hz" : null));
-        LabRow("Windows", p.WindowsBuild ?? nr);
+        LabRow("Windows", p.WindowsBuild ?? notReported);
         LabNoteLine(_strings["lab.ov.rule"]);
 
         var links = new System.Windows.Controls.WrapPanel
@@ -259,10 +259,10 @@ public partial class MainWindow
         if (_labGames.Count == 0) LabNoteLine(_strings["lab.games.none"]);
 
         // Games on an HDD are only flagged when the profile reports an SSD to move them to.
-        bool sys = _labProfile?.HasSsd == true;
+        bool hasSsd = _labProfile?.HasSsd == true;
         foreach (var g in _labGames)
         {
-            bool onHdd = g.DriveMedia == "HDD" && sys;
+            bool onHdd = g.DriveMedia == "HDD" && hasSsd;
             LabRow(g.Name,
                 $"{g.Launcher} · {g.Drive}: {g.DriveMedia ?? ""}".TrimEnd(' ', ':'),
                 g.SizeBytes > 0 ? RainEngine.FormatSize(g.SizeBytes) : null, null,

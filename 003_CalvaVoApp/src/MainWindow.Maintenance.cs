@@ -99,7 +99,7 @@ namespace CalvaVo.App
 
         private async void ScanClicked(object sender, RoutedEventArgs e) => await RunScan();
 
-        private void SelectionChanged(object sender, RoutedEventArgs e) => UpdateSummary();
+        private void FindingTickClicked(object sender, RoutedEventArgs e) => UpdateSummary();
 
         private void LanguageChanged(object sender, SelectionChangedEventArgs e)
         {

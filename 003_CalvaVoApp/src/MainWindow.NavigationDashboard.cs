@@ -378,7 +378,7 @@ public partial class MainWindow : Window
             DashDriveText.Text = string.Format(_strings["lab.ov.free"], RainEngine.FormatSize(free), RainEngine.FormatSize(total));
             // Clamped to 0..1 so the bar never draws wider than its container or negative.
             var pct = Math.Clamp(used / (double)total, 0, 1);
-            _hDiskUsed = pct;   // and the Health summary card's own copy of the same read
+            _healthDiskUsed = pct;   // and the Health summary card's own copy of the same read
             void SizeFill()
             {
                 // Before layout the parent's ActualWidth is 0. The width is then left alone, and
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
 
         // Feeds the Health summary card; whichever read is still behind leaves that segment
         // unrated (Pending above zero), and when the last one lands the card draws the score.
-        _hPending++;
+        _healthPendingReads++;
         RenderHealth();
 
         // Started before the slow device and update queries, so its figures don't wait on them.
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
         var undriven = await RunTracked(static () => { try { return CalvaVo.Core.Rescue.OfflineDrivers.DevicesWithoutDrivers().Count; } catch { return -1; } }, nameof(LoadDashboard), "() =>\n        {\n            try { return CalvaVo.Core.Rescue.OfflineDrivers.DevicesWithoutDrivers().Count; }\n            catch { return -1; }\n        }");
         TileRescValue.Text    = undriven < 0 ? "—" : undriven.ToString();
         TileRescCaption.Text  = _strings[undriven == 0 ? "dash.alldriven" : "dash.nodriver"];
-        _hUndriven = undriven < 0 ? null : undriven;
+        _healthUndriven = undriven < 0 ? null : undriven;
         RenderHealth();
 
         TileDrvValue.Text   = "…";
@@ -420,10 +420,10 @@ public partial class MainWindow : Window
         var drivers = await RunTracked(static () => { try { return DesignPreview ? -1 : CalvaVo.Core.Drivers.WindowsUpdateDrivers.Search().Count; } catch { return -1; } }, nameof(LoadDashboard), "() =>\n        {\n            try { return DesignPreview ? -1 : CalvaVo.Core.Drivers.WindowsUpdateDrivers.Search().Count; }\n            catch { return -1; }\n        }");
         TileDrvValue.Text     = drivers < 0 ? "—" : drivers.ToString();
         TileDrvCaption.Text   = DesignPreview ? "Not checked in preview" :_strings[drivers < 0 ? "dash.couldnotask" : "dash.driversupd"];
-        _hDrivers = drivers < 0 ? null : drivers;
+        _healthDriverUpdates = drivers < 0 ? null : drivers;
         // Pairs with the increment above. Each read returns a value on failure instead of
         // throwing, so this line is reached once the last read lands.
-        _hPending--;
+        _healthPendingReads--;
         RenderHealth();
         // A failed search is passed as 0 updates.
         ShowProBanner(Math.Max(drivers, 0));

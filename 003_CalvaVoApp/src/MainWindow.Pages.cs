@@ -34,28 +34,28 @@ public partial class MainWindow
     {
         HealthHead.Text = _strings["health.head"];
         var issues = new List<(HealthIssueKind Kind, int Cost, string Arg, Action Fix)>();
-        if (_hDiskUsed is { } used && used >= 0.85)
-            issues.Add((HealthIssueKind.DiskFull, used >= 0.95 ? 25 : 10, fm(used * 100, "0"), () => NavClean.IsChecked = true));
+        if (_healthDiskUsed is { } used && used >= 0.85)
+            issues.Add((HealthIssueKind.DiskFull, used >= 0.95 ? 25 : 10, FormatNumber(used * 100, "0"), () => NavClean.IsChecked = true));
         if (_hasScanned && _lastScanBytes >= 1L << 30)
             issues.Add((HealthIssueKind.Cleanable, 5, RainEngine.FormatSize(_lastScanBytes), () => NavClean.IsChecked = true));
-        if (_hDrivers is > 0 and { } drivers)
+        if (_healthDriverUpdates is > 0 and { } drivers)
             issues.Add((HealthIssueKind.DriverUpdates, Math.Min(15, 5 * drivers), drivers.ToString(), () => NavDrivers.IsChecked = true));
-        if (_hUndriven is > 0 and { } undriven)
+        if (_healthUndriven is > 0 and { } undriven)
             issues.Add((HealthIssueKind.DevicesWithoutDriver, 15, undriven.ToString(), () => NavRescue.IsChecked = true));
-        if (_hStartup is > 8 and { } startup)
+        if (_healthStartupCount is > 8 and { } startup)
             issues.Add((HealthIssueKind.StartupLoad, 10, startup.ToString(), () => NavStartup.IsChecked = true));
-        if (_hShield == false)
+        if (_healthShieldOn == false)
             issues.Add((HealthIssueKind.ProtectionOff, 15, "", () => NavShield.IsChecked = true));
-        if (_hDrive is > 0 and { } drive)
+        if (_healthDriveLevel is > 0 and { } drive)
             issues.Add((HealthIssueKind.DriveHealth, drive >= 2 ? 40 : 15, _strings[drive >= 2 ? "health.drive.failing" : "health.drive.worn"], OpenLabDisks));
 
         HealthList.Children.Clear();
         foreach (var issue in issues)
             HealthList.Children.Add(LabLink(string.Format(_strings["health.issue." + issue.Kind.ToString().ToLowerInvariant()], issue.Arg), issue.Fix));
 
-        var measured = _hDiskUsed.HasValue || _hDrivers.HasValue || _hUndriven.HasValue
-                       || _hStartup.HasValue || _hShield.HasValue || _hDrive.HasValue;
-        if (_hPending > 0 || !measured)
+        var measured = _healthDiskUsed.HasValue || _healthDriverUpdates.HasValue || _healthUndriven.HasValue
+                       || _healthStartupCount.HasValue || _healthShieldOn.HasValue || _healthDriveLevel.HasValue;
+        if (_healthPendingReads > 0 || !measured)
         {
             HealthScore.Text = "—";
             HealthScore.Foreground = (Brush)FindResource("InkMuted");
@@ -65,11 +65,11 @@ public partial class MainWindow
         {
             var score = Math.Max(0, 100 - issues.Sum(i => i.Cost));
             // The score before the last change stays on show, so a clean or a fix shows what it moved.
-            if (_hSettledScore is { } before && before != score) _hWas = before;
-            _hSettledScore = score;
+            if (_healthScore is { } before && before != score) _healthPreviousScore = before;
+            _healthScore = score;
             HealthScore.Text = score.ToString();
             HealthScore.Foreground = (Brush)FindResource(score >= 80 ? "RiskSafe" : score >= 50 ? "RiskMild" : "RiskConsidered");
-            HealthNote.Text = (_hWas is { } was ? string.Format(_strings["health.was"], was) + "  ·  " : "")
+            HealthNote.Text = (_healthPreviousScore is { } was ? string.Format(_strings["health.was"], was) + "  ·  " : "")
                               + _strings[issues.Count == 0 ? "health.allgood" : "health.found"];
         }
         // The Pro link gives way to the Pro banner, so the page never sells twice.
@@ -81,16 +81,16 @@ public partial class MainWindow
     /// <summary>The health figures the dashboard tiles do not read: startup load, the guard, drive health.</summary>
     private async void MeasureHealthExtras()
     {
-        _hPending++;
+        _healthPendingReads++;
         try
         {
-            _hShield = ShieldConfig.Load().Enabled;
-            _hStartup = await RunTracked(static () => { try { return (int?)StartupManager.Read().Count(e => e.IsEnabled); } catch { return null; } });
-            _hDrive = await RunTracked(static () => { try { return SystemProfileReader.WorstDiskHealth(); } catch { return null; } });
+            _healthShieldOn = ShieldConfig.Load().Enabled;
+            _healthStartupCount = await RunTracked(static () => { try { return (int?)StartupManager.Read().Count(e => e.IsEnabled); } catch { return null; } });
+            _healthDriveLevel = await RunTracked(static () => { try { return SystemProfileReader.WorstDiskHealth(); } catch { return null; } });
         }
         finally
         {
-            _hPending--;
+            _healthPendingReads--;
             RenderHealth();
         }
     }
@@ -308,7 +308,7 @@ public partial class MainWindow
         var current = _reading.Dns.FirstOrDefault(d => d.IsCurrent);
         NetStatus.Text = current is null
             ? _strings["net.nocurrent"]
-            : string.Format(_strings["net.current"], current.Name, current.MedianMs is { } ms ? fm(ms, "0") + " ms" : "—");
+            : string.Format(_strings["net.current"], current.Name, current.MedianMs is { } ms ? FormatNumber(ms, "0") + " ms" : "—");
         NetBestButton.IsEnabled = _reading.Dns.Any(d => d.MedianMs.HasValue && !d.IsCurrent);
         return _reading;
     }

@@ -101,7 +101,7 @@ public partial class MainWindow
                         break;
                     }
                     var done = await RunTracked(() => CalvaVo.Core.Programs.GhostTasks.Remove(ghosts));
-                    row.Result = string.Format(_strings["feat.ghost.done"], done.Item2);
+                    row.Result = string.Format(_strings["feat.ghost.done"], done.Removed);
                     row.ResultBrush = StatusBrushes.Good;
                     break;
                 }
@@ -142,7 +142,7 @@ public partial class MainWindow
                     var free = SpaceGuard.SystemDrive();
                     // A null SystemDrive result is shown as a dash.
                     row.Result = config.SpaceGuard
-                        ? string.Format(_strings["feat.space.on"], free is { } f ? RainEngine.FormatSize(f.Item2) : "—")
+                        ? string.Format(_strings["feat.space.on"], free is { } f ? RainEngine.FormatSize(f.Free) : "—")
                         : _strings["feat.space.off"];
                     row.ResultBrush = config.SpaceGuard ? StatusBrushes.Good : StatusBrushes.Dim;
                     break;

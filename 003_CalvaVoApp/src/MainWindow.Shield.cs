@@ -23,7 +23,7 @@ public partial class MainWindow
             _loadingSettings = true;
             ShieldToggle.IsChecked = config.Enabled;
             _loadingSettings = false;
-            _hShield = config.Enabled;
+            _healthShieldOn = config.Enabled;
             RenderHealth();
 
             ShieldStateText.Text = !config.Enabled ? _strings["shield.state.off"]

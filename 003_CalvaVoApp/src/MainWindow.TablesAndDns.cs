@@ -86,8 +86,8 @@ public partial class MainWindow : Window
     private static readonly SolidColorBrush RlRed = new(Color.FromRgb(0xB4, 0x23, 0x36));
 
     // Prints a value in the current number format
-    internal static string fm(double v, string f) =>
-        v.ToString(f, CultureInfo.CurrentCulture);
+    internal static string FormatNumber(double value, string format) =>
+        value.ToString(format, CultureInfo.CurrentCulture);
 
     private async void UseBestDnsClicked(object sender, RoutedEventArgs e)
     {

@@ -89,8 +89,8 @@ public partial class MainWindow
     {
         if (FasterItems.ItemsSource is not IEnumerable<FasterRow> rows) return;
         var done = MakeFaster.Apply(rows.Where(r => r.IsSelected).Select(r => r.Entry).ToList());
-        var set = _proRows?.FirstOrDefault(r => r.Id == "faster");
-        if (set is not null) { set.Result = string.Format(_strings["feat.faster.result"], done); set.ResultBrush = StatusBrushes.Good; }
+        var fasterRow = _proRows?.FirstOrDefault(r => r.Id == "faster");
+        if (fasterRow is not null) { fasterRow.Result = string.Format(_strings["feat.faster.result"], done); fasterRow.ResultBrush = StatusBrushes.Good; }
         FasterPanel.Visibility = Visibility.Collapsed;
     }
 

@@ -42,15 +42,15 @@ public partial class MainWindow : Window
     /// </summary>
     private const double EcoCardHeight = 190d;
 
-    private double? _hDiskUsed;
-    private int? _hDrivers;
-    private int? _hUndriven;
-    private int? _hStartup;
-    private bool? _hShield;
-    private int? _hDrive;
-    private int _hPending;
-    private int? _hSettledScore;
-    private int? _hWas;
+    private double? _healthDiskUsed;
+    private int? _healthDriverUpdates;
+    private int? _healthUndriven;
+    private int? _healthStartupCount;
+    private bool? _healthShieldOn;
+    private int? _healthDriveLevel;
+    private int _healthPendingReads;
+    private int? _healthScore;
+    private int? _healthPreviousScore;
     private long _nudgeFreed;
 
     private Core.PerfLab.SystemProfile? _labProfile;
