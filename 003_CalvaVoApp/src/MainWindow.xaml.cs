@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using CalvaVo.Core;
 using CalvaVo.Core.Boost;
@@ -170,7 +165,7 @@ public partial class MainWindow : Window
         // The sink and the progress scope are disposed when the method returns or throws, so
         // reports from a later task never reach this row.
         using var sink = new ActivitySink(Dispatcher, row);
-        using var scope = OperationProgress.Listen((IProgress<OperationUpdate>)sink, key => _strings[key]);
+        using var scope = OperationProgress.Listen(sink, key => _strings[key]);
         try
         {
             T result = await work();
