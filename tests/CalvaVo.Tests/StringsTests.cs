@@ -25,7 +25,7 @@ public sealed class StringsTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "CalvaVo.slnx"))) root = root.Parent!;
         var obj = Path.DirectorySeparatorChar + "obj" + Path.DirectorySeparatorChar;
-        return new[] { "CalvaVoAgent", "CalvaVo.Core", "003_CalvaVoApp" }
+        return new[] { "CalvaVoAgent", "CalvaVo.Core", "CalvaVo.App" }
             .SelectMany(p => Directory.EnumerateFiles(Path.Combine(root.FullName, p), "*.cs", SearchOption.AllDirectories))
             .Where(f => !f.Contains(obj))
             .ToDictionary(f => Path.GetRelativePath(root.FullName, f), File.ReadAllText);
