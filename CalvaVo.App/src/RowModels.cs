@@ -32,7 +32,7 @@ public sealed class GameRow : INotifyPropertyChanged
         ConfidenceText = $"{game.Confidence}%";
         // Confidence of 85 or more shows green and anything lower shows amber, so 84% is amber.
         var high = game.Confidence >= 85;
-        ConfidenceBrush = Frozen(high ? Color.FromRgb(22, 115, 69) : Color.FromRgb(146, 96, 0));
+        ConfidenceBrush = high ? StatusBrushes.Good : StatusBrushes.Warn;
         BorderBrush = Frozen(Color.FromRgb(35, 42, 52));
     }
 
@@ -89,9 +89,7 @@ public sealed class BoostStepRow
         Text = strings[step.Id];
         Detail = step.Detail;
         Mark = step.Applied ? "✓" : "–";
-        var active = new SolidColorBrush(step.Applied ? Color.FromRgb(22, 115, 69) : Color.FromRgb(82, 102, 115));
-        active.Freeze();
-        MarkBrush = active;
+        MarkBrush = step.Applied ? StatusBrushes.Good : StatusBrushes.Dim;
     }
 
     public string Text { get; }
@@ -164,10 +162,7 @@ public sealed class InstalledDriverRow
         Detail = string.Join(" · ", new[] { driver.Manufacturer, driver.Version, driver.DeviceClass }
             .Where(x => !string.IsNullOrWhiteSpace(x)));
         Age = driver.Date?.ToString("yyyy-MM-dd") ?? "";
-        AgeBrush = driver.WorthReviewing
-            ? new SolidColorBrush(Color.FromRgb(146, 96, 0))
-            : new SolidColorBrush(Color.FromRgb(82, 102, 115));
-        AgeBrush.Freeze();
+        AgeBrush = driver.WorthReviewing ? StatusBrushes.Warn : StatusBrushes.Dim;
     }
 
     public string DeviceName { get; }
