@@ -197,16 +197,16 @@ public partial class MainWindow
 
     private void StartupToggled(object sender, RoutedEventArgs e)
     {
-        if (sender is not CheckBox { Tag: StartupRow row })
+        if (sender is not CheckBox { Tag: StartupRow row } toggle)
             return;
-        var wanted = sender is CheckBox toggle && toggle.IsChecked == true;
+        var wanted = toggle.IsChecked == true;
         // A toggle that already matches the entry is dropped, so nothing is written or recorded.
         if (wanted == row.Entry.IsEnabled)
             return;
         if (!StartupManager.SetEnabled(row.Entry, wanted))
         {
             MessageBox.Show("Windows refused the change.", "CalvaVo", MessageBoxButton.OK, MessageBoxImage.Error);
-            ((CheckBox)sender).IsChecked = !wanted;
+            toggle.IsChecked = !wanted;
             return;
         }
         var rows = (StartupItems.ItemsSource as IEnumerable<StartupRow>)?.ToList() ?? [];
