@@ -1,6 +1,3 @@
-using CalvaVo.Core.Scanning;
-using CalvaVo.Core.Startup;
-
 namespace CalvaVo.Core.Knowledge;
 
 /// <summary>How risky an action is, from safe to considered.</summary>

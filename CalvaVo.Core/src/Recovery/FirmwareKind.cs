@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace CalvaVo.Core.Recovery;
 
 /// <summary>
